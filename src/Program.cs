@@ -641,6 +641,7 @@ namespace BrineLix {
             // even across tray restarts.
             if (Config.Get("ExpiryNoticeDay", "") == today) return;
             Config.Set("ExpiryNoticeDay", today);
+            try { Config.Save(); } catch { }
             string msg = days < 0 ? "انتهى اشتراك برنامج " + AppInfo.Name + "، وتوقف إرسال الرسائل. تواصل مع الدعم الفني للتجديد."
                 : days == 0 ? "ينتهي اشتراك برنامج " + AppInfo.Name + " اليوم. جدّد الاشتراك حتى لا يتوقف إرسال الرسائل."
                 : "باقي " + days + (days == 1 ? " يوم" : " أيام") +

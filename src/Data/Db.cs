@@ -120,7 +120,7 @@ namespace BrineLix.Data
         /// The resource name must match the embedded file; otherwise no stream is returned and the
         /// StreamReader constructor throws.
         /// </summary>
-        private static string SchemaScript()
+        internal static string SchemaScript()
         {
             var asm = Assembly.GetExecutingAssembly();
             using (var s = asm.GetManifestResourceStream("BrineLix.schema.sql"))

@@ -14,7 +14,31 @@ namespace BrineLix.Data
 
         /// <summary>عند التفعيل يُعرف تركيب كريستال القديم وتُحوَّل الأسماء تلقائياً.</summary>
         public bool Compat;
+
+        /// <summary>عند التفعيل يُصلَح الجدول الموسوم بالتلف وتُعاد الجملة مرة واحدة.</summary>
+        public bool AutoRepair;
         public Sql(Func<ConnInfo> i) { info = i; }
+
+        private static readonly System.Text.RegularExpressions.Regex Crashed = new System.Text.RegularExpressions.Regex(
+            @"[Tt]able '(?:[^']*[/\\])?([^'/\\]+)' is marked as crashed|[Tt]able '(?:[^']*[/\\])?([^'/\\]+?)(?:\.MYI)?'; try to repair");
+
+        private T Run<T>(Func<T> work)
+        {
+            try { return work(); }
+            catch (MariaException ex)
+            {
+                var m = AutoRepair ? Crashed.Match(ex.Message) : System.Text.RegularExpressions.Match.Empty;
+                if (!m.Success || !Db.RepairTable(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)) throw;
+                return work();
+            }
+        }
+
+        /// <summary>تحويل الضرب في سعر الصرف إلى قسمة (قبل تحويل الأسماء) ثم الأسماء القديمة.</summary>
+        private string Prepare(string sql, bool old)
+        {
+            if (Compat) sql = CrystalCompat.Rates(this, info().Database, sql);
+            return old ? CrystalCompat.Rewrite(sql) : sql;
+        }
 
         public MariaConnection Open()
         {
@@ -30,25 +54,31 @@ namespace BrineLix.Data
         public DataTable Query(string sql, params object[] p)
         {
             bool old = Old;
-            if (old) sql = CrystalCompat.Rewrite(sql);
-            using (MariaConnection c = Open())
+            sql = Prepare(sql, old);
+            return Run(() =>
             {
-                var t = c.Execute(MariaConnection.Bind(sql, p)) ?? new DataTable();
-                return old ? CrystalCompat.Restore(t) : t;
-            }
+                using (MariaConnection c = Open())
+                {
+                    var t = c.Execute(MariaConnection.Bind(sql, p)) ?? new DataTable();
+                    return old ? CrystalCompat.Restore(t) : t;
+                }
+            });
         }
 
         /// <summary>للتقارير الثقيلة والمهام العامة.</summary>
         public DataTable LongQuery(int timeoutMs, string sql, params object[] p)
         {
             bool old = Old;
-            if (old) sql = CrystalCompat.Rewrite(sql);
-            using (MariaConnection c = Open())
+            sql = Prepare(sql, old);
+            return Run(() =>
             {
-                c.ReadTimeoutMs = timeoutMs;
-                var t = c.Execute(MariaConnection.Bind(sql, p)) ?? new DataTable();
-                return old ? CrystalCompat.Restore(t) : t;
-            }
+                using (MariaConnection c = Open())
+                {
+                    c.ReadTimeoutMs = timeoutMs;
+                    var t = c.Execute(MariaConnection.Bind(sql, p)) ?? new DataTable();
+                    return old ? CrystalCompat.Restore(t) : t;
+                }
+            });
         }
 
         public object Scalar(string sql, params object[] p)
@@ -59,21 +89,27 @@ namespace BrineLix.Data
 
         public int Exec(string sql, params object[] p)
         {
-            if (Old) sql = CrystalCompat.Rewrite(sql);
-            using (MariaConnection c = Open())
+            sql = Prepare(sql, Old);
+            return Run(() =>
             {
-                c.Execute(MariaConnection.Bind(sql, p));
-                return (int)c.AffectedRows;
-            }
+                using (MariaConnection c = Open())
+                {
+                    c.Execute(MariaConnection.Bind(sql, p));
+                    return (int)c.AffectedRows;
+                }
+            });
         }
 
         public long Insert(string sql, params object[] p)
         {
-            using (MariaConnection c = Open())
+            return Run(() =>
             {
-                c.Execute(MariaConnection.Bind(sql, p));
-                return c.LastInsertId;
-            }
+                using (MariaConnection c = Open())
+                {
+                    c.Execute(MariaConnection.Bind(sql, p));
+                    return c.LastInsertId;
+                }
+            });
         }
 
         public static Sql To(string server, int port, string db, string user, string pass)

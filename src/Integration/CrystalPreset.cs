@@ -988,7 +988,7 @@ namespace BrineLix.Integration
             foreach (DataRow u in used.Rows) pairs.Add(Tuple.Create(Convert.ToInt64(u["lt"]), Convert.ToInt64(u["id"])));
             // receipt and payment types get an operation even before they are used
             foreach (DataRow t in types.Rows)
-                if (Db.L(t["c"]) == 7348600172 && (Db.L(t["k"]) == 1 || Db.L(t["k"]) == 2) && !pairs.Any(p => p.Item2 == Convert.ToInt64(t["id"])))
+                if (Db.L(t["c"]) == 3 && (Db.L(t["k"]) == 1 || Db.L(t["k"]) == 2) && !pairs.Any(p => p.Item2 == Convert.ToInt64(t["id"])))
                     pairs.Add(Tuple.Create(3L, Convert.ToInt64(t["id"])));
             foreach (var p in pairs)
             {
@@ -997,7 +997,7 @@ namespace BrineLix.Integration
                 DataRow trow = types.Rows.Cast<DataRow>().FirstOrDefault(x => Convert.ToInt64(x["id"]) == p.Item2);
                 string tname = trow == null ? "سند نوع " + p.Item2 : Convert.ToString(trow["name"]);
                 // receipt/payment roles only from Crystal's own kind; everything else "voucher"
-                bool isPerm = trow != null && Db.L(trow["c"]) == 7348600172 && p.Item1 == 3;
+                bool isPerm = trow != null && Db.L(trow["c"]) == 3 && p.Item1 == 3;
                 // Kind 1 becomes receipt and kind 2 payment, only for pairs with const 3;
                 // everything else is a general voucher.
                 string kRole = isPerm && Db.L(trow["k"]) == 1 ? "receipt" : isPerm && Db.L(trow["k"]) == 2 ? "payment" : "voucher";
@@ -1096,9 +1096,9 @@ namespace BrineLix.Integration
                     // EXISTING op: a re-run refreshes sort and queries only (queries when asked
                     // to overwrite, empty, or from another build) - names and on/off state stay the admin's
                     Db.App.Exec("UPDATE op_types SET hidden=0, sort=?, baseline_at=IF((? OR IFNULL(list_sql,'')='' OR list_sql NOT LIKE ?) AND IFNULL(list_sql,'') <> ?, NULL, baseline_at), lines_sql=IF(? OR IFNULL(list_sql,'')='' OR list_sql NOT LIKE ?, ?, lines_sql), list_sql=IF(? OR IFNULL(list_sql,'')='' OR list_sql NOT LIKE ?, ?, list_sql) WHERE code=?",
-                        o.Sort, overwrite ? 1 : 0, "%" + Version + "%", o.List,
-                        overwrite ? 1 : 0, "%" + Version + "%", o.Lines,
-                        overwrite ? 1 : 0, "%" + Version + "%", o.List, o.Code);
+                        o.Sort, overwrite ? 1 : 0, "%" + Version + " */%", o.List,
+                        overwrite ? 1 : 0, "%" + Version + " */%", o.Lines,
+                        overwrite ? 1 : 0, "%" + Version + " */%", o.List, o.Code);
                 }
                 // Missing template cells are created from the defaults (never overwritten), and
                 // bodies still equal to an old default are brought up to the current default.

@@ -74,10 +74,21 @@ namespace BrineLix.Integration
                 + "WHERE b.ba_list_xe_delete = 0 AND d.ba_det_acc_id = ? AND b.ba_list_datetime >= ? "
                 + "ORDER BY b.ba_list_datetime, d.ba_det_row_id", a, d.From);
 
+            // With BalanceCurrency=account, Closing is in the account's own currency: lines in that
+            // currency count as they are, others go to base by their rate and then into it.
+            long accCur = 0; decimal accEq = 1;
+            if (CrystalPreset.AccCurCol != null)
+            {
+                DataTable ac = Db.Crystal.Query("SELECT IFNULL(NULLIF(a." + CrystalPreset.AccCurCol + ",0),1) AS c, IFNULL(NULLIF(cu.cur_lst_equal,0),1) AS eq "
+                    + "FROM tbl_account_list a LEFT JOIN tbl_currency_list cu ON cu.cur_lst_id = IFNULL(NULLIF(a." + CrystalPreset.AccCurCol + ",0),1) WHERE a.ac_id = ?", a);
+                if (ac.Rows.Count > 0) { accCur = Db.L(ac.Rows[0]["c"]); accEq = Db.L2(ac.Rows[0]["eq"]); }
+            }
+
             List<Line> lines = new List<Line>();
             foreach (DataRow r in t.Rows)
             {
                 decimal rate = Db.L2(r["rate"]), dr = Db.L2(r["rd"]), cr = Db.L2(r["rc"]);
+                if (accCur != 0) rate = Convert.ToInt64(r["c"]) == accCur ? 1 : rate / accEq;
                 // The title is the type name and number, plus the description when it adds
                 // something: trailing colons are dropped, and a description already in the title
                 // is not repeated.

@@ -55,6 +55,8 @@ namespace BrineLix.Messaging
         public static int ExpiryDays { get { return Math.Max(0, Db.SettingInt("AlertExpiryDays", 30)); } }
         public static bool DayStock { get { return Db.SettingBool("AlertDayStock", true); } }
         public static bool DayExcel { get { return Db.SettingBool("AlertDayExcel", false); } }
+        public static bool Cards { get { return Db.SettingBool("AlertCards", true); } }
+        public static bool Remind { get { return Db.SettingBool("AlertRemind", true); } }
 
         private static TimeSpan T(string s, TimeSpan def)
         {
@@ -349,7 +351,7 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
                 if (left > w || left < 0) continue;
                 string key = "lic" + w + ":" + st.Expires;
                 if (Done(new[] { key }).Contains(key)) return;                      // يُرسل مرة واحدة لكل اشتراك
-                list.Add(new Alert { Key = key, Kind = "الاشتراك قرب ينتهي", Text = "🔔 *اشتراك برنامج رسائل الواتساب ينتهي " + (left == 0 ? "اليوم" : ("بعد " + left + " يوم")) + "*\nتاريخ الانتهاء: " + exp.ToString("yyyy/MM/dd") + "\nللتجديد تواصل مع الدعم الفني 07000000000\nرمز الجهاز: " + Licensing.License.Token });
+                list.Add(new Alert { Key = key, Kind = "الاشتراك قرب ينتهي", Text = "🔔 *اشتراك برنامج رسائل الواتساب ينتهي " + (left == 0 ? "اليوم" : ("بعد " + left + " يوم")) + "*\nتاريخ الانتهاء: " + exp.ToString("yyyy/MM/dd") + "\nللتجديد تواصل مع الدعم الفني " + AppInfo.SupportPhone + "\nرمز الجهاز: " + Licensing.License.Token });
                 return;
             }
         }
@@ -375,6 +377,12 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
                     Queue.Add("alert", null, null, al.Kind, "admin", a.Name, a.Phone, "text", (al.Text + (shop != string.Empty ? "\n" + shop : string.Empty)).Trim(), null);
             }
             foreach (Alert al in list) Mark(al.Key, al.Kind, al.Text);
+        }
+
+        /// <summary>تنبيه واحد بلا فرع لأرقام الإدارة، ويُسجَّل مفتاحه في alerts_log.</summary>
+        public static void ToAdmins(string key, string kind, string text)
+        {
+            Send(new List<Alert> { new Alert { Key = key, Kind = kind, Text = text } });
         }
 
         public static void ResetDayStock(DateTime day)

@@ -57,12 +57,16 @@ namespace BrineLix.Messaging
         public static int Queue(IList<Target> targets, Func<Target, Tuple<string, byte[]>> content,
                                 string format, string kind, string campaign, out DateTime last)
         {
-            object lm = Db.App.Scalar("SELECT MAX(next_try) FROM messages WHERE kind IN ('bulk','remind','statement','greet') AND status='pending'");
+            // SMS goes out through the phone app, paced by its own delays and daily cap among SMS rows
+            bool sms = kind == Sms.Kind;
+            string kinds = sms ? "'sms'" : "'bulk','remind','statement','greet'";
+            int minDelay = sms ? Sms.MinDelay : MinDelay, maxDelay = sms ? Sms.MaxDelay : MaxDelay, dailyMax = sms ? Sms.DailyMax : DailyMax;
+            object lm = Db.App.Scalar("SELECT MAX(next_try) FROM messages WHERE kind IN (" + kinds + ") AND status='pending'");
             DateTime t = DateTime.Now.AddSeconds(5);
             if (lm is DateTime && (DateTime)lm > t) t = (DateTime)lm;
             t = Fit(t);
             int todayCount = (int)Db.L(Db.App.Scalar(
-                "SELECT COUNT(*) FROM messages WHERE kind IN ('bulk','remind','statement','greet') AND status IN ('pending','sent') " +
+                "SELECT COUNT(*) FROM messages WHERE kind IN (" + kinds + ") AND status IN ('pending','sent') " +
                 "AND DATE(IFNULL(next_try, created_at)) = ?", t.Date));
             var opted = OptOut.All();
             var inRun = new HashSet<string>();
@@ -73,7 +77,7 @@ namespace BrineLix.Messaging
                 string ph = Phone.Normalize(tg.Phone);
                 if (ph == null || !inRun.Add(ph) || opted.Contains(ph)) continue;
                 // the day's cap is reached — carry on the next morning
-                if (todayCount >= DailyMax)
+                if (todayCount >= dailyMax)
                 {
                     int jitter; lock (Rnd) jitter = Rnd.Next(0, 20);
                     t = t.Date.AddDays(1).Add(From.Add(TimeSpan.FromMinutes(jitter)));
@@ -86,7 +90,7 @@ namespace BrineLix.Messaging
                     "VALUES(NOW(), ?, NULL, NULL, ?, 'customer', ?, ?, ?, ?, ?, 'pending', ?)",
                     kind, campaign, tg.Name.Length > 100 ? tg.Name.Substring(0, 100) : tg.Name, ph, format, c.Item1 ?? string.Empty, c.Item2, t);
                 last = t; queued++; todayCount++;
-                int s; lock (Rnd) s = Rnd.Next(MinDelay, MaxDelay + 1);
+                int s; lock (Rnd) s = Rnd.Next(minDelay, maxDelay + 1);
                 DateTime n = Fit(t.AddSeconds(s));
                 if (n.Date != t.Date) todayCount = 0;
                 t = n;

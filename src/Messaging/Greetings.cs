@@ -180,9 +180,9 @@ namespace BrineLix.Messaging
                 try { image = Convert.FromBase64String(Db.Setting("GreetBirthImage", "")); } catch { image = null; }
                 if (image == null || image.Length == 0) format = "text";
             }
-            // Maps queued targets back to their Birthday so RenderBirth gets the age; two due
-            // customers with the same phone and name make ToDictionary throw.
-            var map = fresh.ToDictionary(b => b.Phone + "|" + b.Name, b => b);
+            // Maps queued targets back to their Birthday so RenderBirth gets the age; of two due
+            // customers with the same phone and name the first is kept.
+            var map = fresh.GroupBy(b => b.Phone + "|" + b.Name).ToDictionary(g => g.Key, g => g.First());
             DateTime when;
             int n = Bulk.Queue(fresh.Select(b => new Bulk.Target { Name = b.Name, Phone = b.Phone }).ToList(),
                 t =>

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Data;
 using System.Text;
 using BrineLix.Data;
 using BrineLix.Rendering;
@@ -117,7 +118,7 @@ namespace BrineLix.Messaging
         /// that will never be sent.
         /// </summary>
         public static void Add(string kind, string op, string ev, string refNo, string aud, string name, string phone,
-                               string fmt, string body, byte[] image, string status, string error = null, int? scheduleId = null)
+                               string fmt, string body, byte[] image, string status = "pending", string error = null, int? scheduleId = null)
         {
             // من في «قائمة لا ترسل له» لا نرسل له أصلاً.
             if (aud == "customer" && status == "pending" && OptOut.Contains(phone)) { status = "skipped"; error = "في قائمة لا ترسل له"; }
@@ -237,8 +238,8 @@ namespace BrineLix.Messaging
                 var c = Db.App.Exec("UPDATE messages SET status='pending', attempts=0, next_try=NULL, last_error=NULL WHERE id=? AND status<>'sent'", id);
                 // The copy is taken only from a sent row, so an unknown id still adds 0.
                 if (c == 0)
-                    c = Db.App.Exec(@"INSERT INTO messages(created_at, kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, status, schedule_id)
-                                      SELECT NOW(), kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, 'pending', schedule_id
+                    c = Db.App.Exec(@"INSERT INTO messages(created_at, kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, file_name, status, schedule_id)
+                                      SELECT NOW(), kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, file_name, 'pending', schedule_id
                                       FROM messages WHERE id=? AND status='sent'", id);
                 n += c;
             }
@@ -308,7 +309,7 @@ namespace BrineLix.Messaging
                 if (newPhone == stored && curSt == "sent") { same++; continue; }
 
                 // Sent rows are copied with the new phone so the original stays as a record.
-                // Unlike Resend, this copy keeps file_name.
+                // The copy keeps file_name.
                 if (curSt == "sent")
                     resent += Db.App.Exec(@"INSERT INTO messages(created_at, kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, file_name, status, schedule_id)
                                             SELECT NOW(), kind, op_code, event, ref_no, audience, recipient, ?, format, body, image, file_name, 'pending', schedule_id

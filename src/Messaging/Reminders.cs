@@ -445,9 +445,8 @@ namespace BrineLix.Messaging
             if (list.Count == 0) return 0;
             string text = Text;
             bool attach = Attach;
-            // Assumes one Due per account; a repeated AccId would throw here. ByInvoice already
-            // groups by account.
-            var byAcc = list.ToDictionary(d => d.AccId);
+            // Two cards may share one account (ByPayment): the first Due of an account is kept.
+            var byAcc = list.GroupBy(d => d.AccId).ToDictionary(g => g.Key, g => g.First());
             var targets = list.Select(d => new Bulk.Target { Name = d.Name, Phone = d.Phone, AccId = d.AccId, Balance = d.Balance }).ToList();
             DateTime st;
             // Builds each customer's text, plus a statement image when attachments are on. A

@@ -140,7 +140,7 @@ namespace BrineLix.Messaging
             Db.ReloadSettings();
 
             // لا تضاف مفاتيح جديدة لصلاحية قديمة: الأدمن القديم يبقى بأنواعه الأصلية فقط
-            foreach (var row in Db.App.Query("SELECT id, ops FROM admins WHERE ops <> ''").Rows)
+            foreach (System.Data.DataRow row in Db.App.Query("SELECT id, ops FROM admins WHERE ops <> ''").Rows)
             {
                 // Turns an allow-list into a deny-list. If keep is {sale} and the types are sale,
                 // receipt and payment, ops_off becomes "receipt,payment". Clearing ops stops the

@@ -12,6 +12,7 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using BrineLix.Data;
 
 namespace BrineLix.Messaging {
     public static class Templates {

@@ -66,7 +66,8 @@ namespace BrineLix.Messaging
 				if (string.IsNullOrEmpty(id) || !seen.Add(id)) continue;
 
 				DataTable lines = null;
-				var hash = Hash(r, op.WatchLines ? (lines = Lines(op, r["id"])) : null);
+				if (op.WatchLines && (lines = Lines(op, r["id"])) == null && !string.IsNullOrWhiteSpace(op.LinesSql)) continue; // تعذّرت قراءة التفاصيل: يُعاد في الدورة التالية
+				var hash = Hash(r, lines);
 				DataRow old;
 				bool exists = stored.TryGetValue(id, out old);
 				if (exists && (string)old["hash"] == hash) continue; // لا تغيير

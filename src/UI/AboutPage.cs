@@ -40,7 +40,7 @@ namespace BrineLix.UI
                 Dock = DockStyle.Top, Height = Ui.Px(32), WrapContents = false,
                 BackColor = Color.Transparent, FlowDirection = FlowDirection.LeftToRight
             };
-            tags.Controls.Add(new Badge("الإصدار 2.3.2", Ui.Accent) { Dot = false });
+            tags.Controls.Add(new Badge("الإصدار " + AppInfo.Version, Ui.Accent) { Dot = false });
             licBadge = new Badge(string.Empty, Ui.Muted);
             tags.Controls.Add(licBadge);
             tags.Controls.Add(new Label
@@ -82,22 +82,22 @@ namespace BrineLix.UI
             /* زر فحص تحديثات البرنامج */
             var upd = Ui.Button("فحص التحديثات", BtnKind.Primary, (s, e) =>
             {
-                if (MainForm.Instance != null) MainForm.Instance.CheckUpdates(fromUser: true);
+                if (MainForm.Instance != null) MainForm.Instance.CheckUpdates(manual: true);
             }, icon: "download");
             var applyZoom = Ui.Button("تطبيق وإعادة الفتح", BtnKind.Secondary, (s, e) => ApplyZoom(),
                 icon: "refresh");
 
-            var fg = new FormGrid(columns: 1);
+            var fg = new FormGrid(cols: 1);
             fg.Section("البرنامج");
-            fg.Raw(appInfo, 1, span: true);
-            fg.Raw(new WrapRow(upd) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, span: true);
+            fg.Raw(appInfo, 1, true);
+            fg.Raw(new WrapRow(upd) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, true);
             fg.Section("الاشتراك");
-            fg.Raw(licInfo, 1, span: true);
-            fg.Raw(new WrapRow(refresh, copyTok) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, span: true);
+            fg.Raw(licInfo, 1, true);
+            fg.Raw(new WrapRow(refresh, copyTok) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, true);
             fg.Section("هذا الجهاز");
-            fg.Raw(sysInfo, 1, span: true);
+            fg.Raw(sysInfo, 1, true);
             fg.Section("حجم الواجهة");
-            fg.Raw(new WrapRow(zoom, applyZoom) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, span: true);
+            fg.Raw(new WrapRow(zoom, applyZoom) { Margin = Ui.Pad(0, 0, 0, 8) }, 1, true);
 
             var infoCard = new Card { Padding = Ui.Pad(24, 8, 18, 12) };
             infoCard.Controls.Add(Ui.Scroller(fg));
@@ -107,13 +107,13 @@ namespace BrineLix.UI
             var supHead = new SectionHeader("الدعم الفني") { Padding = Ui.Pad(0) };
             supHead.Subtitle = "التفعيل، الاشتراك، والمساعدة في الإعداد";
             var sups = new KeyValueList { Dock = DockStyle.Top };
-            sups.Add("واتساب واتصال", "07000000000", Ui.AccentDark, true)
+            sups.Add("واتساب واتصال", AppInfo.SupportPhone, Ui.AccentDark, true)
                 .Add("موقع التفعيل", "license.example", valueLtr: true)
                 .Add("خدمة الإرسال", "send.example", valueLtr: true);
             var waBtn = Ui.Button("مراسلة الدعم بالواتساب", BtnKind.Success, (s, e) => Support(), icon: "whatsapp");
             var copyPhone = Ui.Button("نسخ الرقم", BtnKind.Secondary, (s, e) =>
             {
-                try { Clipboard.SetText("07000000000"); Ui.Toast("نُسخ الرقم", ok: true); } catch { }
+                try { Clipboard.SetText(AppInfo.SupportPhone); Ui.Toast("نُسخ الرقم", ok: true); } catch { }
             }, icon: "copy");
             var row = new Row(waBtn, copyPhone) { Dock = DockStyle.Top, Padding = Ui.Pad(0, 12, 0, 0) };
             supCard.Controls.Add(row);
@@ -137,7 +137,7 @@ namespace BrineLix.UI
             rightCol.Controls.Add(Gap(DockStyle.Top, 18));
             rightCol.Controls.Add(supCard);
 
-            var split = Ui.Split(infoCard, rightCol, left: 52f);
+            var split = Ui.Split(infoCard, rightCol, 52f);
             Body.Controls.Add(split);
             Body.Controls.Add(Gap(DockStyle.Top, 18));
             Body.Controls.Add(hero);
@@ -166,7 +166,7 @@ namespace BrineLix.UI
             try { built = File.GetLastWriteTime(exe); } catch { }
             string features = string.Join("، ", License.AllFeatures.Where(License.Has).Select(License.FeatureName).DefaultIfEmpty("—"));
             appInfo.Clear()
-                .Add("الإصدار", "2.3.2" + (built > DateTime.MinValue ? "  (" + built.ToString("yyyy/MM/dd") + ")" : string.Empty))
+                .Add("الإصدار", AppInfo.Version + (built > DateTime.MinValue ? "  (" + built.ToString("yyyy/MM/dd") + ")" : string.Empty))
                 .Add("الأقسام المفعّلة", features)
                 .Add("آخر فحص للتحديثات",
                     Config.Get("UpdateCheckedAt", string.Empty) == string.Empty
@@ -231,10 +231,10 @@ namespace BrineLix.UI
 
         private static void Support()
         {
-            string msg = "مرحباً، أحتاج مساعدة في برنامج رسائل الواتساب (الإصدار 2.3.2)\n"
+            string msg = "مرحباً، أحتاج مساعدة في برنامج رسائل الواتساب (الإصدار " + AppInfo.Version + ")\n"
                         + "رمز الجهاز: " + License.Token;
             try { System.Diagnostics.Process.Start(AppInfo.SupportWhatsApp(msg)); }
-            catch (Exception ex) { Ui.Info("تعذّر فتح واتساب\n" + ex.Message + "\nالرقم: 07000000000"); }
+            catch (Exception ex) { Ui.Info("تعذّر فتح واتساب\n" + ex.Message + "\nالرقم: " + AppInfo.SupportPhone); }
         }
     }
 }

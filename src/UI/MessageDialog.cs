@@ -69,7 +69,7 @@ namespace BrineLix.UI
 
     public class MessagePreview : DialogBase
     {
-        public MessagePreview(string title, string text, byte[] image)
+        public MessagePreview(string title, string text, byte[] image = null)
             : base(title, null, 640, 600, "إغلاق", BtnKind.Primary, null)
         {
             Buttons.Controls[1].Visible = false;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using BrineLix.Data;
 using BrineLix.Messaging;
-using BrineLix.Messaging.Bulk;
+using static BrineLix.Messaging.Bulk;
 
 namespace BrineLix.UI
 {

@@ -47,7 +47,7 @@ namespace BrineLix.UI
             enabled.Margin = Ui.Pad(0, 0, 24, 8);
             watchLines.Margin = Ui.Pad(0, 0, 0, 8);
             form.Add("الاسم", name).Add("أيام المراقبة", days);
-            form.Raw(new WrapRow(enabled, watchLines), 2, span: true);
+            form.Raw(new WrapRow(enabled, watchLines), 2, true);
 
             listSql = SqlBox(); linesSql = SqlBox();
 
@@ -246,7 +246,7 @@ namespace BrineLix.UI
             if (!Ui.Confirm("ربط أنواع العمليات بكريستال؟\n\n• كل نوع فاتورة في كريستال (مبيع، مبيع مندوبين، مرتجع، شراء...) يصير نوع عملية مستقل\n• وكل نوع سند (سند قبض، سند دفع، أي سند أضفته في كريستال...)\n• وإغلاق اليومية\n• الزبون أو المورد وهاتفه ورصيده من بطاقته\n\nتُفعَّل أنواع المبيع والشراء ومرتجعاتهما والقبض والدفع وإغلاق اليومية، والبقية تُربط بدون تفعيل.\nوالأنواع الجديدة التي تضيفها في كريستال تظهر هنا تلقائياً.")) return;
             try
             {
-                int c = CrystalPreset.Apply(forceDefaults: true, enableCore: true);
+                int c = CrystalPreset.Apply(true, true);
 
                 var msg = new System.Text.StringBuilder("✓ " + c + " نوع عملية من كريستال\n");
                 foreach (var o in OpType.All().Where(x => !string.IsNullOrWhiteSpace(x.ListSql)))

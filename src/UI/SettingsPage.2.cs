@@ -15,7 +15,7 @@ public class SettingsPage : Page
 {
     public static readonly string[] TabKeys = { "service", "ops", "design", "general", "advanced" };
 
-    private readonly Field shop, country;
+    private readonly Field country;
     private readonly Field sendUrl, imageUrl, statusUrl, qrUrl, logoutUrl, session, apiKey, success, connected;
     private readonly Field poll, delay, attempts, retry, keepDays;
     private readonly TextBox headers, textBody, imageBody;
@@ -24,14 +24,8 @@ public class SettingsPage : Page
     private readonly Field campKey, localBranch, editBy;
     private readonly CheckBox zeroLocal;
     private List<string> branchIds = new List<string>();
-    private readonly PictureBox logo;
     private readonly Label svc;
-    private readonly Field subtitle, footer, colorHex;
-    private readonly Panel swatch;
-    private readonly PictureBox preview;
-    private readonly Timer previewTimer;
     private Tabs tabs;
-    private string logoB64;
 
     public SettingsPage() : base("الإعدادات")
     {
@@ -78,53 +72,8 @@ public class SettingsPage : Page
         adv.Add("الترويسات (سطر لكل ترويسة)", headers, 2).Add("جسم طلب النص (JSON)", textBody, 2).Add("جسم طلب الصورة (JSON)", imageBody, 2);
         var advCard = MakeCard("الروابط وشكل الطلب", adv);
 
-        // تبويب تصميم الصور
-        shop = Ui.Text(460, null);
-        subtitle = Ui.Text(460, "مثال: لتجارة المواد الغذائية — بغداد، شارع فلسطين");
-        footer = Ui.Text(460, "مثال: تم تصميم البرنامج بواسطة شركة النور");
-        colorHex = Ui.Text(120, null);
-        colorHex.Box.RightToLeft = RightToLeft.No;
-        swatch = new Panel { Width = Ui.Px(40), Height = Ui.Px(40), Margin = Ui.Pad(0, 22, 14, 0), BorderStyle = BorderStyle.FixedSingle, Cursor = Cursors.Hand };
-        swatch.Click += (s, e) => PickColor();
-        logo = new PictureBox { Width = Ui.Px(110), Height = Ui.Px(60), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Ui.SurfaceAlt, BorderStyle = BorderStyle.FixedSingle, Margin = Ui.Pad(0, 0, 12, 0) };
-        var palette = new WrapRow(new Control[0]) { Margin = Ui.Pad(0, 8, 0, 0) };
-        var moreColors = Ui.Button("لون آخر…", BtnKind.Ghost, (s, e) => PickColor());
-        moreColors.Height = Ui.Px(28);
-        moreColors.Font = Ui.FSm;
-        moreColors.Margin = Ui.Pad(0, 0, 0, 0);
-        foreach (var hx in new[] { "#075E54", "#128C7E", "#1F4E79", "#7C2D12", "#6B21A8", "#B91C1C", "#1F2937" })
-        {
-            var sw = new Panel { Width = Ui.Px(24), Height = Ui.Px(24), BackColor = Imaging.ParseColor(hx), Margin = Ui.Pad(0, 0, 6, 0), Cursor = Cursors.Hand };
-            sw.Click += (s, e) => colorHex.Text = hx;
-            palette.Controls.Add(sw);
-        }
-        palette.Controls.Add(moreColors);
-        var look = new FormGrid(3);
-        look.ColumnStyles[0].Width = 28f;
-        look.ColumnStyles[1].Width = 12f;
-        look.ColumnStyles[2].Width = 60f;
-        look.Add("اسم المحل (في الرسائل والصور)", shop, 3);
-        look.Add("سطر تحت اسم المحل (في الصور فقط)", subtitle, 3);
-        look.Add("سطر أسفل الصورة (في الصور فقط)", footer, 3);
-        swatch.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) + 3, 0, 10);
-        look.Add("لون الصور", colorHex, 1).Raw(swatch, 1, false).Add("ألوان جاهزة", palette, 1);
-        var logoRow = new WrapRow(
-            logo,
-            Ui.Button("اختيار الشعار", BtnKind.Secondary, (s, e) => PickLogo(), icon: "image"),
-            Ui.Button("حذف", BtnKind.Ghost, (s, e) => { logoB64 = string.Empty; logo.Image = null; SchedulePreview(); }));
-        look.Add("الشعار", logoRow, 3);
-        var lookCard = MakeCard("تصميم الصور", look);
-
-        preview = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Dock = DockStyle.Fill };
-        var previewHolder = new Panel { BackColor = Color.FromArgb(236, 229, 221), Padding = Ui.Pad(14) };
-        previewHolder.Controls.Add(preview);
-        var designTab = Ui.Split(lookCard, previewHolder, 62, 20);
 
         // تبويب عام
-        previewTimer = new Timer { Interval = 500 };
-        previewTimer.Tick += (s, e) => { previewTimer.Stop(); RenderPreview(); };
-        foreach (var f in new[] { shop, subtitle, footer, colorHex })
-            f.Box.TextChanged += (s, e) => SchedulePreview();
 
         country = Ui.Text(110, null);
         poll = Num(5, 600);
@@ -158,18 +107,11 @@ public class SettingsPage : Page
         sync.Raw(zeroLocal, 2, false);
         sync.Raw(Note("جهاز واحد: اتركه «بدون تزامن». عدة فروع متزامنة: اختر فرع هذه الحاسبة حتى لا تتكرر رسائل حركات الفروع الأخرى."), 2);
 
-        var reset = new FormGrid(1);
-        reset.Raw(new WrapRow(
-            Ui.Button("البدء من جديد (السجل والعمليات)", BtnKind.Secondary, (s, e) => ResetData(), icon: "refresh"),
-            Ui.Button("إعادة ضبط كامل", BtnKind.Danger, (s, e) => FactoryReset(), icon: "trash")) { Margin = Ui.Pad(0, 0, 0, 8) }, 1);
-        reset.Raw(Note("البدء من جديد: يحذف سجل الرسائل والتنبيهات ويبني أنواع العمليات من كريستال بقوالبها الافتراضية، والإعدادات وأرقام الإدارة تبقى."), 1);
-        reset.Raw(Note("إعادة ضبط كامل: كأن البرنامج منصّب الآن. يبقى فقط الاتصال بالقواعد والاشتراك وربط رقم الواتساب."), 1);
 
         var genTab = new Tabs().OnSurface();
         genTab.Add("الإرسال", "send", Ui.Scroller(gen));
         genTab.Add("الخدمة والسجل", "play", Ui.Scroller(svcTab));
         genTab.Add("الفروع المتزامنة", "link", Ui.Scroller(sync));
-        genTab.Add("تصفير البرنامج", "trash", Ui.Scroller(reset));
         var genHolder = new Card { Dock = DockStyle.Fill, Padding = Ui.Pad(22, 14, 16, 12) };
         genHolder.Controls.Add(genTab);
 
@@ -178,7 +120,6 @@ public class SettingsPage : Page
         opsTab.Compact();
         tabs.Add("خدمة الواتساب", "chat", connCard);
         tabs.Add("العمليات وربط كريستال", "database", opsTab);
-        tabs.Add("تصميم الصور", "image", designTab);
         tabs.Add("عام", "settings", genHolder);
         tabs.Add("الروابط المتقدمة", "link", advCard);
         Body.Controls.Add(tabs);
@@ -267,22 +208,7 @@ public class SettingsPage : Page
         // تبويب العمليات وربط كريستال يظهر حسب الترخيص
         tabs.SetVisible(1, Licensing.License.Crystal);
         Db.ReloadSettings();
-        shop.Text = Db.Setting("ShopName", string.Empty);
         country.Text = Db.Setting("CountryCode", "964");
-        logoB64 = Db.Setting("Logo", string.Empty);
-        logo.Image = null;
-        try
-        {
-            if (logoB64 != string.Empty)
-            {
-                using (var ms = new MemoryStream(Convert.FromBase64String(logoB64)))
-                    logo.Image = new Bitmap(Image.FromStream(ms));
-            }
-        }
-        catch
-        {
-            // شعار تالف
-        }
         sendUrl.Text = Db.Setting("SendUrl", string.Empty);
         imageUrl.Text = Db.Setting("ImageUrl", string.Empty);
         statusUrl.Text = Db.Setting("StatusUrl", string.Empty);
@@ -304,10 +230,6 @@ public class SettingsPage : Page
         attempts.Value = Db.SettingInt("MaxAttempts", 3);
         retry.Value = Db.SettingInt("RetryMinutes", 5);
         keepDays.Value = Db.SettingInt("KeepDays", 180);
-        subtitle.Text = Db.Setting("ImageSubtitle", string.Empty);
-        footer.Text = Db.Setting("ImageFooter", string.Empty);
-        colorHex.Text = Db.Setting("ImageColor", "#075E54");
-        RenderPreview();
         // تحديث التبويب المفتوح
         if (tabs.Current is Page cur)
             cur.Reload();
@@ -320,12 +242,7 @@ public class SettingsPage : Page
         try
         {
             Action<string, string> set = Db.SaveSetting;
-            set("ShopName", shop.Text.Trim());
-            set("ImageSubtitle", subtitle.Text.Trim());
-            set("ImageFooter", footer.Text.Trim());
-            set("ImageColor", ColorTranslator.ToHtml(Imaging.ParseColor(colorHex.Text)));
             set("CountryCode", country.Text.Trim() == string.Empty ? "964" : country.Text.Trim());
-            set("Logo", logoB64 ?? string.Empty);
             set("SendUrl", sendUrl.Text.Trim());
             set("ImageUrl", imageUrl.Text.Trim());
             set("StatusUrl", statusUrl.Text.Trim());
@@ -360,88 +277,6 @@ public class SettingsPage : Page
         }
     }
 
-    private void SchedulePreview()
-    {
-        if (previewTimer == null) return;
-        previewTimer.Stop();
-        previewTimer.Start();
-    }
-
-    /// <summary>عينة تجريبية تُعرض كما سيراها المشترك في واتساب قبل الإرسال.</summary>
-    private void RenderPreview()
-    {
-        try
-        {
-            var col = Imaging.ParseColor(colorHex.Text);
-            swatch.BackColor = col;
-            Imaging.Overrides = new Dictionary<string, string>
-            {
-                { "ShopName", shop.Text.Trim() },
-                { "ImageSubtitle", subtitle.Text.Trim() },
-                { "ImageFooter", footer.Text.Trim() },
-                { "ImageColor", ColorTranslator.ToHtml(col) },
-                { "Logo", logoB64 ?? string.Empty },
-            };
-            var ot = new OpType { Code = "sale_2", Name = "فاتورة مبيع" };
-            var bytes = Imaging.Operation(ot, "add", Templates.SampleRow(), Templates.SampleLines());
-            using (var ms = new MemoryStream(bytes))
-            {
-                var img = new Bitmap(Image.FromStream(ms));
-                var old = preview.Image;
-                preview.Image = img;
-                old?.Dispose();
-            }
-        }
-        catch
-        {
-            // العينة غير متاحة
-        }
-        finally
-        {
-            Imaging.Overrides = null;
-        }
-    }
-
-    private void PickColor()
-    {
-        using (var dlg = new ColorDialog { Color = Imaging.ParseColor(colorHex.Text), FullOpen = true })
-            if (dlg.ShowDialog(this) == DialogResult.OK)
-                colorHex.Text = ColorTranslator.ToHtml(dlg.Color);
-    }
-
-    private void PickLogo()
-    {
-        using (var dlg = new OpenFileDialog { Filter = "صور|*.png;*.jpg;*.jpeg;*.bmp" })
-        {
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            try
-            {
-                using (var src = Image.FromFile(dlg.FileName))
-                {
-                    double ratio = Math.Min(1.0, Math.Min(400.0 / src.Width, 240.0 / src.Height));
-                    using (var small = new Bitmap(Math.Max(1, (int)(src.Width * ratio)), Math.Max(1, (int)(src.Height * ratio))))
-                    {
-                        using (Graphics g = Graphics.FromImage(small))
-                        {
-                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                            g.DrawImage(src, 0, 0, small.Width, small.Height);
-                        }
-                        using (var ms = new MemoryStream())
-                        {
-                            small.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                            logoB64 = Convert.ToBase64String(ms.ToArray());
-                        }
-                        logo.Image = new Bitmap(small);
-                        SchedulePreview();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Ui.Error(ex);
-            }
-        }
-    }
 
     private void ApplyPreset()
     {
@@ -468,42 +303,6 @@ public class SettingsPage : Page
             + (body == string.Empty ? string.Empty : "\n\nرد الخدمة: " + body));
     }
 
-    /// <summary>تحذير وتأكيد قبل حذف السجل والعمليات.</summary>
-    private void ResetData()
-    {
-        if (!Ui.Confirm("البدء من جديد؟\n\nيُحذف نهائياً: سجل الرسائل، التنبيهات، أنواع العمليات وقوالبها (تُبنى من كريستال بالقوالب الافتراضية).\nيبقى: الاتصال، الواتساب، التصميم، أرقام الإدارة، التقارير المجدولة، وكل الإعدادات.\n\nالعمليات الموجودة الآن في كريستال لا تُرسل لها رسائل."))
-            return;
-        Cursor = Cursors.WaitCursor;
-        try
-        {
-            Integration.CrystalBinding.ResetData();
-        }
-        finally
-        {
-            Cursor = Cursors.Default;
-        }
-        Ui.Info("تم. البرنامج بدأ من جديد.\nفعّل العمليات المطلوبة من الإعداد ← القوالب، والرسائل تُرسل للعمليات الجديدة فقط.");
-        Reload();
-    }
-
-    private void FactoryReset()
-    {
-        if (!Ui.Confirm("إعادة ضبط كامل؟\n\nيُحذف كل شيء: أرقام الإدارة، التقارير المجدولة، القوالب، الإعدادات، التصميم، المناسبات، قوائم Excel، والسجل.\nيبقى فقط: الاتصال بالقواعد، والاشتراك، وربط رقم الواتساب."))
-            return;
-        if (!Ui.Confirm("تأكيد أخير: لا يمكن التراجع عن إعادة الضبط. متابعة؟"))
-            return;
-        Cursor = Cursors.WaitCursor;
-        try
-        {
-            Integration.CrystalBinding.FactoryReset();
-        }
-        finally
-        {
-            Cursor = Cursors.Default;
-        }
-        Ui.Info("تمت إعادة الضبط. البرنامج كأنه منصّب الآن.\nابدأ من «خطوات البدء» (النظام).");
-        Reload();
-    }
 
     private void Cleanup()
     {

@@ -6,6 +6,7 @@
  * tab.
  */
 using System;
+using BrineLix.Data;
 using BrineLix.Messaging;
 
 namespace BrineLix.UI

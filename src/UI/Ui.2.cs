@@ -171,7 +171,7 @@ namespace BrineLix.UI {
         }
         public static void SetScale(float s) { Scale = s; Fonts(); }
 
-        public static void FitToScreen(Form form, Control scrollable) {
+        public static void FitToScreen(Form form, Control scrollable = null) {
             try {
                 Rectangle wa = Screen.FromControl(form).WorkingArea;
                 int maxW = (int)(wa.Width * 0.96), maxH = (int)(wa.Height * 0.94);

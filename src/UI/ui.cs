@@ -83,7 +83,7 @@ namespace BrineLix.UI {
     // responsive form grid. N columns share the width (no fixed widths), so wide windows get wide fields
     // and the layout re-flows on resize.
     public class FormGrid : TableLayoutPanel {
-        public FormGrid(int cols) {
+        public FormGrid(int cols = 1) {
             Dock = DockStyle.Top; AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
             ColumnCount = cols; RowCount = 0;
             GrowStyle = TableLayoutPanelGrowStyle.AddRows;

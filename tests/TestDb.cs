@@ -1,0 +1,33 @@
+using System;
+using BrineLix.Data;
+using Xunit;
+
+namespace BrineLix.Tests
+{
+    /// <summary>
+    /// Points the program's Config (in memory only) at the private MariaDB on 127.0.0.1:3309 that
+    /// .ci/mariadb starts, with its own app database and the accounting stand-in crystal_demo.
+    /// </summary>
+    public class TestDb
+    {
+        public const string AppDb = "brinelix_test";
+        static bool ready;
+        static readonly object gate = new object();
+
+        public TestDb()
+        {
+            lock (gate)
+            {
+                if (ready) return;
+                Config.Set("AppServer", "127.0.0.1"); Config.Set("AppPort", "3309"); Config.Set("AppUser", "root"); Config.Set("AppDb", AppDb);
+                Config.Set("CrystalServer", "127.0.0.1"); Config.Set("CrystalPort", "3309"); Config.Set("CrystalUser", "root"); Config.Set("CrystalDb", "crystal_demo");
+                Sql.To("127.0.0.1", 3309, null, "root", "").Exec("DROP DATABASE IF EXISTS " + AppDb);
+                Db.EnsureSchema();
+                ready = true;
+            }
+        }
+    }
+
+    [CollectionDefinition("db")]
+    public class DbCollection : ICollectionFixture<TestDb> { }
+}
