@@ -10,7 +10,8 @@ namespace BrineLix.Tests
     /// </summary>
     public class TestDb
     {
-        public const string AppDb = "brinelix_test";
+        /// <summary>brinelix_test unless BRINELIX_TEST_DB names another (parallel runs).</summary>
+        public static readonly string AppDb = Environment.GetEnvironmentVariable("BRINELIX_TEST_DB") ?? "brinelix_test";
         static bool ready;
         static readonly object gate = new object();
 
@@ -25,6 +26,17 @@ namespace BrineLix.Tests
                 Db.EnsureSchema();
                 ready = true;
             }
+        }
+
+        /// <summary>Tests begin behind the licence check: an active state is stored as the
+        /// licence server's answer would be.</summary>
+        public static void Licensed()
+        {
+            BrineLix.Licensing.License.Store(new BrineLix.Licensing.License.State
+            {
+                Active = true, Status = "active", Name = "test", Features = new System.Collections.Generic.List<string> { "crystal", "bulk", "autoreply" },
+                CheckedAt = DateTime.Now
+            });
         }
     }
 
