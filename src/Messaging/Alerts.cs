@@ -10,7 +10,7 @@ namespace BrineLix.Messaging
 {
     public static class Alerts
     {
-        private class Alert { public string Key, Kind, Text, Branch; }
+        private class Alert { public string Key, Kind, Text, Branch; public byte[] Image; }
 
         public class StoreMap
         {
@@ -55,6 +55,7 @@ namespace BrineLix.Messaging
         public static int ExpiryDays { get { return Math.Max(0, Db.SettingInt("AlertExpiryDays", 30)); } }
         public static bool DayStock { get { return Db.SettingBool("AlertDayStock", true); } }
         public static bool DayExcel { get { return Db.SettingBool("AlertDayExcel", false); } }
+        public static bool DayImage { get { return Db.Setting("AlertDayFormat", "image") == "image"; } }
         public static bool Cards { get { return Db.SettingBool("AlertCards", true); } }
         public static bool Remind { get { return Db.SettingBool("AlertRemind", true); } }
 
@@ -72,7 +73,7 @@ namespace BrineLix.Messaging
 
         public static bool Any
         {
-            get { return Loss || DiscPct > 0 || Limit || Stock || CashMax > 0 || CashMin > 0 || Deleted || OldEdit || Backdate || Price || ExpiryDays > 0 || DayStock || IdleHours > 0 || LicenseSoon; }
+            get { return Loss || DiscPct > 0 || Limit || Stock || CashMax > 0 || CashMin > 0 || Deleted || OldEdit || Backdate || Price || Cards || ExpiryDays > 0 || DayStock || IdleHours > 0 || LicenseSoon; }
         }
 
         public static void RunDue()
@@ -86,6 +87,7 @@ namespace BrineLix.Messaging
             try { Cash(list); } catch (Exception ex) { Db.Log("error", "تنبيه الصندوق: " + ex.Message); }
             try { Audit(since, list); } catch (Exception ex) { Db.Log("error", "تنبيهات الحذف والتعديل: " + ex.Message); }
             try { Prices(list); } catch (Exception ex) { Db.Log("error", "تنبيه تغيير السعر: " + ex.Message); }
+            try { CardEdits(list); } catch (Exception ex) { Db.Log("error", "تنبيه تعديل البطاقات: " + ex.Message); }
             if (DateTime.Now >= dailyRetryAt)
             {
                 try { Daily(list); dailyFails = 0; }
@@ -163,7 +165,7 @@ namespace BrineLix.Messaging
         public static void ResetCaches()
         {
             stores = null;
-            nextPrice = DateTime.MinValue;
+            nextPrice = nextCards = DateTime.MinValue;
         }
 
         // قائمة المخازن وفروعها — تُحدَّث كل 10 دقائق
@@ -374,7 +376,7 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
                     continue;
                 }
                 foreach (Alert al in mine)
-                    Queue.Add("alert", null, null, al.Kind, "admin", a.Name, a.Phone, "text", (al.Text + (shop != string.Empty ? "\n" + shop : string.Empty)).Trim(), null);
+                    Queue.Add("alert", null, null, al.Kind, "admin", a.Name, a.Phone, al.Image != null ? "both" : "text", (al.Text + (shop != string.Empty ? "\n" + shop : string.Empty)).Trim(), al.Image);
             }
             foreach (Alert al in list) Mark(al.Key, al.Kind, al.Text);
         }
@@ -412,7 +414,7 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
             List<Alert> list = new List<Alert>();
             string key = "manual:" + now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             foreach (KeyValuePair<string, List<string>> kv in LowStock().Where(x => StoreHere(stores, x.Key)))
-                list.Add(new Alert { Key = "daystock-" + key + ":" + kv.Key, Kind = "تقرير نقص المخزون", Branch = stores.Get(kv.Key).Branch, Text = "📋 *مواد وصلت الحد الأدنى* — " + now.ToString("yyyy/MM/dd") + " (" + kv.Value.Count + ")" + stores.Where(kv.Key) + "\n" + Lines(kv.Value) });
+                list.Add(new Alert { Key = "daystock-" + key + ":" + kv.Key, Kind = "تقرير نقص المخزون", Branch = stores.Get(kv.Key).Branch, Text = "📋 *مواد وصلت الحد الأدنى* — " + now.ToString("yyyy/MM/dd") + " (" + kv.Value.Count + ")" + stores.Where(kv.Key) + "\n" + Lines(kv.Value), Image = DayImage ? StockImage(now, stores.Get(kv.Key).Name, kv.Value) : null });
             Send(list);
             return list.Count;
         }
@@ -611,7 +613,7 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
                 DailyStep = "تقرير نقص المخزون";
                 if (DayExcel) { DayFiles(now, stores); Mark("daystock:" + key, "تقرير نقص المخزون", string.Empty); return; }
                 foreach (KeyValuePair<string, List<string>> kv in LowStock().Where(x => StoreHere(stores, x.Key)))
-                    list.Add(new Alert { Key = "daystock:" + key + ":" + kv.Key, Kind = "تقرير نقص المخزون", Branch = stores.Get(kv.Key).Branch, Text = "📋 *مواد وصلت الحد الأدنى* — " + now.ToString("yyyy/MM/dd") + " (" + kv.Value.Count + ")" + stores.Where(kv.Key) + "\n" + Lines(kv.Value) });
+                    list.Add(new Alert { Key = "daystock:" + key + ":" + kv.Key, Kind = "تقرير نقص المخزون", Branch = stores.Get(kv.Key).Branch, Text = "📋 *مواد وصلت الحد الأدنى* — " + now.ToString("yyyy/MM/dd") + " (" + kv.Value.Count + ")" + stores.Where(kv.Key) + "\n" + Lines(kv.Value), Image = DayImage ? StockImage(now, stores.Get(kv.Key).Name, kv.Value) : null });
                 Mark("daystock:" + key, "تقرير نقص المخزون", string.Empty);
             }
         }
@@ -704,6 +706,70 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
                 s.Rows.Add(new object[] { ++n, it.Code, it.Name, it.Unit, it.Out, it.Qty, it.Min > 0 ? (object)it.Min : string.Empty });
             return SheetWriter.Build(s);
         }
+        // صورة تقرير نهاية اليوم لمخزن واحد: المادة وحالتها كما في سطور النص («• الاسم: بقي 5 كيس»)
+        private static byte[] StockImage(DateTime now, string store, List<string> items)
+        {
+            DataTable t = new DataTable();
+            t.Columns.Add("المادة"); t.Columns.Add("الحالة");
+            foreach (string l in items) { int c = l.LastIndexOf(": ", StringComparison.Ordinal); t.Rows.Add(l.Substring(2, c - 2), l.Substring(c + 2)); }
+            ReportResult r = new ReportResult { Title = "مواد وصلت الحد الأدنى", Period = now.ToString("yyyy/MM/dd") };
+            r.Sections.Add(new ReportSection { Title = store != string.Empty ? store : "المخزن", Table = t });
+            return Imaging.Report(r);
+        }
+
+        private static DateTime nextCards = DateTime.MinValue;
+
+        // البطاقات المراقَبة: رمزها في snapshots، الجدول، المعرّف، عمود الحذف، عمود من عدّل (إن وُجد)، ثم الحقول «العمود:الاسم»
+        private static readonly string[][] CardSets =
+        {
+            new[] { "card:cust", "tbl_cust_list", "cu_id", "cu_xe_delete", "cu_xe_user_up", "cu_name:الاسم", "cu_phone1:الهاتف 1", "cu_mobile1:الموبايل 1", "cu_phone2:الهاتف 2", "cu_mobile2:الموبايل 2",
+                    "cu_address:العنوان", "cu_notes:الملاحظات", "cu_debit_limit:حد الدين", "cu_due_days:مدة السداد", "cu_birth_date:تاريخ الميلاد", "cu_vendor:مورد", "cu_acc_id:الحساب" },
+            new[] { "card:acc", "tbl_account_list", "ac_id", "ac_xe_delete", "ac_xe_user_up", "ac_name:الاسم", "ac_code:الرقم" }
+        };
+
+        // تعديل بطاقة زبون أو مورد أو حساب وحذفها: آخر حالة معروفة في snapshots، وأول فحص يحفظ الأساس فقط (كل 5 دقائق)
+        private static void CardEdits(List<Alert> list)
+        {
+            if (!Cards || DateTime.Now < nextCards) return;
+            nextCards = DateTime.Now.AddMinutes(5);
+            foreach (string[] set in CardSets)
+            {
+                DataTable dt = Db.Crystal.Query("SELECT * FROM " + set[1]);
+                Dictionary<string, string> old = Db.App.Query("SELECT ref_id, data FROM snapshots WHERE op_code=?", set[0]).Rows.Cast<DataRow>()
+                    .ToDictionary(r => (string)r["ref_id"], r => r["data"] as string ?? string.Empty);
+                string[] cols = set.Skip(5).Where(f => dt.Columns.Contains(f.Split(':')[0])).ToArray();
+                Dictionary<string, DataRow> live = new Dictionary<string, DataRow>(), dead = new Dictionary<string, DataRow>();
+                foreach (DataRow r in dt.Rows)
+                    (dt.Columns.Contains(set[3]) && Db.L(r[set[3]]) == 1 ? dead : live)[S(r[set[2]])] = r;
+                Func<DataRow, string> who = r => dt.Columns.Contains(set[4]) ? UserName(r[set[4]]) : string.Empty;
+                Func<DataRow, string> title = r => set[0] == "card:acc" ? "حساب" : dt.Columns.Contains("cu_vendor") && Db.L(r["cu_vendor"]) == 1 ? "مورد" : "زبون";
+                string stamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                foreach (KeyValuePair<string, DataRow> kv in live)
+                {
+                    string data = string.Join("\u001E", cols.Select(f => f + "\u001F" + Templates.Format(string.Empty, kv.Value[f.Split(':')[0]])));
+                    string was;
+                    if (old.TryGetValue(kv.Key, out was) && was == data) continue;
+                    if (was != null)
+                    {
+                        Dictionary<string, string> before = was.Split('\u001E').Select(x => x.Split('\u001F')).Where(x => x.Length == 2).ToDictionary(x => x[0], x => x[1]);
+                        List<string> diff = cols.Where(f => before.ContainsKey(f) && before[f] != Templates.Format(string.Empty, kv.Value[f.Split(':')[0]]))
+                            .Select(f => "• " + f.Split(':')[1] + ": " + (before[f] == string.Empty ? "—" : before[f]) + " ← " + Templates.Format(string.Empty, kv.Value[f.Split(':')[0]])).ToList();
+                        string u = who(kv.Value);
+                        if (diff.Count > 0)
+                            list.Add(new Alert { Key = set[0] + ":" + kv.Key + ":" + stamp, Kind = "تعديل بطاقة", Text = "🪪 *تعديل بطاقة " + title(kv.Value) + "*\n" + S(kv.Value[set[5].Split(':')[0]]) + "\n" + string.Join("\n", diff) + (u != string.Empty ? "\nعدّلها: " + u : string.Empty) });
+                    }
+                    Db.App.Exec("INSERT INTO snapshots(op_code, ref_id, op_date, hash, data, seen_at) VALUES(?, ?, NULL, MD5(?), ?, NOW()) ON DUPLICATE KEY UPDATE hash=VALUES(hash), data=VALUES(data), seen_at=NOW()", set[0], kv.Key, data, data);
+                }
+                foreach (string gone in old.Keys.Where(k => !live.ContainsKey(k)).ToList())
+                {
+                    DataRow r; dead.TryGetValue(gone, out r);
+                    string u = r == null ? string.Empty : who(r), name = old[gone].Split('\u001E')[0].Split('\u001F').Last();
+                    list.Add(new Alert { Key = set[0] + ":" + gone + ":del:" + stamp, Kind = "حذف بطاقة", Text = "🗑️ *حذف بطاقة " + (r == null ? (set[0] == "card:acc" ? "حساب" : "زبون") : title(r)) + "*\n" + name + (u != string.Empty ? "\nحذفها: " + u : string.Empty) });
+                    Db.App.Exec("DELETE FROM snapshots WHERE op_code=? AND ref_id=?", set[0], gone);
+                }
+            }
+        }
+
         private static string Lines(List<string> items) { return string.Join("\n", items.Take(40)) + (items.Count > 40 ? "\n… و" + (items.Count - 40) + " مادة أخرى (التفاصيل في كريستال)" : string.Empty); }
 
         private static string StockQuery()
