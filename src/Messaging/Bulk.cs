@@ -63,7 +63,7 @@ namespace BrineLix.Messaging
             int minDelay = sms ? Sms.MinDelay : MinDelay, maxDelay = sms ? Sms.MaxDelay : MaxDelay, dailyMax = sms ? Sms.DailyMax : DailyMax;
             object lm = Db.App.Scalar("SELECT MAX(next_try) FROM messages WHERE kind IN (" + kinds + ") AND status='pending'");
             DateTime t = DateTime.Now.AddSeconds(5);
-            if (lm is DateTime && (DateTime)lm > t) t = (DateTime)lm;
+            if (lm is DateTime && ((DateTime)lm).AddSeconds(minDelay) > t) t = ((DateTime)lm).AddSeconds(minDelay);
             t = Fit(t);
             int todayCount = (int)Db.L(Db.App.Scalar(
                 "SELECT COUNT(*) FROM messages WHERE kind IN (" + kinds + ") AND status IN ('pending','sent') " +
