@@ -102,6 +102,9 @@ namespace BrineLix.UI {
             // keeps its own width pinned to the right edge, matching the right-to-left reading
             // side.
             c.Anchor = stretch ? (AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top) : (AnchorStyles.Right | AnchorStyles.Top);
+            // Mono's table layout throws instead of adding a row when a span runs past the end of
+            // the last row, so there is always one more row than controls.
+            if (Ui.OnMono) RowCount = Controls.Count + 1;
             Controls.Add(c);
             // The span is capped at the column count, e.g. span 5 in a 3-column grid spans 3; a
             // span of 1 or less leaves the default single cell. Returning this lets calls be
