@@ -85,5 +85,56 @@ namespace BrineLix.Tests
             }
             finally { Ui.Silent = null; MainForm.StartPage = null; }
         }
+
+        static object Field(object o, string name) { return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
+        static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args); }
+
+        /// <summary>Config.Save writes the machine's one config file: tests put it back.</summary>
+        static void KeepConfigFile(Action body)
+        {
+            string path = System.IO.Path.Combine(Config.Dir, "config.ini");
+            byte[] before = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null;
+            try { body(); }
+            finally { if (before != null) System.IO.File.WriteAllBytes(path, before); else System.IO.File.Delete(path); }
+        }
+
+        /// <summary>The tray's menu tells the service, licence and WhatsApp state; its balloons come
+        /// for a near expiry, for overdue debts at start, and on the fifth failed WhatsApp check.</summary>
+        [Fact]
+        public void TrayMenuAndBalloons()
+        {
+            KeepConfigFile(() =>
+            {
+                TestDb.Licensed();
+                var s = License.Current; s.Expires = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd"); License.Store(s);
+                Db.SaveSetting("RemStartupNotice", "1"); Db.ReloadSettings();
+                using (var tray = new TrayApp())
+                {
+                    var icon = (NotifyIcon)Field(tray, "icon");
+                    var balloons = new List<string>();
+                    Action<string> shown = t => balloons.Add(t);
+                    Assert.Equal("الخدمة: غير منصّبة", ((ToolStripItem)Field(tray, "stateItem")).Text);
+                    Assert.Equal("الاشتراك: باقي 3 يوم", ((ToolStripItem)Field(tray, "licItem")).Text);
+                    Assert.Equal("الواتساب: ...", ((ToolStripItem)Field(tray, "waItem")).Text);
+                    icon.BalloonTipShown += (o, e) => shown((string)Field(tray, "balloonPage") ?? "");
+                    Config.Set("ExpiryNoticeDay", "");
+                    Call(tray, "ExpiryNotice");
+                    Call(tray, "ExpiryNotice");                 // once a day
+                    Call(tray, "DebtNotice");
+                    for (int i = 0; i < 50 && balloons.Count < 2; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
+                    var line = Field(tray, "mainLine");
+                    var tuple = typeof(Tuple<,>).MakeGenericType(line.GetType(), typeof(string));
+                    var res = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(tuple));
+                    res.Add(Activator.CreateInstance(tuple, line, "off"));
+                    for (int i = 0; i < 4; i++) Call(tray, "ApplyWhatsApp", res);
+                    Assert.Equal(new[] { "", "reminders" }, balloons);
+                    Call(tray, "ApplyWhatsApp", res);           // the fifth failed check warns
+                    Assert.Equal("الواتساب: مفصول", ((ToolStripItem)Field(tray, "waItem")).Text);
+                    Assert.Equal(new[] { "", "reminders", "whatsapp" }, balloons);
+                    foreach (Form b in Application.OpenForms.Cast<Form>().ToList()) b.Close();
+                    icon.Dispose();
+                }
+            });
+        }
     }
 }
