@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BrineLix.Data;
+using BrineLix.Messaging;
+using BrineLix.UI;
+using Xunit;
+
+namespace BrineLix.Tests
+{
+    /// <summary>The sending pages, each run from its own code on a shown form, behind the licence gate.
+    /// Modal boxes (Ui.Confirm/Ui.Info as AlertDialog, previews, the page's own dialogs) are answered by
+    /// Drive: confirmations get "yes", previews are read and closed.</summary>
+    [Collection("db")]
+    public class SendingTests : IDisposable
+    {
+        readonly Form host = new Form { Width = 1300, Height = 800 };
+        public SendingTests() { new TestDb(); TestDb.Licensed(); Ui.Silent = null; Db.App.Exec("DELETE FROM messages"); Db.ReloadSettings(); }
+        public void Dispose() { host.Dispose(); }
+
+        T Show<T>(T p) where T : Page { host.Controls.Clear(); host.Controls.Add(p); host.Show(); p.Reload(); Pump(); return p; }
+        static void Pump() { for (int i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
+        static object F(object o, string name) { return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
+        static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a); }
+        static long N(string sql, params object[] p) { return Db.L(Db.App.Scalar(sql, p)); }
+
+        /// <summary>Runs act while every modal form that opens is read (its text and labels) and
+        /// answered: a DialogBase goes to onDialog (cancelled unless it returns true), an
+        /// AlertDialog is answered Yes.</summary>
+        static List<string> Drive(Action act, Func<Form, bool> onDialog = null, string file = null)
+        {
+            var seen = new List<string>(); var done = new HashSet<Form>();
+            var t = new System.Windows.Forms.Timer { Interval = 30 };
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Modal || !f.Visible || !done.Add(f)) continue;
+                    seen.Add(f.Text + "|" + string.Join("|", All(f).Where(c => c is Label || c is System.Windows.Forms.TextBoxBase).Select(c => c.Text))
+                             + (All(f).OfType<PictureBox>().Any(p => p.Image != null) ? "|[image]" : ""));
+                    var box = All(f).OfType<ComboBox>().LastOrDefault(c => c.GetType() == typeof(ComboBox));
+                    if (file != null && !(f is DialogBase) && box != null)   // Mono's file dialog: name typed, its first button
+                    { var h = f; h.BeginInvoke((Action)(() => { box.Text = file; All(h).OfType<Button>().First(b => b.Text.Contains("Save") || b.Text.Contains("Open")).PerformClick(); })); continue; }
+                    var g = f;   // answered from the form's own loop, so boxes it opens in turn are answered too
+                    g.BeginInvoke((Action)(() => { if (!(g is DialogBase && onDialog != null && onDialog(g)) && !g.IsDisposed) g.DialogResult = g is DialogBase ? DialogResult.Cancel : DialogResult.Yes; }));
+                }
+            };
+            t.Start();
+            try { act(); } finally { t.Stop(); t.Dispose(); }
+            return seen;
+        }
+        static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
+
+        static void Msg(string kind, string status, string name, string phone, string aud = "customer", string op = null)
+        {
+            Queue.Add(kind, op, op == null ? null : "add", "R1", aud, name, phone, "text", "نص " + name, null, status, status == "failed" ? "gateway down" : null);
+        }
+
+        [Fact]
+        public void DashboardCountsPausesResendsAndSendsATest()
+        {
+            using (var gw = new Gateway())
+            {
+                Msg("op", "sent", "علي حسين", "9647701234567", op: "sale_1"); Msg("op", "failed", "حسن كاظم", "9647805551234", op: "sale_1"); Msg("bulk", "pending", "مريم", "9647701234568");
+                Db.Log("info", "dashboard test event");
+                Db.SaveSetting("SendingPaused", "0");
+                var p = Show(new DashboardPage());
+                Assert.Equal("1", ((StatCard)F(p, "sSent")).Value);
+                Assert.Equal("1", ((StatCard)F(p, "sFailed")).Value);
+                Assert.Equal("2", ((StatCard)F(p, "sPending")).Value);
+                Assert.Equal("1", ((StatCard)F(p, "sOps")).Value);
+                Assert.Equal(3, ((DataGridView)F(p, "last")).Rows.Count);
+                Assert.Contains(((DataTable)((DataGridView)F(p, "log")).DataSource).AsEnumerable(), r => (string)r["الحدث"] == "dashboard test event");
+                Assert.Equal(2, ((System.Collections.IList)F(F(p, "byOp"), "items")).Count);
+                for (int i = 0; i < 100 && ((StatCard)F(p, "sWa")).Value != "متصل"; i++) Pump();
+                Assert.Equal("متصل", ((StatCard)F(p, "sWa")).Value);
+
+                Call(p, "TogglePause"); Assert.True(Db.SettingBool("SendingPaused", false));
+                Call(p, "TogglePause"); Assert.False(Db.SettingBool("SendingPaused", true));
+
+                Call(p, "ResendFailed");
+                Assert.Equal(0, N("SELECT COUNT(*) FROM messages WHERE status='failed'"));
+
+                var seen = Drive(() => { using (var d = new TestDialog()) d.ShowDialog(host); }, f =>
+                {
+                    ((Field)F(f, "phone")).Text = "07709876543";
+                    Call(f, "TryAccept"); return true;
+                });
+                Assert.Contains(seen, s => s.Contains("9647709876543"));
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647709876543");
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='test' AND status='sent'"));
+
+                long id = N("SELECT id FROM messages WHERE kind='op' AND status='sent'");
+                Drive(() => { using (var d = new MessageDialog(id)) d.ShowDialog(host); }, f => { Call(f, "TryAccept"); return true; });
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='op' AND status='pending' AND phone='9647701234567'"));
+            }
+        }
+
+        [Fact]
+        public void MessagesFiltersNarrowAndResendsGoBackToTheQueue()
+        {
+            Msg("op", "sent", "علي حسين", "9647709999999", op: "sale_1"); Msg("op", "failed", "حسن كاظم", "9647805551234", op: "sale_1");
+            Msg("alert", "sent", "المدير", "9647700000001", "admin"); Msg("bulk", "skipped", "مريم", "9647701234568");
+            Db.App.Exec("UPDATE messages SET created_at = NOW() - INTERVAL 20 DAY WHERE kind='bulk'");
+            var p = Show(new MessagesPage());
+            var grid = (DataGridView)F(p, "grid");
+            Func<int> rows = () => { Call(p, "Reload"); return grid.Rows.Count; };
+            Assert.Equal(3, rows());
+            ((DateTimePicker)F(p, "from")).Value = DateTime.Today.AddDays(-30); Assert.Equal(4, rows());
+            var op = ((Field)F(p, "op")).Cmb;
+            op.SelectedIndex = Enumerable.Range(0, op.Items.Count).First(i => ((KeyValuePair<string, string>)op.Items[i]).Key == "@bulk"); Assert.Equal(1, rows());
+            op.SelectedIndex = 0; ((Field)F(p, "status")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            ((Field)F(p, "status")).Cmb.SelectedIndex = 0; ((Field)F(p, "audience")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            ((Field)F(p, "audience")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "حسن"; Assert.Equal(1, rows());
+            ((Field)F(p, "search")).Text = "";  rows();
+            string csv = Path.Combine(Path.GetTempPath(), "sending-export.csv"); File.Delete(csv);
+            Drive(() => Call(p, "Export"), file: csv);
+            Assert.Equal(5, File.ReadAllLines(csv).Length);
+
+            foreach (DataGridViewRow r in grid.Rows) r.Selected = Convert.ToString(r.Cells["الحالة"].Value) == "فشلت";
+            Drive(() => Call(p, "ResendSelected"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE status='pending' AND phone='9647805551234'"));
+
+            foreach (DataGridViewRow r in grid.Rows) r.Selected = Convert.ToString(r.Cells["الاسم"].Value) == "علي حسين";
+            Drive(() => Call(p, "ResendToCard"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE status='pending' AND phone='9647701234567'"));
+        }
+    }
+}
