@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using CheckBox = System.Windows.Forms.CheckBox;
+using TextBox = System.Windows.Forms.TextBox;
 using BrineLix.Data;
 using BrineLix.Messaging;
 using BrineLix.UI;
@@ -128,6 +130,89 @@ namespace BrineLix.Tests
             foreach (DataGridViewRow r in grid.Rows) r.Selected = Convert.ToString(r.Cells["الاسم"].Value) == "علي حسين";
             Drive(() => Call(p, "ResendToCard"));
             Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE status='pending' AND phone='9647701234567'"));
+        }
+
+        [Fact]
+        public void BulkListsFiltersQueuesCampaignsBlocksAndImports()
+        {
+            using (var gw = new Gateway())
+            using (var sms = new SmsPhone())
+            {
+                Db.App.Exec("DELETE FROM contacts"); Db.App.Exec("DELETE FROM optout");
+                var p = Show(new BulkPage());
+                var data = (DataTable)F(p, "data");
+                Func<DataView> view = () => (DataView)((DataGridView)F(p, "grid")).DataSource;
+                DataRow ali = data.AsEnumerable().First(r => (string)r["الاسم"] == "علي حسين");
+                Assert.True((decimal)ali["الرصيد"] != 0);
+                Assert.Contains(data.AsEnumerable(), r => (bool)r["vendor"] && (string)r["الاسم"] == "شركة النور للتجارة");
+                Assert.Contains(data.AsEnumerable(), r => (string)r["المجموعة"] != "");
+                ((Field)F(p, "kind")).Cmb.SelectedIndex = 1; Assert.Equal(1, view().Count);
+                ((Field)F(p, "kind")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "علي"; Assert.Equal(1, view().Count);
+
+                // empty text refused with the page's own message; then a text campaign to the shown row
+                Call(p, "Mark", true);
+                var text = (System.Windows.Forms.TextBox)F(p, "text");
+                text.Text = "  ";
+                Assert.Contains(Drive(() => Call(p, "Send")), s => s.Contains("اكتب نص الرسالة"));
+                text.Text = "مرحباً {الزبون}";
+                Drive(() => Call(p, "Send"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending' AND body='مرحباً علي حسين'"));
+                Db.App.Exec("UPDATE messages SET next_try=NOW() WHERE status='pending'");   // paced: the first is due a few seconds on
+                Assert.True(Queue.SendNext());
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701234567" && (string)m["text"] == "مرحباً علي حسين");
+
+                // image + text: the picture comes through the page's own picker
+                string png = Path.Combine(Path.GetTempPath(), "sending-pic.png");
+                using (var b = new System.Drawing.Bitmap(40, 30)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                Drive(() => Call(p, "PickImage"), file: png);
+                Assert.Equal(2, ((Field)F(p, "format")).Cmb.SelectedIndex);
+                Call(p, "Mark", true); Drive(() => Call(p, "Send"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending' AND format='both' AND image IS NOT NULL"));
+                Drive(() => Call(p, "CancelCampaign"));
+                Assert.Equal(0, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending'"));
+
+                // SMS channel
+                ((Field)F(p, "channel")).Cmb.SelectedIndex = 1;
+                Call(p, "Mark", true); Drive(() => Call(p, "Send"));
+                Db.App.Exec("UPDATE messages SET next_try=NOW() WHERE status='pending'");
+                Assert.True(Queue.SendNext());
+                Assert.Single(sms.Messages());
+                Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE kind='sms'"));
+                ((Field)F(p, "channel")).Cmb.SelectedIndex = 0;
+
+                // statements and the statement preview
+                Call(p, "Mark", true); Drive(() => Call(p, "SendStatements"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='statement' AND image IS NOT NULL"));
+                ((DataGridView)F(p, "grid")).CurrentCell = ((DataGridView)F(p, "grid")).Rows[0].Cells["الاسم"];
+                Assert.Contains(Drive(() => Call(p, "PreviewStatement")), s => s.StartsWith("كشف حساب: علي حسين") && s.EndsWith("[image]"));
+
+                // opt-out and allow again
+                Call(p, "Mark", true); Drive(() => Call(p, "Block"));
+                Assert.True(OptOut.Contains("9647701234567"));
+                ((System.Windows.Forms.CheckBox)F(p, "phoneOnly")).Checked = false;
+                var grid = (DataGridView)F(p, "grid");
+                grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["الاسم"].Value == "علي حسين").Cells["الاسم"];
+                Call(p, "Unblock");
+                Assert.False(OptOut.Contains("9647701234567"));
+                ((Field)F(p, "search")).Text = "";
+
+                // contact lists from .csv and .xlsx through the page's import, then one deleted
+                string csv = Path.Combine(Path.GetTempPath(), "زبائن-csv.csv");
+                File.WriteAllText(csv, "الاسم,رقم الهاتف\nسارة,07701112233\nعمر,07801112244\n");
+                string xlsx = Path.Combine(Path.GetTempPath(), "زبائن-xlsx.xlsx");
+                var sh = new BrineLix.Rendering.SheetWriter.Sheet { Name = "a", Headers = new[] { "الهاتف", "الاسم" } };
+                sh.Rows.Add(new object[] { "07501112255", "ليلى" });
+                File.WriteAllBytes(xlsx, BrineLix.Rendering.SheetWriter.Build(sh));
+                foreach (string f in new[] { csv, xlsx })
+                    Drive(() => Call(p, "Import"), d => { Call(d, "TryAccept"); return true; }, f);
+                Assert.Equal("سارة", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-csv' AND phone='9647701112233'"));
+                Assert.Equal("ليلى", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-xlsx' AND phone='9647501112255'"));
+                Assert.Equal("📄 زبائن-xlsx", ((Field)F(p, "group")).Cmb.SelectedItem);
+                ((Field)F(p, "group")).Cmb.SelectedItem = "📄 زبائن-csv";
+                Assert.Equal(2, view().Count);
+                Drive(() => Call(p, "DeleteList"));
+                Assert.Equal(new[] { "زبائن-xlsx" }, Contacts.Lists());
+            }
         }
     }
 }
