@@ -214,5 +214,46 @@ namespace BrineLix.Tests
                 Assert.Equal(new[] { "زبائن-xlsx" }, Contacts.Lists());
             }
         }
+
+        [Fact]
+        public void RemindersListEachModeSendPreviewExportAndFollowTheSettings()
+        {
+            Db.App.Exec("DELETE FROM reminders_log"); Db.App.Exec("DELETE FROM optout");
+            Db.SaveSetting("RemMinBalance", "1"); Db.SaveSetting("RemMaxBalance", "0"); Db.SaveSetting("RemGroups", "");
+            var p = new RemindersPage();
+            var counts = new Dictionary<string, int>();
+            foreach (string mode in new[] { "payment", "move", "invoice" })
+            {
+                Db.SaveSetting("RemMode", mode);
+                Show(p);
+                counts[mode] = ((DataGridView)F(p, "grid")).Rows.Count;
+            }
+            Assert.True(counts.Values.All(n => n > 0), string.Join(",", counts));
+            Db.SaveSetting("RemMode", "payment"); Show(p);
+            var due = (System.Collections.IList)F(p, "due");
+            ((Field)F(p, "search")).Text = "علي";
+            Assert.Equal(1, due.Count);
+
+            Assert.Contains(Drive(() => Call(p, "Preview")), s => s.StartsWith("معاينة التذكير: علي حسين") && s.EndsWith("[image]"));
+            string xlsx = Path.Combine(Path.GetTempPath(), "sending-reminders.xlsx"); File.Delete(xlsx);
+            Drive(() => Call(p, "ExportExcel"), file: xlsx);
+            Assert.Contains(BrineLix.Rendering.SheetReader.Read(xlsx), r => r.Contains("علي حسين"));
+
+            Drive(() => Call(p, "SendNow"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM reminders_log WHERE acc_id='101'"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='remind' AND phone='9647701234567'"));
+
+            // the settings dialog saves Rem*/Stm* and the list follows
+            Drive(() => { using (var d = new ReminderSettingsDialog()) d.ShowDialog(host); }, d =>
+            {
+                var page = F(d, "page");
+                ((Field)F(page, "minBal")).Value = 900000000; ((Field)F(page, "stmDay")).Value = 5;
+                Call(d, "TryAccept"); return true;
+            });
+            Assert.Equal(900000000, Db.SettingInt("RemMinBalance", 0));
+            Assert.Equal(5, Db.SettingInt("StmDay", 0));
+            ((Field)F(p, "search")).Text = ""; p.Reload();
+            Assert.Equal(0, ((DataGridView)F(p, "grid")).Rows.Count);
+        }
     }
 }
