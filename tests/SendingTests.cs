@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using CheckBox = System.Windows.Forms.CheckBox;
+using TextBox = System.Windows.Forms.TextBox;
+using BrineLix.Data;
+using BrineLix.Messaging;
+using BrineLix.UI;
+using Xunit;
+
+namespace BrineLix.Tests
+{
+    /// <summary>The sending pages, each run from its own code on a shown form, behind the licence gate.
+    /// Modal boxes (Ui.Confirm/Ui.Info as AlertDialog, previews, the page's own dialogs) are answered by
+    /// Drive: confirmations get "yes", previews are read and closed.</summary>
+    [Collection("db")]
+    public class SendingTests : IDisposable
+    {
+        readonly Form host = new Form { Width = 1300, Height = 800 };
+        public SendingTests() { new TestDb(); TestDb.Licensed(); Ui.Silent = null; Db.App.Exec("DELETE FROM messages"); Db.ReloadSettings(); }
+        public void Dispose() { host.Dispose(); }
+
+        T Show<T>(T p) where T : Page { host.Controls.Clear(); host.Controls.Add(p); host.Show(); p.Reload(); Pump(); return p; }
+        static void Pump() { for (int i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
+        static object F(object o, string name) { return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
+        static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a); }
+        static long N(string sql, params object[] p) { return Db.L(Db.App.Scalar(sql, p)); }
+
+        /// <summary>Runs act while every modal form that opens is read (its text and labels) and
+        /// answered: a DialogBase goes to onDialog (cancelled unless it returns true), an
+        /// AlertDialog is answered Yes.</summary>
+        static List<string> Drive(Action act, Func<Form, bool> onDialog = null, string file = null)
+        {
+            var seen = new List<string>(); var done = new HashSet<Form>();
+            var t = new System.Windows.Forms.Timer { Interval = 30 };
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Modal || !f.Visible || !done.Add(f)) continue;
+                    seen.Add(f.Text + "|" + string.Join("|", All(f).Where(c => c is Label || c is System.Windows.Forms.TextBoxBase).Select(c => c.Text))
+                             + (All(f).OfType<PictureBox>().Any(p => p.Image != null) ? "|[image]" : ""));
+                    var box = All(f).OfType<ComboBox>().LastOrDefault(c => c.GetType() == typeof(ComboBox));
+                    if (file != null && !(f is DialogBase) && box != null)   // Mono's file dialog: name typed, its first button
+                    { var h = f; h.BeginInvoke((Action)(() => { box.Text = file; All(h).OfType<Button>().First(b => b.Text.Contains("Save") || b.Text.Contains("Open")).PerformClick(); })); continue; }
+                    var g = f;   // answered from the form's own loop, so boxes it opens in turn are answered too
+                    g.BeginInvoke((Action)(() => { if (!(g is DialogBase && onDialog != null && onDialog(g)) && !g.IsDisposed) g.DialogResult = g is DialogBase ? DialogResult.Cancel : DialogResult.Yes; }));
+                }
+            };
+            t.Start();
+            try { act(); } finally { t.Stop(); t.Dispose(); }
+            return seen;
+        }
+        static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
+
+        static void Msg(string kind, string status, string name, string phone, string aud = "customer", string op = null)
+        {
+            Queue.Add(kind, op, op == null ? null : "add", "R1", aud, name, phone, "text", "نص " + name, null, status, status == "failed" ? "gateway down" : null);
+        }
+
+        [Fact]
+        public void DashboardCountsPausesResendsAndSendsATest()
+        {
+            using (var gw = new Gateway())
+            {
+                Msg("op", "sent", "علي حسين", "9647701234567", op: "sale_1"); Msg("op", "failed", "حسن كاظم", "9647805551234", op: "sale_1"); Msg("bulk", "pending", "مريم", "9647701234568");
+                Db.Log("info", "dashboard test event");
+                Db.SaveSetting("SendingPaused", "0");
+                var p = Show(new DashboardPage());
+                Assert.Equal("1", ((StatCard)F(p, "sSent")).Value);
+                Assert.Equal("1", ((StatCard)F(p, "sFailed")).Value);
+                Assert.Equal("2", ((StatCard)F(p, "sPending")).Value);
+                Assert.Equal("1", ((StatCard)F(p, "sOps")).Value);
+                Assert.Equal(3, ((DataGridView)F(p, "last")).Rows.Count);
+                Assert.Contains(((DataTable)((DataGridView)F(p, "log")).DataSource).AsEnumerable(), r => (string)r["الحدث"] == "dashboard test event");
+                Assert.Equal(2, ((System.Collections.IList)F(F(p, "byOp"), "items")).Count);
+                for (int i = 0; i < 100 && ((StatCard)F(p, "sWa")).Value != "متصل"; i++) Pump();
+                Assert.Equal("متصل", ((StatCard)F(p, "sWa")).Value);
+
+                Call(p, "TogglePause"); Assert.True(Db.SettingBool("SendingPaused", false));
+                Call(p, "TogglePause"); Assert.False(Db.SettingBool("SendingPaused", true));
+
+                Call(p, "ResendFailed");
+                Assert.Equal(0, N("SELECT COUNT(*) FROM messages WHERE status='failed'"));
+
+                var seen = Drive(() => { using (var d = new TestDialog()) d.ShowDialog(host); }, f =>
+                {
+                    ((Field)F(f, "phone")).Text = "07709876543";
+                    Call(f, "TryAccept"); return true;
+                });
+                Assert.Contains(seen, s => s.Contains("9647709876543"));
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647709876543");
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='test' AND status='sent'"));
+
+                long id = N("SELECT id FROM messages WHERE kind='op' AND status='sent'");
+                Drive(() => { using (var d = new MessageDialog(id)) d.ShowDialog(host); }, f => { Call(f, "TryAccept"); return true; });
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='op' AND status='pending' AND phone='9647701234567'"));
+            }
+        }
+
+        [Fact]
+        public void MessagesFiltersNarrowAndResendsGoBackToTheQueue()
+        {
+            Msg("op", "sent", "علي حسين", "9647709999999", op: "sale_1"); Msg("op", "failed", "حسن كاظم", "9647805551234", op: "sale_1");
+            Msg("alert", "sent", "المدير", "9647700000001", "admin"); Msg("bulk", "skipped", "مريم", "9647701234568");
+            Db.App.Exec("UPDATE messages SET created_at = NOW() - INTERVAL 20 DAY WHERE kind='bulk'");
+            var p = Show(new MessagesPage());
+            var grid = (DataGridView)F(p, "grid");
+            Func<int> rows = () => { Call(p, "Reload"); return grid.Rows.Count; };
+            Assert.Equal(3, rows());
+            ((DateTimePicker)F(p, "from")).Value = DateTime.Today.AddDays(-30); Assert.Equal(4, rows());
+            var op = ((Field)F(p, "op")).Cmb;
+            op.SelectedIndex = Enumerable.Range(0, op.Items.Count).First(i => ((KeyValuePair<string, string>)op.Items[i]).Key == "@bulk"); Assert.Equal(1, rows());
+            op.SelectedIndex = 0; ((Field)F(p, "status")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            ((Field)F(p, "status")).Cmb.SelectedIndex = 0; ((Field)F(p, "audience")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            ((Field)F(p, "audience")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "حسن"; Assert.Equal(1, rows());
+            ((Field)F(p, "search")).Text = "";  rows();
+            string csv = Path.Combine(Path.GetTempPath(), "sending-export.csv"); File.Delete(csv);
+            Drive(() => Call(p, "Export"), file: csv);
+            Assert.Equal(5, File.ReadAllLines(csv).Length);
+
+            foreach (DataGridViewRow r in grid.Rows) r.Selected = Convert.ToString(r.Cells["الحالة"].Value) == "فشلت";
+            Drive(() => Call(p, "ResendSelected"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE status='pending' AND phone='9647805551234'"));
+
+            foreach (DataGridViewRow r in grid.Rows) r.Selected = Convert.ToString(r.Cells["الاسم"].Value) == "علي حسين";
+            Drive(() => Call(p, "ResendToCard"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE status='pending' AND phone='9647701234567'"));
+        }
+
+        [Fact]
+        public void BulkListsFiltersQueuesCampaignsBlocksAndImports()
+        {
+            using (var gw = new Gateway())
+            using (var sms = new SmsPhone())
+            {
+                Db.App.Exec("DELETE FROM contacts"); Db.App.Exec("DELETE FROM optout");
+                var p = Show(new BulkPage());
+                var data = (DataTable)F(p, "data");
+                Func<DataView> view = () => (DataView)((DataGridView)F(p, "grid")).DataSource;
+                DataRow ali = data.AsEnumerable().First(r => (string)r["الاسم"] == "علي حسين");
+                Assert.True((decimal)ali["الرصيد"] != 0);
+                Assert.Contains(data.AsEnumerable(), r => (bool)r["vendor"] && (string)r["الاسم"] == "شركة النور للتجارة");
+                Assert.Contains(data.AsEnumerable(), r => (string)r["المجموعة"] != "");
+                ((Field)F(p, "kind")).Cmb.SelectedIndex = 1; Assert.Equal(1, view().Count);
+                ((Field)F(p, "kind")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "علي"; Assert.Equal(1, view().Count);
+
+                // empty text refused with the page's own message; then a text campaign to the shown row
+                Call(p, "Mark", true);
+                var text = (System.Windows.Forms.TextBox)F(p, "text");
+                text.Text = "  ";
+                Assert.Contains(Drive(() => Call(p, "Send")), s => s.Contains("اكتب نص الرسالة"));
+                text.Text = "مرحباً {الزبون}";
+                Drive(() => Call(p, "Send"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending' AND body='مرحباً علي حسين'"));
+                Db.App.Exec("UPDATE messages SET next_try=NOW() WHERE status='pending'");   // paced: the first is due a few seconds on
+                Assert.True(Queue.SendNext());
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701234567" && (string)m["text"] == "مرحباً علي حسين");
+
+                // image + text: the picture comes through the page's own picker
+                string png = Path.Combine(Path.GetTempPath(), "sending-pic.png");
+                using (var b = new System.Drawing.Bitmap(40, 30)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                Drive(() => Call(p, "PickImage"), file: png);
+                Assert.Equal(2, ((Field)F(p, "format")).Cmb.SelectedIndex);
+                Call(p, "Mark", true); Drive(() => Call(p, "Send"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending' AND format='both' AND image IS NOT NULL"));
+                Drive(() => Call(p, "CancelCampaign"));
+                Assert.Equal(0, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending'"));
+
+                // SMS channel
+                ((Field)F(p, "channel")).Cmb.SelectedIndex = 1;
+                Call(p, "Mark", true); Drive(() => Call(p, "Send"));
+                Db.App.Exec("UPDATE messages SET next_try=NOW() WHERE status='pending'");
+                Assert.True(Queue.SendNext());
+                Assert.Single(sms.Messages());
+                Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE kind='sms'"));
+                ((Field)F(p, "channel")).Cmb.SelectedIndex = 0;
+
+                // statements and the statement preview
+                Call(p, "Mark", true); Drive(() => Call(p, "SendStatements"));
+                Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='statement' AND image IS NOT NULL"));
+                ((DataGridView)F(p, "grid")).CurrentCell = ((DataGridView)F(p, "grid")).Rows[0].Cells["الاسم"];
+                Assert.Contains(Drive(() => Call(p, "PreviewStatement")), s => s.StartsWith("كشف حساب: علي حسين") && s.EndsWith("[image]"));
+
+                // opt-out and allow again
+                Call(p, "Mark", true); Drive(() => Call(p, "Block"));
+                Assert.True(OptOut.Contains("9647701234567"));
+                ((System.Windows.Forms.CheckBox)F(p, "phoneOnly")).Checked = false;
+                var grid = (DataGridView)F(p, "grid");
+                grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["الاسم"].Value == "علي حسين").Cells["الاسم"];
+                Call(p, "Unblock");
+                Assert.False(OptOut.Contains("9647701234567"));
+                ((Field)F(p, "search")).Text = "";
+
+                // contact lists from .csv and .xlsx through the page's import, then one deleted
+                string csv = Path.Combine(Path.GetTempPath(), "زبائن-csv.csv");
+                File.WriteAllText(csv, "الاسم,رقم الهاتف\nسارة,07701112233\nعمر,07801112244\n");
+                string xlsx = Path.Combine(Path.GetTempPath(), "زبائن-xlsx.xlsx");
+                var sh = new BrineLix.Rendering.SheetWriter.Sheet { Name = "a", Headers = new[] { "الهاتف", "الاسم" } };
+                sh.Rows.Add(new object[] { "07501112255", "ليلى" });
+                File.WriteAllBytes(xlsx, BrineLix.Rendering.SheetWriter.Build(sh));
+                foreach (string f in new[] { csv, xlsx })
+                    Drive(() => Call(p, "Import"), d => { Call(d, "TryAccept"); return true; }, f);
+                Assert.Equal("سارة", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-csv' AND phone='9647701112233'"));
+                Assert.Equal("ليلى", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-xlsx' AND phone='9647501112255'"));
+                Assert.Equal("📄 زبائن-xlsx", ((Field)F(p, "group")).Cmb.SelectedItem);
+                ((Field)F(p, "group")).Cmb.SelectedItem = "📄 زبائن-csv";
+                Assert.Equal(2, view().Count);
+                Drive(() => Call(p, "DeleteList"));
+                Assert.Equal(new[] { "زبائن-xlsx" }, Contacts.Lists());
+            }
+        }
+
+        [Fact]
+        public void RemindersListEachModeSendPreviewExportAndFollowTheSettings()
+        {
+            Db.App.Exec("DELETE FROM reminders_log"); Db.App.Exec("DELETE FROM optout");
+            Db.SaveSetting("RemMinBalance", "1"); Db.SaveSetting("RemMaxBalance", "0"); Db.SaveSetting("RemGroups", "");
+            var p = new RemindersPage();
+            var counts = new Dictionary<string, int>();
+            foreach (string mode in new[] { "payment", "move", "invoice" })
+            {
+                Db.SaveSetting("RemMode", mode);
+                Show(p);
+                counts[mode] = ((DataGridView)F(p, "grid")).Rows.Count;
+            }
+            Assert.True(counts.Values.All(n => n > 0), string.Join(",", counts));
+            Db.SaveSetting("RemMode", "payment"); Show(p);
+            var due = (System.Collections.IList)F(p, "due");
+            ((Field)F(p, "search")).Text = "علي";
+            Assert.Equal(1, due.Count);
+
+            Assert.Contains(Drive(() => Call(p, "Preview")), s => s.StartsWith("معاينة التذكير: علي حسين") && s.EndsWith("[image]"));
+            string xlsx = Path.Combine(Path.GetTempPath(), "sending-reminders.xlsx"); File.Delete(xlsx);
+            Drive(() => Call(p, "ExportExcel"), file: xlsx);
+            Assert.Contains(BrineLix.Rendering.SheetReader.Read(xlsx), r => r.Contains("علي حسين"));
+
+            Drive(() => Call(p, "SendNow"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM reminders_log WHERE acc_id='101'"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='remind' AND phone='9647701234567'"));
+
+            // the settings dialog saves Rem*/Stm* and the list follows
+            Drive(() => { using (var d = new ReminderSettingsDialog()) d.ShowDialog(host); }, d =>
+            {
+                var page = F(d, "page");
+                ((Field)F(page, "minBal")).Value = 900000000; ((Field)F(page, "stmDay")).Value = 5;
+                Call(d, "TryAccept"); return true;
+            });
+            Assert.Equal(900000000, Db.SettingInt("RemMinBalance", 0));
+            Assert.Equal(5, Db.SettingInt("StmDay", 0));
+            ((Field)F(p, "search")).Text = ""; p.Reload();
+            Assert.Equal(0, ((DataGridView)F(p, "grid")).Rows.Count);
+        }
+    }
+}
