@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BrineLix.Data;
+using BrineLix.Integration;
+using BrineLix.Messaging;
+using BrineLix.UI;
+using Xunit;
+using CheckBox = BrineLix.UI.CheckBox;
+using TextBox = BrineLix.UI.TextBox;
+
+namespace BrineLix.Tests
+{
+    /// <summary>The setup pages, each job through its page's own handlers (issue #6).</summary>
+    [Collection("db")]
+    public class SetupTests
+    {
+        static readonly List<string> said = new List<string>();
+        public SetupTests() { TestDb.Licensed(); said.Clear(); Ui.Silent = m => said.Add(m); }
+
+        static T F<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
+        static object Call(object o, string name, params object[] a)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == a.Length);
+                if (m != null) return m.Invoke(o, a);
+            }
+            throw new MissingMethodException(name);
+        }
+        /// <summary>Clicks the button that shows this text, as the user would.</summary>
+        static void Click(Control root, string text)
+        {
+            var b = All(root).First(c => c is Btn && c.Text.Contains(text));
+            Call(b, "OnClick", EventArgs.Empty);
+        }
+        static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
+        static string Texts(Control c) { return string.Join(" ", All(c).Select(x => x.Text)); }
+        /// <summary>Runs a handler whose modal boxes would hang a test: each box that opens is read
+        /// into said and answered (Yes = the box's OK button).</summary>
+        static void Modal(Action a, DialogResult answer = DialogResult.Yes)
+        {
+            var prev = Ui.Silent; Ui.Silent = null;
+            var t = new Timer { Interval = 200 };
+            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { said.Add(Texts(f)); f.DialogResult = answer; } };
+            t.Start();
+            try { a(); } finally { t.Stop(); t.Dispose(); Ui.Silent = prev; }
+        }
+
+        // ---- 1. Settings ----
+
+        [Fact]
+        public void ServiceKeysSaveCheckConnectionTestMessageAndPreset()
+        {
+            using (var gw = new Gateway())
+            {
+                var p = new SettingsPage(); p.Reload();
+                Assert.Equal(Gateway.Key, F<Field>(p, "apiKey").Text);
+                Call(p, "CheckStatus");
+                Assert.Contains("✓ الواتساب متصل", said.Last());
+                F<Field>(p, "apiKey").Text = "wrong-key";
+                Call(p, "CheckStatus");
+                Assert.Equal("wrong-key", Db.Setting("ApiKey", ""));
+                Assert.Contains("✗ غير متصل", said.Last());
+                F<Field>(p, "apiKey").Text = Gateway.Key; Call(p, "Save");
+                using (var t = new TestDialog())
+                {
+                    F<Field>(t, "phone").Text = "07701112233";
+                    Assert.True((bool)Call(t, "Validate2"), string.Join("|", said));
+                }
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701112233" && (string)m["result"] == "sent");
+                Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE kind='test' ORDER BY id DESC LIMIT 1"));
+                Call(p, "ApplyPreset");
+                Assert.Equal(Seed.ServicePreset()["SendUrl"], Db.Setting("SendUrl", ""));
+                Assert.Equal(Gateway.Key, Db.Setting("ApiKey", ""));
+            }
+        }
+
+        [Fact]
+        public void AdvancedUrlsHeadersBodiesAndMarkersAreUsedByTheNextSend()
+        {
+            using (var gw = new Gateway())
+            {
+                var p = new SettingsPage(); p.Reload();
+                try
+                {
+                    F<Field>(p, "sendUrl").Text = gw.Base + "/v2/send";
+                    F<TextBox>(p, "headers").Text = "x-api-key: {key}\r\nX-Shop: test";
+                    F<TextBox>(p, "textBody").Text = "{\"phone\":\"{phone}\",\r\n\"message\":\"[{session}] {text}\"}";
+                    F<Field>(p, "session").Text = "S1";
+                    F<Field>(p, "success").Text = "\"success\":true";
+                    Call(p, "Save");
+                    string err;
+                    Assert.True(Sender.Send("07701112244", "text", "hello", null, out err), err);
+                    Assert.Equal("[S1] hello", gw.Messages().Last()["text"]);
+                    F<Field>(p, "success").Text = "never-there"; Call(p, "Save");
+                    Assert.False(Sender.Send("07701112244", "text", "hello", null, out err));
+                }
+                finally { Call(p, "ApplyPreset"); F<Field>(p, "session").Text = ""; Call(p, "Save"); }
+            }
+        }
+
+        [Fact]
+        public void GeneralSettingsServiceStateCleanupAndBranches()
+        {
+            var p = new SettingsPage(); p.Reload();
+            string poll0 = Db.Setting("PollSeconds", "20");
+            try
+            {
+                F<Field>(p, "poll").Value = 45; F<Field>(p, "country").Text = "963";
+                F<Field>(p, "attempts").Value = 4; F<Field>(p, "retry").Value = 9;
+                var ids = F<List<string>>(p, "branchIds");
+                Assert.Equal(new[] { "", "1", "2" }, ids);
+                F<Field>(p, "localBranch").Cmb.SelectedIndex = 2;
+                Call(p, "Save");
+                Assert.Equal("45", Db.Setting("PollSeconds", "")); Assert.Equal("963", Db.Setting("CountryCode", ""));
+                Assert.Equal("4", Db.Setting("MaxAttempts", "")); Assert.Equal("9", Db.Setting("RetryMinutes", ""));
+                Assert.Equal("2", Db.Setting("LocalBranch", ""));
+
+                // the balance currency re-applies the accounting binding
+                Db.App.Exec("UPDATE op_types SET list_sql='SELECT 1' WHERE code LIKE 'receipt%'");
+                F<CheckBox>(p, "accCur").Checked = true; Call(p, "Save");
+                Assert.Equal("account", Db.Setting("BalanceCurrency", ""));
+                Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE code LIKE 'receipt%' AND list_sql='SELECT 1'")));
+
+                // no Windows service here: the state line and the start button say so
+                Assert.Contains("غير منصّبة", Texts(p));
+                Click(p, "تشغيل الخدمة");
+                Assert.Contains(said, s => s.Contains("تعذّر التحكم بالخدمة"));
+
+                Db.App.Exec("INSERT INTO messages(created_at, kind, phone, status) VALUES(?, 'op', '9647700000001', 'sent'), (NOW(), 'op', '9647700000001', 'sent'), (?, 'op', '9647700000001', 'failed')",
+                    DateTime.Today.AddDays(-40), DateTime.Today.AddDays(-40));
+                Db.App.Exec("INSERT INTO service_log(at, level, text) VALUES(?, 'info', 'old-entry'), (NOW(), 'info', 'new-entry')", DateTime.Today.AddDays(-40));
+                F<Field>(p, "keepDays").Value = 30;
+                Modal(() => Click(p, "تنظيف السجل"));
+                Assert.Contains(said, s => s.Contains("حُذفت 1 رسالة"));
+                Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM service_log WHERE text='old-entry'")));
+                Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM service_log WHERE text='new-entry'")));
+                Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE status='failed' AND created_at < ?", DateTime.Today.AddDays(-35))));
+            }
+            finally
+            {
+                F<Field>(p, "poll").Value = long.Parse(poll0); F<Field>(p, "country").Text = "964"; F<CheckBox>(p, "accCur").Checked = false;
+                F<Field>(p, "localBranch").Cmb.SelectedIndex = 0; Call(p, "Save");
+            }
+        }
+
+        // ---- 2. Operations ----
+
+        [Fact]
+        public void OperationsBindingEditEnableTestQueriesAndStartFromNow()
+        {
+            var p = new OperationsPage(); p.Reload();
+            Modal(() => Call(p, "ApplyCrystal"));
+            Assert.Contains(said, s => s.Contains("خلال 30 يوماً"));
+            Assert.DoesNotContain(said, s => s.Contains("خطأ"));
+
+            var list = F<DataGridView>(p, "list");
+            var sale = OpType.All().First(o => o.Code.StartsWith("sale_") && o.Enabled);
+            list.CurrentCell = list.Rows.Cast<DataGridViewRow>().First(r => Db.L(r.Cells["Id"].Value) == sale.Id).Cells[1];
+            F<Field>(p, "name").Text = sale.Name + " X"; F<Field>(p, "days").Value = 7;
+            Call(p, "Save");
+            Assert.Equal(sale.Name + " X", OpType.All().First(o => o.Id == sale.Id).Name);
+            Call(p, "Test");
+            Assert.Contains("✓ الاستعلام صحيح", F<Label>(p, "info").Text);
+            Assert.Contains("✓ استعلام المواد", F<Label>(p, "info").Text);
+
+            Db.App.Exec("UPDATE op_types SET baseline_at=NOW() WHERE id=?", sale.Id);
+            Modal(() => Call(p, "ResetBaseline"));
+            Assert.Null(OpType.All().First(o => o.Id == sale.Id).BaselineAt);
+
+            Modal(() => Call(p, "EnableAll", false));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE enabled=1 AND hidden=0")));
+            Modal(() => Call(p, "EnableAll", true));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE enabled=0 AND hidden=0 AND IFNULL(list_sql,'')<>''")));
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            Db.App.Exec("UPDATE op_types SET name=? WHERE id=?", sale.Name, sale.Id);
+        }
+    }
+}
