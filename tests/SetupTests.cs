@@ -38,15 +38,26 @@ namespace BrineLix.Tests
             var b = All(root).First(c => c is Btn && c.Text.Contains(text));
             Call(b, "OnClick", EventArgs.Empty);
         }
+        /// <summary>Shows the page in a window, as the main window does.</summary>
+        static T Host<T>(T page) where T : Control
+        {
+            var f = new Form { Width = 1280, Height = 760 }; page.Dock = DockStyle.Fill; f.Controls.Add(page); f.Show(); Application.DoEvents();
+            return page;
+        }
         static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
         static string Texts(Control c) { return string.Join(" ", All(c).Select(x => x.Text)); }
         /// <summary>Runs a handler whose modal boxes would hang a test: each box that opens is read
-        /// into said and answered (Yes = the box's OK button).</summary>
-        static void Modal(Action a, DialogResult answer = DialogResult.Yes)
+        /// into said and answered (Yes = the box's OK button).
+        /// A form that <paramref name="fill"/> takes (returns true for) is driven by it instead.</summary>
+        static void Modal(Action a, DialogResult answer = DialogResult.Yes, Func<Form, bool> fill = null)
         {
             var prev = Ui.Silent; Ui.Silent = null;
             var t = new Timer { Interval = 200 };
-            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { said.Add(Texts(f)); f.DialogResult = answer; } };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                    if (fill == null || !fill(f)) { said.Add(Texts(f)); f.DialogResult = answer; }
+            };
             t.Start();
             try { a(); } finally { t.Stop(); t.Dispose(); Ui.Silent = prev; }
         }
@@ -154,7 +165,7 @@ namespace BrineLix.Tests
         [Fact]
         public void OperationsBindingEditEnableTestQueriesAndStartFromNow()
         {
-            var p = new OperationsPage(); p.Reload();
+            var p = Host(new OperationsPage()); p.Reload();
             Modal(() => Call(p, "ApplyCrystal"));
             Assert.Contains(said, s => s.Contains("خلال 30 يوماً"));
             Assert.DoesNotContain(said, s => s.Contains("خطأ"));
@@ -179,6 +190,55 @@ namespace BrineLix.Tests
             Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE enabled=0 AND hidden=0 AND IFNULL(list_sql,'')<>''")));
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
             Db.App.Exec("UPDATE op_types SET name=? WHERE id=?", sale.Name, sale.Id);
+        }
+    
+        [Fact]
+        public void QueryBuilderMakesAWorkingQueryFromTheAccountingTables()
+        {
+            var p = new OperationsPage(); p.Reload();
+            bool filled = false;
+            Modal(() => Call(p, "Build", false), fill: f =>
+            {
+                var b = f as QueryBuilderDialog;
+                if (b == null || F<Field>(b, "main").Cmb.Items.Count == 0) return f is QueryBuilderDialog;
+                var map = F<Dictionary<string, Field>>(b, "map");
+                F<Field>(b, "main").Cmb.SelectedItem = "tbl_invoice_list";
+                F<Field>(b, "join").Cmb.SelectedItem = "tbl_cust_list";
+                F<Field>(b, "joinFk").Cmb.SelectedItem = "t.in_list_cust_id";
+                F<Field>(b, "joinKey").Cmb.SelectedItem = "j.cu_id";
+                map["id"].Cmb.SelectedItem = "t.in_list_inv_id"; map["date"].Cmb.SelectedItem = "t.in_list_datetime";
+                map["phone"].Cmb.SelectedItem = "j.cu_mobile1";
+                Call(b, "TryAccept"); filled = true; return true;
+            });
+            Assert.True(filled);
+            string sql = F<TextBox>(p, "listSql").Text;
+            Assert.Contains("LEFT JOIN `tbl_cust_list` j ON j.`cu_id` = t.`in_list_cust_id`", sql);
+            Assert.StartsWith("✓ الاستعلام صحيح", F<Label>(p, "info").Text);
+            Assert.True(Db.Crystal.Query(Watcher.WrapSince(sql), DateTime.Today.AddDays(-30)).Rows.Count > 0);
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+        }
+
+        [Fact]
+        public void NewOperationTypeChecksTheCodeAndCreatesItsTemplates()
+        {
+            using (var d = new NewOpDialog())
+            {
+                F<Field>(d, "name").Text = "طلبية";
+                F<Field>(d, "code").Text = "1 bad";
+                Assert.False((bool)Call(d, "Validate2"));
+                Assert.Contains("اكتب الاسم ورمزاً بالإنجليزي", said.Last());
+                Db.App.Exec("DELETE FROM op_types WHERE code='order_x'"); Db.App.Exec("DELETE FROM templates WHERE op_code='order_x'");
+                F<Field>(d, "code").Text = "Order_X";
+                Assert.True((bool)Call(d, "Validate2"));
+            }
+            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE code='order_x' AND enabled=0")));
+            Assert.Equal(6L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM templates WHERE op_code='order_x' AND body<>''")));
+            using (var d = new NewOpDialog())
+            {
+                F<Field>(d, "name").Text = "طلبية"; F<Field>(d, "code").Text = "order_x";
+                Assert.False((bool)Call(d, "Validate2"));   // the code is taken
+                Assert.StartsWith("ERROR", said.Last());
+            }
         }
     }
 }
