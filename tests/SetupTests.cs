@@ -240,5 +240,23 @@ namespace BrineLix.Tests
                 Assert.StartsWith("ERROR", said.Last());
             }
         }
+    
+        [Fact]
+        public void ExportsTheAccountingDatabaseStructureToATextFile()
+        {
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-schema-" + Guid.NewGuid().ToString("N") + ".txt");
+            Modal(() => SchemaExport.Run(null), fill: f =>
+            {
+                // Mono's save dialog: the file name box and its Save button
+                var box = All(f).OfType<ComboBox>().FirstOrDefault(c => c.Text.EndsWith(".txt"));
+                var ok = All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Save");
+                if (box == null || ok == null) return false;
+                box.Text = file; ok.PerformClick(); return true;
+            });
+            string text = System.IO.File.ReadAllText(file);
+            System.IO.File.Delete(file);
+            Assert.Contains("=== tbl_invoice_list", text);
+            Assert.Contains("  in_list_inv_id  int", text);
+        }
     }
 }
