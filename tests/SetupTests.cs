@@ -258,5 +258,55 @@ namespace BrineLix.Tests
             Assert.Contains("=== tbl_invoice_list", text);
             Assert.Contains("  in_list_inv_id  int", text);
         }
+    
+        // ---- 3. Tools ----
+
+        [Fact]
+        public void LockCodeSetGuardsTheToolsChangesAndGoesToSupport()
+        {
+            using (var gw = new Gateway())
+            {
+                var p = new SecurityPage(); p.Reload();
+                try
+                {
+                    F<Field>(p, "newCode").Text = "4321"; F<Field>(p, "newCode2").Text = "4321";
+                    Call(p, "Save");
+                    Assert.True(BrineLix.Licensing.Lock.Enabled);
+                    Assert.Contains("✓ حُفظ الرمز", said.Last());
+                    using (var l = new LockForm(true))
+                    {
+                        F<Field>(l, "code").Text = "1111"; Call(l, "Try");
+                        Assert.Equal(DialogResult.None, l.DialogResult);
+                        Assert.StartsWith("الرمز غير صحيح", F<Label>(l, "msg").Text);
+                        F<Field>(l, "code").Text = "4321"; Call(l, "Try");
+                        Assert.Equal(DialogResult.OK, l.DialogResult);
+                        // the code, kept with ProtectedData, reaches support
+                        Modal(() => Call(l, "Forgot"));
+                        Assert.Contains(said, s => s.Contains("أُرسل الرمز إلى الدعم الفني"));
+                        Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647700000000" && ((string)m["text"]).Contains("الرمز الحالي: 4321"));
+                    }
+                    F<Field>(p, "curCode").Text = "0000"; F<Field>(p, "newCode").Text = "5678"; F<Field>(p, "newCode2").Text = "5678";
+                    Call(p, "Save");
+                    Assert.Equal("INFO الرمز الحالي غير صحيح", said.Last());
+                    F<Field>(p, "curCode").Text = "4321"; F<Field>(p, "newCode").Text = "5678"; F<Field>(p, "newCode2").Text = "5678";
+                    Call(p, "Save");
+                    Assert.True(BrineLix.Licensing.Lock.Check("5678"));
+                    Assert.False(BrineLix.Licensing.Lock.Check("4321"));
+                    F<Field>(p, "curCode").Text = "5678"; Call(p, "Remove");
+                    Assert.False(BrineLix.Licensing.Lock.Enabled);
+                }
+                finally { BrineLix.Licensing.Lock.Set(""); }
+            }
+        }
+
+        [Fact]
+        public void ToolsIdleMinutesAreSavedFromTheToolsFooter()
+        {
+            var t = new ToolsPage(); t.Reload();
+            F<Field>(t, "idle").Num.Value = 7;
+            Assert.Equal(7, ToolsPage.IdleMinutes);
+            Assert.Contains("بعد 7 دقيقة", F<Label>(t, "autoNote").Text);
+            F<Field>(t, "idle").Num.Value = 5;
+        }
     }
 }
