@@ -308,5 +308,44 @@ namespace BrineLix.Tests
             Assert.Contains("بعد 7 دقيقة", F<Label>(t, "autoNote").Text);
             F<Field>(t, "idle").Num.Value = 5;
         }
+    
+        [Fact]
+        public void AdminsAddEditDeleteAndNewOperationsReachEveryAdmin()
+        {
+            Db.App.Exec("DELETE FROM admins");
+            var p = Host(new AdminsPage()); p.Reload();
+            var ops = F<CheckedListBox>(p, "ops");
+            Assert.True(ops.Items.Count > 0);
+            string offCode = F<string>(ops.Items[0], "Code");
+            F<Field>(p, "name").Text = "مدير"; F<Field>(p, "phone").Text = "07709998877";
+            ops.SetItemChecked(0, false); F<CheckBox>(p, "evDel").Checked = false;
+            Call(p, "Save");
+            var r = Db.App.Query("SELECT * FROM admins").Rows.Cast<DataRow>().Single();
+            Assert.Equal(offCode, r["ops_off"]); Assert.Equal("add,edit", r["events"]);
+
+            var grid = F<DataGridView>(p, "grid");
+            grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
+            Assert.False(ops.GetItemChecked(0));
+            F<Field>(p, "name").Text = "المدير"; Call(p, "Save");
+            Assert.Equal("المدير", Db.App.Scalar("SELECT name FROM admins"));
+            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
+
+            // an operation type added later reaches the admin; the unticked one does not
+            Db.App.Exec("DELETE FROM op_types WHERE code='adm_new'"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_new', ?)", offCode);
+            Db.App.Exec("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_new', 'جديد', 1, 'SELECT 1')");
+            foreach (string c in new[] { "adm_new", offCode })
+                Db.App.Exec("INSERT INTO templates(op_code, event, audience, enabled, format, body) VALUES(?, 'add', 'admin', 1, 'text', 'x {no}')", c);
+            foreach (string c in new[] { "adm_new", offCode })
+                Queue.ForOperation(OpType.All().First(o => o.Code == c), "add", new Dictionary<string, object> { { "no", "77" } }, null);
+            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code='adm_new'")));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code=?", offCode)));
+            Db.App.Exec("DELETE FROM op_types WHERE code='adm_new'"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_new', ?)", offCode);
+            Db.App.Exec("DELETE FROM messages WHERE phone='9647709998877'");
+
+            grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
+            Modal(() => Call(p, "Delete"));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
+            p.FindForm().Close();
+        }
     }
 }
