@@ -44,6 +44,11 @@ namespace BrineLix.Tests
             var f = new Form { Width = 1280, Height = 760 }; page.Dock = DockStyle.Fill; f.Controls.Add(page); f.Show(); Application.DoEvents();
             return page;
         }
+        static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            Assert.True(done());
+        }
         static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
         static string Texts(Control c) { return string.Join(" ", All(c).Select(x => x.Text)); }
         /// <summary>Runs a handler whose modal boxes would hang a test: each box that opens is read
@@ -346,6 +351,36 @@ namespace BrineLix.Tests
             Modal(() => Call(p, "Delete"));
             Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
             p.FindForm().Close();
+        }
+    
+        [Fact]
+        public void WhatsAppLinkShowsBothNumbersTheQrCodeAndUnlinks()
+        {
+            using (var gw = new StubProcess("stubs/gateway/gateway.py", "--key main-k --key camp-k"))
+            {
+                foreach (var kv in new[] { "SendUrl=/send", "StatusUrl=/status", "QrUrl=/qr", "LogoutUrl=/logout" })
+                    Db.SaveSetting(kv.Split('=')[0], gw.Base + kv.Split('=')[1]);
+                Db.SaveSetting("ApiKey", "main-k"); Db.SaveSetting("CampaignApiKey", ""); Db.ReloadSettings();
+                var p = Host(new WhatsAppPage());
+                try
+                {
+                    Label state = F<Label>(p, "state"), number = F<Label>(p, "number");
+                    F<Timer>(p, "timer").Stop();
+                    p.Reload(); Until(() => state.Text == "متصل");
+                    Assert.Contains("9647701234567", number.Text);
+                    Call(p, "Pick", true); Until(() => state.Text == "غير مضاف");
+                    Db.SaveSetting("CampaignApiKey", "camp-k"); Db.ReloadSettings();
+                    Call(p, "Pick", true); Until(() => state.Text == "متصل");
+                    Assert.Contains("9647701234568", number.Text);
+
+                    Call(p, "Pick", false); Until(() => state.Text == "متصل" && number.Text.Contains("9647701234567"));
+                    Modal(() => Call(p, "Logout"));
+                    Assert.Contains(said, s => s.Contains("تم فصل الرقم"));
+                    p.Reload(); Until(() => state.Text == "غير متصل" && F<PictureBox>(p, "qr").Image != null);
+                    Assert.True(F<PictureBox>(p, "qr").Visible);
+                }
+                finally { p.FindForm().Close(); Db.SaveSetting("CampaignApiKey", ""); Db.ReloadSettings(); }
+            }
         }
     }
 }
