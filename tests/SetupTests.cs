@@ -44,6 +44,14 @@ namespace BrineLix.Tests
             var f = new Form { Width = 1280, Height = 760 }; page.Dock = DockStyle.Fill; f.Controls.Add(page); f.Show(); Application.DoEvents();
             return page;
         }
+        /// <summary>Mono's file dialog: types the name into its file name box and presses Save/Open.</summary>
+        static bool PickFile(Form f, string file)
+        {
+            var box = All(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+            var ok = All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Save" || b.Text == "Open");
+            if (box == null || ok == null) return false;
+            box.Text = file; ok.PerformClick(); return true;
+        }
         static void Until(Func<bool> done)
         {
             for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
@@ -252,11 +260,7 @@ namespace BrineLix.Tests
             string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-schema-" + Guid.NewGuid().ToString("N") + ".txt");
             Modal(() => SchemaExport.Run(null), fill: f =>
             {
-                // Mono's save dialog: the file name box and its Save button
-                var box = All(f).OfType<ComboBox>().FirstOrDefault(c => c.Text.EndsWith(".txt"));
-                var ok = All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Save");
-                if (box == null || ok == null) return false;
-                box.Text = file; ok.PerformClick(); return true;
+                return PickFile(f, file);
             });
             string text = System.IO.File.ReadAllText(file);
             System.IO.File.Delete(file);
@@ -318,25 +322,26 @@ namespace BrineLix.Tests
         public void AdminsAddEditDeleteAndNewOperationsReachEveryAdmin()
         {
             Db.App.Exec("DELETE FROM admins");
+            Db.App.Exec("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
+            Db.App.Exec("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_old', 'قديم', 1, 'SELECT 1')");
+            const string offCode = "adm_old";
             var p = Host(new AdminsPage()); p.Reload();
             var ops = F<CheckedListBox>(p, "ops");
-            Assert.True(ops.Items.Count > 0);
-            string offCode = F<string>(ops.Items[0], "Code");
+            int off = Enumerable.Range(0, ops.Items.Count).Single(i => F<string>(ops.Items[i], "Code") == offCode);
             F<Field>(p, "name").Text = "مدير"; F<Field>(p, "phone").Text = "07709998877";
-            ops.SetItemChecked(0, false); F<CheckBox>(p, "evDel").Checked = false;
+            ops.SetItemChecked(off, false); F<CheckBox>(p, "evDel").Checked = false;
             Call(p, "Save");
             var r = Db.App.Query("SELECT * FROM admins").Rows.Cast<DataRow>().Single();
             Assert.Equal(offCode, r["ops_off"]); Assert.Equal("add,edit", r["events"]);
 
             var grid = F<DataGridView>(p, "grid");
             grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
-            Assert.False(ops.GetItemChecked(0));
+            Assert.False(ops.GetItemChecked(off));
             F<Field>(p, "name").Text = "المدير"; Call(p, "Save");
             Assert.Equal("المدير", Db.App.Scalar("SELECT name FROM admins"));
             Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
 
             // an operation type added later reaches the admin; the unticked one does not
-            Db.App.Exec("DELETE FROM op_types WHERE code='adm_new'"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_new', ?)", offCode);
             Db.App.Exec("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_new', 'جديد', 1, 'SELECT 1')");
             foreach (string c in new[] { "adm_new", offCode })
                 Db.App.Exec("INSERT INTO templates(op_code, event, audience, enabled, format, body) VALUES(?, 'add', 'admin', 1, 'text', 'x {no}')", c);
@@ -344,7 +349,7 @@ namespace BrineLix.Tests
                 Queue.ForOperation(OpType.All().First(o => o.Code == c), "add", new Dictionary<string, object> { { "no", "77" } }, null);
             Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code='adm_new'")));
             Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code=?", offCode)));
-            Db.App.Exec("DELETE FROM op_types WHERE code='adm_new'"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_new', ?)", offCode);
+            Db.App.Exec("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
             Db.App.Exec("DELETE FROM messages WHERE phone='9647709998877'");
 
             grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
@@ -381,6 +386,72 @@ namespace BrineLix.Tests
                 }
                 finally { p.FindForm().Close(); Db.SaveSetting("CampaignApiKey", ""); Db.ReloadSettings(); }
             }
+        }
+    
+        [Fact]
+        public void SendingDelaysAndDailyLimitsAreSaved()
+        {
+            var p = new SendingPage(); p.Reload();
+            var keep = new[] { "SendDelayMin", "SendDelayMax", "SendDelaySeconds", "SendDailyMax", "BulkMinDelay", "BulkMaxDelay", "BulkDailyMax", "BulkFrom", "BulkTo" }
+                .ToDictionary(k => k, k => Db.Setting(k, ""));
+            try
+            {
+                F<Field>(p, "opMin").Value = 12; F<Field>(p, "opMax").Value = 8; F<Field>(p, "opDaily").Value = 300;
+                F<Field>(p, "bulkMin").Value = 2; F<Field>(p, "dailyMax").Value = 150;
+                Assert.Equal(12, Engine.DelayMin); Assert.Equal(12, Engine.DelayMax);
+                Assert.Equal(300, Queue.OpsDailyMax);
+                Assert.Equal(5, Bulk.MinDelay); Assert.Equal(150, Bulk.DailyMax);
+            }
+            finally { foreach (var kv in keep) Db.SaveSetting(kv.Key, kv.Value); Db.ReloadSettings(); }
+        }
+
+        [Fact]
+        public void DesignIsSavedWithItsLogoAndPreviewedLive()
+        {
+            var p = Host(new DesignPage()); p.Reload();
+            var keep = new[] { "ShopName", "ImageSubtitle", "ImageFooter", "ImageColor", "Logo" }.ToDictionary(k => k, k => Db.Setting(k, ""));
+            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-logo-" + Guid.NewGuid().ToString("N") + ".png");
+            try
+            {
+                var preview = F<PictureBox>(p, "preview");
+                Assert.NotNull(preview.Image);
+                var before = preview.Image;
+                F<Field>(p, "shop").Text = "محل الاختبار"; F<Field>(p, "colorHex").Text = "#123456";
+                Until(() => preview.Image != before);
+                using (var b = new System.Drawing.Bitmap(800, 300)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                Modal(() => Call(p, "PickLogo"), fill: f => PickFile(f, png));
+                Assert.NotNull(F<PictureBox>(p, "logo").Image);
+                Call(p, "Save");
+                Assert.Equal("محل الاختبار", Db.Setting("ShopName", "")); Assert.Equal("#123456", Db.Setting("ImageColor", ""));
+                using (var img = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Convert.FromBase64String(Db.Setting("Logo", "")))))
+                    Assert.Equal(400, img.Width);   // cut to the logo's size
+            }
+            finally { p.FindForm().Close(); System.IO.File.Delete(png); foreach (var kv in keep) Db.SaveSetting(kv.Key, kv.Value); Db.ReloadSettings(); }
+        }
+
+        [Fact]
+        public void ResetStartsOverAndFactoryResetsEachAfterItsConfirmations()
+        {
+            var p = new ResetPage();
+            Db.App.Exec("INSERT INTO admins(name, phone) VALUES('rst', '07701231234')");
+            Db.App.Exec("INSERT INTO messages(created_at, kind, phone) VALUES(NOW(), 'op', '9647701231234')");
+            Db.SaveSetting("ShopName", "rst-shop");
+            Call(p, "ResetData");   // refused: nothing goes
+            Assert.True(Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages")) > 0);
+            Modal(() => Call(p, "ResetData"));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages")));
+            Assert.True(Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types")) > 0);
+            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins WHERE name='rst'")));
+            int boxes = 0;   // yes to the first box, no to the last one
+            Modal(() => Call(p, "FactoryReset"), fill: f => { if (++boxes == 1) return false; f.DialogResult = DialogResult.No; return true; });
+            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins WHERE name='rst'")));
+            string key = Db.Setting("ApiKey", "");
+            Modal(() => Call(p, "FactoryReset"));
+            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
+            Assert.Equal("", Db.Setting("ShopName", ""));
+            Assert.Equal(key, Db.Setting("ApiKey", ""));
+            Assert.Contains(said, s => s.Contains("تمت إعادة الضبط"));
+            Db.EnsureSchema();
         }
     }
 }
