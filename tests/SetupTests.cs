@@ -453,5 +453,38 @@ namespace BrineLix.Tests
             Assert.Contains(said, s => s.Contains("تمت إعادة الضبط"));
             Db.EnsureSchema();
         }
+    
+        // ---- 4. Service log ----
+
+        [Fact]
+        public void ServiceLogFiltersDetailsCopyExportAndWatchCheck()
+        {
+            Db.App.Exec("INSERT INTO service_log(at, level, text) VALUES(NOW(), 'error', 'lg-boom\nsecond line'), (NOW(), 'info', 'lg-fine'), (?, 'info', 'lg-old')", DateTime.Today.AddDays(-10));
+            var p = Host(new ServiceLogPage()); p.Reload();
+            var grid = F<DataGridView>(p, "grid");
+            Func<List<string>> texts = () => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["النص"].Value)).Where(t => t.StartsWith("lg-")).ToList();
+            F<Field>(p, "search").Text = "lg-"; Call(p, "Reload");
+            Assert.Equal(new[] { "lg-fine", "lg-boom\nsecond line" }, texts());
+            F<Field>(p, "period").Cmb.SelectedIndex = 3;
+            Assert.Equal(3, texts().Count);
+            F<Field>(p, "level").Cmb.SelectedIndex = 1;
+            Assert.Equal(new[] { "lg-boom\nsecond line" }, texts());
+            Assert.Contains("خطأ\r\n\r\nlg-boom\r\nsecond line", F<TextBox>(p, "detail").Text);
+            F<Field>(p, "level").Cmb.SelectedIndex = 0; F<Field>(p, "search").Text = "lg-boom"; Call(p, "Reload");
+
+            Modal(() => Call(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0)));   // the event in full
+            Assert.Contains(said, s => s.Contains("lg-boom\r\nsecond line"));
+            Click(p, "نسخ الحدث");
+            Assert.Contains("خطأ: lg-boom", Clipboard.GetText());
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-log-" + Guid.NewGuid().ToString("N") + ".txt");
+            Modal(() => Call(p, "Export"), fill: f => PickFile(f, file));
+            Assert.Contains("] خطأ: lg-boom", System.IO.File.ReadAllText(file));
+            System.IO.File.Delete(file);
+            said.Clear();
+            Modal(() => WatchCheckDialog.Run());
+            Assert.Single(said);
+            Assert.DoesNotContain("تعذّر الفحص", said[0]);
+            p.FindForm().Close();
+        }
     }
 }
