@@ -486,5 +486,74 @@ namespace BrineLix.Tests
             Assert.DoesNotContain("تعذّر الفحص", said[0]);
             p.FindForm().Close();
         }
+    
+        // ---- 5. Statistics and SMS ----
+
+        [Fact]
+        public void StatisticsCountRealRowsPerRangeAndGoToTheAdmins()
+        {
+            using (var gw = new Gateway())
+            {
+                Db.App.Exec("DELETE FROM messages"); Db.App.Exec("DELETE FROM admins");
+                Db.App.Exec(@"INSERT INTO messages(created_at, kind, phone, status) VALUES(NOW(), 'op', '1', 'sent'), (NOW(), 'op', '1', 'sent'),
+                    (NOW(), 'op', '1', 'failed'), (?, 'op', '1', 'pending'), (?, 'op', '1', 'sent')", DateTime.Today.AddDays(-10), DateTime.Today.AddDays(-40));
+                var p = Host(new StatsPage());
+                try
+                {
+                    Func<string, string> card = n => F<StatCard>(p, n).Value;
+                    Click(p, "اليوم");
+                    Assert.Equal(new[] { "3", "2", "1", "0" }, new[] { card("sAll"), card("sSent"), card("sFailed"), card("sPending") });
+                    Click(p, "7 أيام"); Assert.Equal("3", card("sAll"));
+                    Click(p, "30 يوماً"); Assert.Equal("4", card("sAll")); Assert.Equal("1", card("sPending"));
+                    F<DateTimePicker>(p, "from").Value = DateTime.Today.AddDays(-45); F<DateTimePicker>(p, "to").Value = DateTime.Today.AddDays(-35);
+                    Click(p, "عرض"); Assert.Equal("1", card("sAll")); Assert.Equal("1", card("sSent"));
+
+                    Db.App.Exec("DELETE FROM messages");
+                    Db.App.Exec("INSERT INTO admins(name, phone, active, reports) VALUES('rep', '07701110001', 1, 1), ('norep', '07701110002', 1, 0)");
+                    Call(p, "SendToAdmins");
+                    Assert.Equal("INFO التقرير في طابور الإرسال إلى 1 رقم", said.Last());
+                    for (int i = 0; i < 5 && Queue.SendNext(); i++) { }
+                    var m = gw.Messages().Single();
+                    Assert.Equal("9647701110001", m["phone"]);
+                    Assert.True((bool)m["has_image"]); Assert.Equal("png", m["image_type"]);
+                    Assert.Contains("تقرير الرسائل", (string)m["text"]);
+                }
+                finally { p.FindForm().Close(); Db.App.Exec("DELETE FROM admins"); }
+            }
+        }
+
+        [Fact]
+        public void SmsPhoneSavedTestedSimAndLimitsKept()
+        {
+            using (var phone = new SmsPhone())
+            {
+                Db.SaveSetting("SmsHost", ""); Db.SaveSetting("SmsCode", ""); Db.ReloadSettings();
+                var p = Host(new SmsPage());
+                try
+                {
+                    F<Timer>(p, "timer").Stop();
+                    p.Reload();
+                    Assert.Equal("غير مربوط", F<Label>(p, "state").Text);
+                    F<Field>(p, "host").Text = "127.0.0.1:" + phone.Port; F<Field>(p, "code").Text = "9999";
+                    Call(p, "SaveAndTest");
+                    Assert.StartsWith("INFO ✗ تعذّر الاتصال بالموبايل", said.Last());
+                    Assert.Equal("", Db.Setting("SmsHost", ""));
+                    F<Field>(p, "code").Text = "1234";
+                    Call(p, "SaveAndTest");
+                    Assert.Equal("127.0.0.1:" + phone.Port, Db.Setting("SmsHost", ""));
+                    Assert.Equal("متصل وجاهز", F<Label>(p, "state").Text);
+                    F<Field>(p, "sim").Cmb.SelectedIndex = 2;
+                    Assert.Equal("2", Db.Setting("SmsSim", ""));
+                    F<Field>(p, "minDelay").Value = 20; F<Field>(p, "maxDelay").Value = 10; F<Field>(p, "dailyMax").Value = 77;
+                    Assert.Equal("20", Db.Setting("SmsMaxDelay", "")); Assert.Equal("77", Db.Setting("SmsDailyMax", ""));
+                    F<Field>(p, "testPhone").Text = "07701231231";
+                    Call(p, "TestSend");
+                    var m = phone.Messages().Single();
+                    Assert.Equal("+9647701231231", m["phone"]); Assert.Equal(2, m["sim"]);
+                    Assert.Contains("TOAST ✓ أُرسلت رسالة التجربة", said);
+                }
+                finally { p.FindForm().Close(); foreach (var k in new[] { "SmsSim", "SmsMinDelay", "SmsMaxDelay", "SmsDailyMax" }) Db.App.Exec("DELETE FROM settings WHERE k=?", k); Db.ReloadSettings(); }
+            }
+        }
     }
 }
