@@ -555,5 +555,61 @@ namespace BrineLix.Tests
                 finally { p.FindForm().Close(); foreach (var k in new[] { "SmsSim", "SmsMinDelay", "SmsMaxDelay", "SmsDailyMax" }) Db.App.Exec("DELETE FROM settings WHERE k=?", k); Db.ReloadSettings(); }
             }
         }
+    
+        // ---- 6. Schedules ----
+
+        [Fact]
+        public void SchedulesNewEditPreviewSendNowAndDelete()
+        {
+            using (var gw = new Gateway())
+            {
+                Db.App.Exec("DELETE FROM schedules"); Db.App.Exec("DELETE FROM admins"); Db.App.Exec("DELETE FROM messages");
+                Db.App.Exec("INSERT INTO admins(name, phone, active, reports) VALUES('sch', '07701110003', 1, 1)");
+                using (var d = new ScheduleDialog(0))
+                {
+                    var reps = F<CheckedListBox>(d, "reports");
+                    Assert.Single(reps.CheckedItems.Cast<object>());   // the summary, ready
+                    reps.SetItemChecked(reps.Items.Cast<object>().ToList().FindIndex(o => F<string>(o, "Key") == "messages"), true);
+                    F<Field>(d, "name").Text = "يومي";
+                    Assert.True((bool)Call(d, "Validate2"));
+                }
+                Assert.Equal("summary,messages", Db.App.Scalar("SELECT reports FROM schedules WHERE name='يومي'"));
+                int id = (int)Db.L(Db.App.Scalar("SELECT id FROM schedules"));
+                using (var d = new ScheduleDialog(id))
+                {
+                    Assert.Equal("يومي", F<Field>(d, "name").Text);
+                    F<Field>(d, "name").Text = "يومي ٢"; F<Field>(d, "freq").Cmb.SelectedIndex = 1;
+                    Assert.True((bool)Call(d, "Validate2"));
+                }
+                Assert.Equal("weekly", Db.App.Scalar("SELECT freq FROM schedules WHERE name='يومي ٢'"));
+
+                var p = Host(new SchedulesPage()); p.Reload();
+                try
+                {
+                    var grid = F<DataGridView>(p, "grid");
+                    grid.CurrentCell = grid.Rows[0].Cells[1];
+                    int pics = 0; var words = new List<string>();
+                    Modal(() => Call(p, "PreviewSelected"), fill: f =>
+                    {
+                        if (!(f is ReportPreview)) return false;
+                        pics = All(f).OfType<PictureBox>().Count(x => x.Image != null);
+                        words.AddRange(All(f).OfType<Label>().Select(l => l.Text));
+                        f.DialogResult = DialogResult.OK; return true;
+                    });
+                    Assert.Equal(2, pics);
+                    Assert.Contains(words, w => w.Contains("الرسائل المرسلة"));
+
+                    Call(p, "SendNow");
+                    Assert.Equal("INFO التقرير في طابور الإرسال إلى 2 رقم", said.Last());
+                    for (int i = 0; i < 5 && Queue.SendNext(); i++) { }
+                    var got = gw.Messages();
+                    Assert.Equal(2, got.Count(m => (string)m["phone"] == "9647701110003" && (bool)m["has_image"] && ((string)m["text"]).Length > 0));
+
+                    Modal(() => Call(p, "Delete"));
+                    Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM schedules")));
+                }
+                finally { p.FindForm().Close(); Db.App.Exec("DELETE FROM admins"); }
+            }
+        }
     }
 }
