@@ -611,5 +611,26 @@ namespace BrineLix.Tests
                 finally { p.FindForm().Close(); Db.App.Exec("DELETE FROM admins"); }
             }
         }
+    
+        // ---- 7. About ----
+
+        static string Pairs(object kv) { return string.Join("\n", ((System.Collections.IEnumerable)F<object>(kv, "rows")).Cast<object>().Select(r => F<string>(r, "Label") + ": " + F<string>(r, "Value"))); }
+
+        [Fact]
+        public void AboutShowsProgramLicenceMachineAndARefusedCheck()
+        {
+            var p = new AboutPage(); p.Reload();
+            Assert.Contains("الإصدار: " + AppInfo.Version, Pairs(F<KeyValueList>(p, "appInfo")));
+            Assert.Contains("رمز الجهاز: " + BrineLix.Licensing.License.Token, Pairs(F<KeyValueList>(p, "licInfo")));
+            string sys = Pairs(F<KeyValueList>(p, "sysInfo"));
+            Assert.Contains("قاعدة البرنامج: " + TestDb.AppDb, sys);
+            Assert.Contains("خدمة الإرسال: غير منصّبة", sys);
+            Assert.Contains("«اقرأني»", F<TextBox>(p, "news").Text);
+            Click(p, "فحص الاشتراك");   // the licence server is out of reach: a refusal
+            Assert.Equal("TOAST تعذّر الاتصال بموقع التفعيل", said.Last());
+            Assert.True(BrineLix.Licensing.License.Usable(BrineLix.Licensing.License.Current));
+            Click(p, "نسخ رمز الجهاز");
+            Assert.Equal(BrineLix.Licensing.License.Token, Clipboard.GetText());
+        }
     }
 }

@@ -66,11 +66,11 @@ namespace BrineLix.UI
             var refresh = Ui.Button("فحص الاشتراك", BtnKind.Secondary, (s, e) =>
             {
                 Cursor = Cursors.WaitCursor;
-                License.Check(timeoutMs: 15000);
+                var r = License.Check(timeoutMs: 15000);
                 Cursor = Cursors.Default;
                 Reload();
                 if (MainForm.Instance != null) MainForm.Instance.ApplyFeatures();
-                Ui.Toast("تم فحص الاشتراك", ok: true);
+                Ui.Toast(r != null ? "تم فحص الاشتراك" : "تعذّر الاتصال بموقع التفعيل", ok: r != null);
             }, icon: "refresh");
             /* حجم الواجهة: تلقائي أو نسبة ثابتة — الافتراضي تلقائي */
             zoom = Ui.Combo(240);
