@@ -146,10 +146,12 @@ namespace BrineLix.Tests
                 Assert.Equal("2", Db.Setting("LocalBranch", ""));
 
                 // the balance currency re-applies the accounting binding
-                Db.App.Exec("UPDATE op_types SET list_sql='SELECT 1' WHERE code LIKE 'receipt%'");
+                Func<long> accountBuilt = () => Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE list_sql LIKE '%bal-acc */%'"));
                 F<CheckBox>(p, "accCur").Checked = true; Call(p, "Save");
                 Assert.Equal("account", Db.Setting("BalanceCurrency", ""));
-                Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE code LIKE 'receipt%' AND list_sql='SELECT 1'")));
+                Assert.True(accountBuilt() > 0);
+                F<CheckBox>(p, "accCur").Checked = false; Call(p, "Save");
+                Assert.Equal(0L, accountBuilt());
 
                 // no Windows service here: the state line and the start button say so
                 Assert.Contains("غير منصّبة", Texts(p));
@@ -631,6 +633,55 @@ namespace BrineLix.Tests
             Assert.True(BrineLix.Licensing.License.Usable(BrineLix.Licensing.License.Current));
             Click(p, "نسخ رمز الجهاز");
             Assert.Equal(BrineLix.Licensing.License.Token, Clipboard.GetText());
+        }
+    
+        // ---- 8. Connection dialog ----
+
+        [Fact]
+        public void ConnectionDetectsTestsRefusesAWrongPasswordSkipsAndSaves()
+        {
+            string ini = System.IO.Path.Combine(Config.Dir, "config.ini"), kept = System.IO.File.Exists(ini) ? System.IO.File.ReadAllText(ini) : null;
+            var root = Sql.To("127.0.0.1", 3309, null, "root", "");
+            root.Exec("DROP USER IF EXISTS 'bl_pw'@'127.0.0.1'");
+            root.Exec("CREATE USER 'bl_pw'@'127.0.0.1' IDENTIFIED BY 'right-pw'");
+            try
+            {
+                using (var d = new ConnectionForm())
+                {
+                    var status = F<TextBox>(d, "status");
+                    F<Field>(d, "cPort").Text = F<Field>(d, "aPort").Text = "1";
+                    Call(d, "Detect");
+                    Assert.Equal("3309", F<Field>(d, "cPort").Text); Assert.Equal("3309", F<Field>(d, "aPort").Text);
+                    Assert.Contains("على المنفذ 3309", status.Text);
+
+                    F<Field>(d, "cUser").Text = "bl_pw"; F<Field>(d, "cPass").Text = "wrong"; F<Field>(d, "cDb").Text = "crystal_demo";
+                    Assert.False((bool)Call(d, "Test"));
+                    Assert.StartsWith("قاعدة كريستال: ", status.Text); Assert.Contains("Access denied", status.Text);
+                    F<Field>(d, "cUser").Text = "root"; F<Field>(d, "cPass").Text = "";
+                    F<Field>(d, "aUser").Text = "bl_pw"; F<Field>(d, "aPass").Text = "wrong";
+                    Assert.False((bool)Call(d, "Test"));
+                    Assert.StartsWith("قاعدة البرنامج: ", status.Text);
+
+                    F<Field>(d, "aUser").Text = "root"; F<Field>(d, "aPass").Text = ""; F<Field>(d, "aDb").Text = TestDb.AppDb;
+                    Call(d, "ListDatabases", false);
+                    Assert.Contains("crystal_demo", F<Field>(d, "cDb").Cmb.Items.Cast<string>());
+                    Assert.True((bool)Call(d, "Validate2"), status.Text);
+                    Assert.StartsWith("✓ الاتصال ناجح بالقاعدتين", status.Text);
+                    string saved = System.IO.File.ReadAllText(ini);
+                    Assert.Contains("CrystalDb=crystal_demo", saved); Assert.DoesNotContain("right-pw", saved);
+
+                    F<CheckBox>(d, "noCrystal").Checked = true; F<Field>(d, "cDb").Text = "";
+                    Assert.True((bool)Call(d, "Validate2"), status.Text);
+                    Assert.StartsWith("✓ قاعدة البرنامج جاهزة (بدون كريستال", status.Text);
+                    Assert.True(ConnectionForm.NoCrystal && ConnectionForm.Ready());
+                }
+            }
+            finally
+            {
+                root.Exec("DROP USER IF EXISTS 'bl_pw'@'127.0.0.1'");
+                if (kept != null) System.IO.File.WriteAllText(ini, kept); else System.IO.File.Delete(ini);
+                Config.Set("NoCrystal", "0"); Config.Set("CrystalDb", "crystal_demo"); Config.Set("CrystalUser", "root"); Config.Set("AppUser", "root"); Config.Set("AppDb", TestDb.AppDb);
+            }
         }
     }
 }
