@@ -183,6 +183,10 @@ namespace BrineLix.Tests
             {
                 Db.SaveSetting("ServiceHeartbeat", ""); Db.SaveSetting("SendingPaused", "1"); Db.SaveSetting("LastPoll", "");
                 Queue.Add("test", null, null, "loop", "admin", "مدير", "9647701110000", "text", "من المحرك", null);
+                // the loop takes a changed config.ini (shared on this machine): take it now, keep the test's databases
+                Config.ReloadIfChanged();
+                foreach (string k in new[] { "App", "Crystal" }) { Config.Set(k + "Server", "127.0.0.1"); Config.Set(k + "Port", "3309"); Config.Set(k + "User", "root"); Config.Set(k + "Pass", ""); }
+                Config.Set("AppDb", TestDb.AppDb); Config.Set("CrystalDb", "crystal_demo");
                 Engine.Start();
                 try
                 {

@@ -706,6 +706,7 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
                 s.Rows.Add(new object[] { ++n, it.Code, it.Name, it.Unit, it.Out, it.Qty, it.Min > 0 ? (object)it.Min : string.Empty });
             return SheetWriter.Build(s);
         }
+
         // صورة تقرير نهاية اليوم لمخزن واحد: المادة وحالتها كما في سطور النص («• الاسم: بقي 5 كيس»)
         private static byte[] StockImage(DateTime now, string store, List<string> items)
         {
