@@ -150,7 +150,7 @@ namespace BrineLix.Tests
             Reset();
             using (var sms = new SmsPhone())
             {
-                // a window that is already over today (late in the evening on the small hours)
+                // a window already over today (or, in the small hours, one later tonight): every row waits for it
                 DateTime w = DateTime.Now.Hour >= 3 ? DateTime.Now.AddHours(-2) : DateTime.Today.AddHours(22);
                 Db.SaveSetting("BulkFrom", w.ToString("HH:mm")); Db.SaveSetting("BulkTo", w.AddHours(1).ToString("HH:mm"));
                 Db.SaveSetting("BulkMinDelay", "5"); Db.SaveSetting("BulkMaxDelay", "5"); Db.SaveSetting("BulkDailyMax", "2");
