@@ -55,7 +55,7 @@ DROP TABLE IF EXISTS tbl_account_list;
 CREATE TABLE tbl_account_list (
   ac_id INT PRIMARY KEY, ac_code VARCHAR(20), ac_name VARCHAR(150), ac_cur_id INT NULL,
   ac_current_debit DECIMAL(18,3) NOT NULL DEFAULT 0, ac_current_credit DECIMAL(18,3) NOT NULL DEFAULT 0,
-  ac_xe_date_ad DATETIME, ac_xe_user_ad INT);
+  ac_xe_date_ad DATETIME, ac_xe_user_ad INT, ac_xe_user_up INT NULL);
 INSERT INTO tbl_account_list (ac_id, ac_code, ac_name, ac_cur_id, ac_xe_date_ad, ac_xe_user_ad) VALUES
  (10, '1811', 'الصندوق الرئيسي', 1, @old, 1),
  (20, '4101', 'المبيعات', 1, @old, 1),
@@ -107,6 +107,7 @@ INSERT INTO tbl_cust_list VALUES
  (5, 105, 'شركة النور للتجارة', NULL, '07711223344', NULL, NULL, 1, 0, 0, NULL, NULL, NULL, NULL, 'بغداد - الشورجة', 'مورد', @old, 1, 1, 0),
  (6, 106, 'محمد صالح', '017654321', NULL, NULL, NULL, 0, 0, 0, NULL, 1, NULL, NULL, '', '', NULL, NULL, 2, 0),
  (7, 107, 'مصطفى كريم', NULL, NULL, '', NULL, 0, 0, 0, NULL, 1, NULL, NULL, '', '', @d - INTERVAL 100 DAY + INTERVAL 10 HOUR, 1, 1, 0);
+ALTER TABLE tbl_cust_list ADD COLUMN cu_xe_user_up INT NULL;
 
 -- ---------------------------------------------------------------- items (one row per item and unit)
 DROP TABLE IF EXISTS tbl_item_list;
