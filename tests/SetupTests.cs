@@ -311,12 +311,27 @@ namespace BrineLix.Tests
         }
 
         [Fact]
-        public void ToolsIdleMinutesAreSavedFromTheToolsFooter()
+        public void ToolsCloseAfterTheIdleMinutesSetInTheirFooter()
         {
             var t = new ToolsPage(); t.Reload();
             F<Field>(t, "idle").Num.Value = 7;
             Assert.Equal(7, ToolsPage.IdleMinutes);
             Assert.Contains("بعد 7 دقيقة", F<Label>(t, "autoNote").Text);
+            using (var m = new MainForm())
+            {
+                var fl = BindingFlags.Instance | BindingFlags.NonPublic;
+                typeof(MainForm).GetField("toolsUnlocked", fl).SetValue(m, true);
+                typeof(MainForm).GetField("lastActivity", fl).SetValue(m, DateTime.Now.AddMinutes(-6));
+                Timer idle = F<Timer>(m, "idleTimer");
+                Call(idle, "OnTick", EventArgs.Empty);
+                Assert.True((bool)typeof(MainForm).GetField("toolsUnlocked", fl).GetValue(m));
+                typeof(MainForm).GetField("lastActivity", fl).SetValue(m, DateTime.Now.AddMinutes(-7));
+                Call(idle, "OnTick", EventArgs.Empty);
+                Assert.False((bool)typeof(MainForm).GetField("toolsUnlocked", fl).GetValue(m));
+                Assert.Contains("TOAST سُجّل الخروج من الأدوات تلقائياً لعدم الاستخدام", said);
+                idle.Stop();
+                typeof(MainForm).GetProperty("Instance").SetValue(null, null);
+            }
             F<Field>(t, "idle").Num.Value = 5;
         }
     
