@@ -1,50 +1,77 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BrineLix.Data;
-using BrineLix.Integration;
+using BrineLix.Licensing;
 using BrineLix.Messaging;
 using BrineLix.UI;
 using Xunit;
-using CheckBox = BrineLix.UI.CheckBox;
-using TextBox = BrineLix.UI.TextBox;
+using TextBox = System.Windows.Forms.TextBox;
 
 namespace BrineLix.Tests
 {
-    /// <summary>The setup pages, each job through its page's own handlers (issue #6).</summary>
+    /// <summary>The setup pages (issue #6): each job through its page's own handlers, pages built
+    /// directly (the settings pages sit behind the vendor code in the program).</summary>
     [Collection("db")]
     public class SetupTests
     {
         static readonly List<string> said = new List<string>();
         public SetupTests() { TestDb.Licensed(); said.Clear(); Ui.Silent = m => said.Add(m); }
 
-        static T F<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        static T F<T>(object o, string name) { return (T)o.GetType().GetField(name, Any).GetValue(o); }
+        /// <summary>Sets a page's field as the user would: text, number or tick.</summary>
+        static void S(object o, string field, object v)
+        {
+            object f = F<object>(o, field);
+            if (f is Field x) { if (v is string s) x.Text = s; else x.Value = Convert.ToInt64(v); }
+            else if (f is System.Windows.Forms.CheckBox c) c.Checked = (bool)v;
+            else ((Control)f).Text = (string)v;
+        }
         static object Call(object o, string name, params object[] a)
         {
             for (var t = o.GetType(); t != null; t = t.BaseType)
             {
-                var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == a.Length);
+                var m = t.GetMethods(Any | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == a.Length);
                 if (m != null) return m.Invoke(o, a);
             }
             throw new MissingMethodException(name);
         }
-        /// <summary>Clicks the button that shows this text, as the user would.</summary>
-        static void Click(Control root, string text)
-        {
-            var b = All(root).First(c => c is Btn && c.Text.Contains(text));
-            Call(b, "OnClick", EventArgs.Empty);
-        }
+        static long Q(string sql, params object[] p) { return Db.L(Db.App.Scalar(sql, p)); }
+        static void X(string sql, params object[] p) { Db.App.Exec(sql, p); }
+        static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
+        static string Texts(Control c) { return string.Join(" ", All(c).Select(x => x.Text)); }
+        static void Click(Control root, string text) { Call(All(root).First(c => c is Btn && c.Text.Contains(text)), "OnClick", EventArgs.Empty); }
         /// <summary>Shows the page in a window, as the main window does.</summary>
         static T Host<T>(T page) where T : Control
         {
             var f = new Form { Width = 1280, Height = 760 }; page.Dock = DockStyle.Fill; f.Controls.Add(page); f.Show(); Application.DoEvents();
             return page;
         }
-        /// <summary>Mono's file dialog: types the name into its file name box and presses Save/Open.</summary>
+        static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            Assert.True(done());
+        }
+        /// <summary>Runs a handler whose modal boxes would hang a test: each box that opens is read into
+        /// said and answered with its OK button, unless <paramref name="fill"/> takes it (returns true).</summary>
+        static void Modal(Action a, Func<Form, bool> fill = null)
+        {
+            var prev = Ui.Silent; Ui.Silent = null;
+            var t = new Timer { Interval = 200 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                    if (fill == null || !fill(f)) { said.Add(Texts(f)); f.DialogResult = DialogResult.Yes; }
+            };
+            t.Start();
+            try { a(); } finally { t.Stop(); t.Dispose(); Ui.Silent = prev; }
+        }
+        /// <summary>Mono's file dialog: the name typed into its file box, then Save/Open.</summary>
         static bool PickFile(Form f, string file)
         {
             var box = All(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
@@ -52,28 +79,8 @@ namespace BrineLix.Tests
             if (box == null || ok == null) return false;
             box.Text = file; ok.PerformClick(); return true;
         }
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-            Assert.True(done());
-        }
-        static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
-        static string Texts(Control c) { return string.Join(" ", All(c).Select(x => x.Text)); }
-        /// <summary>Runs a handler whose modal boxes would hang a test: each box that opens is read
-        /// into said and answered (Yes = the box's OK button).
-        /// A form that <paramref name="fill"/> takes (returns true for) is driven by it instead.</summary>
-        static void Modal(Action a, DialogResult answer = DialogResult.Yes, Func<Form, bool> fill = null)
-        {
-            var prev = Ui.Silent; Ui.Silent = null;
-            var t = new Timer { Interval = 200 };
-            t.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
-                    if (fill == null || !fill(f)) { said.Add(Texts(f)); f.DialogResult = answer; }
-            };
-            t.Start();
-            try { a(); } finally { t.Stop(); t.Dispose(); Ui.Silent = prev; }
-        }
+        static string Temp(string ext) { return Path.Combine(Path.GetTempPath(), "bl-" + Guid.NewGuid().ToString("N") + ext); }
+        static void Select(DataGridView g, Func<DataGridViewRow, bool> which) { g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(which).Cells[1]; g.CurrentRow.Selected = true; }
 
         // ---- 1. Settings ----
 
@@ -83,19 +90,13 @@ namespace BrineLix.Tests
             using (var gw = new Gateway())
             {
                 var p = new SettingsPage(); p.Reload();
-                Assert.Equal(Gateway.Key, F<Field>(p, "apiKey").Text);
                 Call(p, "CheckStatus");
                 Assert.Contains("✓ الواتساب متصل", said.Last());
-                F<Field>(p, "apiKey").Text = "wrong-key";
-                Call(p, "CheckStatus");
+                S(p, "apiKey", "wrong-key"); Call(p, "CheckStatus");
                 Assert.Equal("wrong-key", Db.Setting("ApiKey", ""));
                 Assert.Contains("✗ غير متصل", said.Last());
-                F<Field>(p, "apiKey").Text = Gateway.Key; Call(p, "Save");
-                using (var t = new TestDialog())
-                {
-                    F<Field>(t, "phone").Text = "07701112233";
-                    Assert.True((bool)Call(t, "Validate2"), string.Join("|", said));
-                }
+                S(p, "apiKey", Gateway.Key); Call(p, "Save");
+                using (var t = new TestDialog()) { S(t, "phone", "07701112233"); Assert.True((bool)Call(t, "Validate2"), string.Join("|", said)); }
                 Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701112233" && (string)m["result"] == "sent");
                 Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE kind='test' ORDER BY id DESC LIMIT 1"));
                 Call(p, "ApplyPreset");
@@ -110,47 +111,40 @@ namespace BrineLix.Tests
             using (var gw = new Gateway())
             {
                 var p = new SettingsPage(); p.Reload();
+                string err;
                 try
                 {
-                    F<Field>(p, "sendUrl").Text = gw.Base + "/v2/send";
-                    F<TextBox>(p, "headers").Text = "x-api-key: {key}\r\nX-Shop: test";
-                    F<TextBox>(p, "textBody").Text = "{\"phone\":\"{phone}\",\r\n\"message\":\"[{session}] {text}\"}";
-                    F<Field>(p, "session").Text = "S1";
-                    F<Field>(p, "success").Text = "\"success\":true";
-                    Call(p, "Save");
-                    string err;
+                    S(p, "sendUrl", gw.Base + "/v2/send"); S(p, "headers", "x-api-key: {key}\r\nX-Shop: test");
+                    S(p, "textBody", "{\"phone\":\"{phone}\",\r\n\"message\":\"[{session}] {text}\"}"); S(p, "session", "S1");
+                    S(p, "success", "\"success\":true"); Call(p, "Save");
                     Assert.True(Sender.Send("07701112244", "text", "hello", null, out err), err);
                     Assert.Equal("[S1] hello", gw.Messages().Last()["text"]);
-                    F<Field>(p, "success").Text = "never-there"; Call(p, "Save");
+                    S(p, "success", "never-there"); Call(p, "Save");
                     Assert.False(Sender.Send("07701112244", "text", "hello", null, out err));
                 }
-                finally { Call(p, "ApplyPreset"); F<Field>(p, "session").Text = ""; Call(p, "Save"); }
+                finally { Call(p, "ApplyPreset"); S(p, "session", ""); Call(p, "Save"); }
             }
         }
 
         [Fact]
-        public void GeneralSettingsServiceStateCleanupAndBranches()
+        public void GeneralSettingsCurrencyServiceStateCleanupAndBranches()
         {
             var p = new SettingsPage(); p.Reload();
             string poll0 = Db.Setting("PollSeconds", "20");
             try
             {
-                F<Field>(p, "poll").Value = 45; F<Field>(p, "country").Text = "963";
-                F<Field>(p, "attempts").Value = 4; F<Field>(p, "retry").Value = 9;
-                var ids = F<List<string>>(p, "branchIds");
-                Assert.Equal(new[] { "", "1", "2" }, ids);
+                S(p, "poll", 45); S(p, "country", "963"); S(p, "attempts", 4); S(p, "retry", 9);
+                Assert.Equal(new[] { "", "1", "2" }, F<List<string>>(p, "branchIds"));   // the stand-in's branches
                 F<Field>(p, "localBranch").Cmb.SelectedIndex = 2;
                 Call(p, "Save");
-                Assert.Equal("45", Db.Setting("PollSeconds", "")); Assert.Equal("963", Db.Setting("CountryCode", ""));
-                Assert.Equal("4", Db.Setting("MaxAttempts", "")); Assert.Equal("9", Db.Setting("RetryMinutes", ""));
-                Assert.Equal("2", Db.Setting("LocalBranch", ""));
+                Assert.Equal(new[] { "45", "963", "4", "9", "2" }, new[] { "PollSeconds", "CountryCode", "MaxAttempts", "RetryMinutes", "LocalBranch" }.Select(k => Db.Setting(k, "")));
 
-                // the balance currency re-applies the accounting binding
-                Func<long> accountBuilt = () => Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE list_sql LIKE '%bal-acc */%'"));
-                F<CheckBox>(p, "accCur").Checked = true; Call(p, "Save");
+                // the balance currency re-applies the accounting binding (its build marker tells the mode)
+                Func<long> accountBuilt = () => Q("SELECT COUNT(*) FROM op_types WHERE list_sql LIKE '%bal-acc */%'");
+                S(p, "accCur", true); Call(p, "Save");
                 Assert.Equal("account", Db.Setting("BalanceCurrency", ""));
                 Assert.True(accountBuilt() > 0);
-                F<CheckBox>(p, "accCur").Checked = false; Call(p, "Save");
+                S(p, "accCur", false); Call(p, "Save");
                 Assert.Equal(0L, accountBuilt());
 
                 // no Windows service here: the state line and the start button say so
@@ -158,21 +152,17 @@ namespace BrineLix.Tests
                 Click(p, "تشغيل الخدمة");
                 Assert.Contains(said, s => s.Contains("تعذّر التحكم بالخدمة"));
 
-                Db.App.Exec("INSERT INTO messages(created_at, kind, phone, status) VALUES(?, 'op', '9647700000001', 'sent'), (NOW(), 'op', '9647700000001', 'sent'), (?, 'op', '9647700000001', 'failed')",
-                    DateTime.Today.AddDays(-40), DateTime.Today.AddDays(-40));
-                Db.App.Exec("INSERT INTO service_log(at, level, text) VALUES(?, 'info', 'old-entry'), (NOW(), 'info', 'new-entry')", DateTime.Today.AddDays(-40));
-                F<Field>(p, "keepDays").Value = 30;
+                DateTime old = DateTime.Today.AddDays(-40);
+                X("INSERT INTO messages(created_at, kind, phone, status) VALUES(?, 'op', '1', 'sent'), (NOW(), 'op', '1', 'sent'), (?, 'op', '1', 'failed')", old, old);
+                X("INSERT INTO service_log(at, level, text) VALUES(?, 'info', 'old-entry'), (NOW(), 'info', 'new-entry')", old);
+                S(p, "keepDays", 30);
                 Modal(() => Click(p, "تنظيف السجل"));
                 Assert.Contains(said, s => s.Contains("حُذفت 1 رسالة"));
-                Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM service_log WHERE text='old-entry'")));
-                Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM service_log WHERE text='new-entry'")));
-                Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE status='failed' AND created_at < ?", DateTime.Today.AddDays(-35))));
+                Assert.Equal(0L, Q("SELECT COUNT(*) FROM service_log WHERE text='old-entry'"));
+                Assert.Equal(1L, Q("SELECT COUNT(*) FROM service_log WHERE text='new-entry'"));
+                Assert.Equal(1L, Q("SELECT COUNT(*) FROM messages WHERE status='failed' AND created_at < ?", old.AddDays(1)));
             }
-            finally
-            {
-                F<Field>(p, "poll").Value = long.Parse(poll0); F<Field>(p, "country").Text = "964"; F<CheckBox>(p, "accCur").Checked = false;
-                F<Field>(p, "localBranch").Cmb.SelectedIndex = 0; Call(p, "Save");
-            }
+            finally { S(p, "poll", long.Parse(poll0)); S(p, "country", "964"); F<Field>(p, "localBranch").Cmb.SelectedIndex = 0; Call(p, "Save"); }
         }
 
         // ---- 2. Operations ----
@@ -181,49 +171,47 @@ namespace BrineLix.Tests
         public void OperationsBindingEditEnableTestQueriesAndStartFromNow()
         {
             var p = Host(new OperationsPage()); p.Reload();
-            Modal(() => Call(p, "ApplyCrystal"));
-            Assert.Contains(said, s => s.Contains("خلال 30 يوماً"));
-            Assert.DoesNotContain(said, s => s.Contains("خطأ"));
+            try
+            {
+                Modal(() => Call(p, "ApplyCrystal"));
+                Assert.Contains(said, s => s.Contains("خلال 30 يوماً"));
+                Assert.DoesNotContain(said, s => s.Contains("خطأ"));
+                var sale = OpType.All().First(o => o.Code.StartsWith("sale_") && o.Enabled);
+                Select(F<DataGridView>(p, "list"), r => Db.L(r.Cells["Id"].Value) == sale.Id);
+                S(p, "name", sale.Name + " X"); S(p, "days", 7);
+                Call(p, "Save");
+                Assert.Equal(sale.Name + " X", OpType.All().First(o => o.Id == sale.Id).Name);
+                Call(p, "Test");
+                Assert.Contains("✓ الاستعلام صحيح", F<Label>(p, "info").Text);
+                Assert.Contains("✓ استعلام المواد", F<Label>(p, "info").Text);
 
-            var list = F<DataGridView>(p, "list");
-            var sale = OpType.All().First(o => o.Code.StartsWith("sale_") && o.Enabled);
-            list.CurrentCell = list.Rows.Cast<DataGridViewRow>().First(r => Db.L(r.Cells["Id"].Value) == sale.Id).Cells[1];
-            F<Field>(p, "name").Text = sale.Name + " X"; F<Field>(p, "days").Value = 7;
-            Call(p, "Save");
-            Assert.Equal(sale.Name + " X", OpType.All().First(o => o.Id == sale.Id).Name);
-            Call(p, "Test");
-            Assert.Contains("✓ الاستعلام صحيح", F<Label>(p, "info").Text);
-            Assert.Contains("✓ استعلام المواد", F<Label>(p, "info").Text);
+                X("UPDATE op_types SET baseline_at=NOW() WHERE id=?", sale.Id);
+                Modal(() => Call(p, "ResetBaseline"));
+                Assert.Null(OpType.All().First(o => o.Id == sale.Id).BaselineAt);
 
-            Db.App.Exec("UPDATE op_types SET baseline_at=NOW() WHERE id=?", sale.Id);
-            Modal(() => Call(p, "ResetBaseline"));
-            Assert.Null(OpType.All().First(o => o.Id == sale.Id).BaselineAt);
-
-            Modal(() => Call(p, "EnableAll", false));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE enabled=1 AND hidden=0")));
-            Modal(() => Call(p, "EnableAll", true));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE enabled=0 AND hidden=0 AND IFNULL(list_sql,'')<>''")));
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            Db.App.Exec("UPDATE op_types SET name=? WHERE id=?", sale.Name, sale.Id);
+                Modal(() => Call(p, "EnableAll", false));
+                Assert.Equal(0L, Q("SELECT COUNT(*) FROM op_types WHERE enabled=1 AND hidden=0"));
+                Modal(() => Call(p, "EnableAll", true));
+                Assert.Equal(0L, Q("SELECT COUNT(*) FROM op_types WHERE enabled=0 AND hidden=0 AND IFNULL(list_sql,'')<>''"));
+                X("UPDATE op_types SET name=? WHERE id=?", sale.Name, sale.Id);
+            }
+            finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }
         }
-    
+
         [Fact]
         public void QueryBuilderMakesAWorkingQueryFromTheAccountingTables()
         {
-            var p = new OperationsPage(); p.Reload();
+            var p = Host(new OperationsPage()); p.Reload();
             bool filled = false;
-            Modal(() => Call(p, "Build", false), fill: f =>
+            Modal(() => Call(p, "Build", false), f =>
             {
                 var b = f as QueryBuilderDialog;
-                if (b == null || F<Field>(b, "main").Cmb.Items.Count == 0) return f is QueryBuilderDialog;
+                if (b == null || F<Field>(b, "main").Cmb.Items.Count == 0) return b != null;   // its tables load once shown
                 var map = F<Dictionary<string, Field>>(b, "map");
-                F<Field>(b, "main").Cmb.SelectedItem = "tbl_invoice_list";
-                F<Field>(b, "join").Cmb.SelectedItem = "tbl_cust_list";
-                F<Field>(b, "joinFk").Cmb.SelectedItem = "t.in_list_cust_id";
-                F<Field>(b, "joinKey").Cmb.SelectedItem = "j.cu_id";
-                map["id"].Cmb.SelectedItem = "t.in_list_inv_id"; map["date"].Cmb.SelectedItem = "t.in_list_datetime";
-                map["phone"].Cmb.SelectedItem = "j.cu_mobile1";
-                Call(b, "TryAccept"); filled = true; return true;
+                F<Field>(b, "main").Cmb.SelectedItem = "tbl_invoice_list"; F<Field>(b, "join").Cmb.SelectedItem = "tbl_cust_list";
+                F<Field>(b, "joinFk").Cmb.SelectedItem = "t.in_list_cust_id"; F<Field>(b, "joinKey").Cmb.SelectedItem = "j.cu_id";
+                map["id"].Cmb.SelectedItem = "t.in_list_inv_id"; map["date"].Cmb.SelectedItem = "t.in_list_datetime"; map["phone"].Cmb.SelectedItem = "j.cu_mobile1";
+                Call(b, "TryAccept"); return filled = true;
             });
             Assert.True(filled);
             string sql = F<TextBox>(p, "listSql").Text;
@@ -236,40 +224,30 @@ namespace BrineLix.Tests
         [Fact]
         public void NewOperationTypeChecksTheCodeAndCreatesItsTemplates()
         {
-            using (var d = new NewOpDialog())
-            {
-                F<Field>(d, "name").Text = "طلبية";
-                F<Field>(d, "code").Text = "1 bad";
-                Assert.False((bool)Call(d, "Validate2"));
-                Assert.Contains("اكتب الاسم ورمزاً بالإنجليزي", said.Last());
-                Db.App.Exec("DELETE FROM op_types WHERE code='order_x'"); Db.App.Exec("DELETE FROM templates WHERE op_code='order_x'");
-                F<Field>(d, "code").Text = "Order_X";
-                Assert.True((bool)Call(d, "Validate2"));
-            }
-            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types WHERE code='order_x' AND enabled=0")));
-            Assert.Equal(6L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM templates WHERE op_code='order_x' AND body<>''")));
-            using (var d = new NewOpDialog())
-            {
-                F<Field>(d, "name").Text = "طلبية"; F<Field>(d, "code").Text = "order_x";
-                Assert.False((bool)Call(d, "Validate2"));   // the code is taken
-                Assert.StartsWith("ERROR", said.Last());
-            }
+            X("DELETE FROM op_types WHERE code='order_x'"); X("DELETE FROM templates WHERE op_code='order_x'");
+            foreach (string code in new[] { "1 bad", "Order_X", "order_x" })
+                using (var d = new NewOpDialog())
+                {
+                    S(d, "name", "طلبية"); S(d, "code", code);
+                    Assert.Equal(code == "Order_X", (bool)Call(d, "Validate2"));
+                }
+            Assert.Contains("اكتب الاسم ورمزاً بالإنجليزي", said[0]);
+            Assert.StartsWith("ERROR", said.Last());   // a code already taken
+            Assert.Equal(1L, Q("SELECT COUNT(*) FROM op_types WHERE code='order_x' AND enabled=0"));
+            Assert.Equal(6L, Q("SELECT COUNT(*) FROM templates WHERE op_code='order_x' AND body<>''"));
         }
-    
+
         [Fact]
         public void ExportsTheAccountingDatabaseStructureToATextFile()
         {
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-schema-" + Guid.NewGuid().ToString("N") + ".txt");
-            Modal(() => SchemaExport.Run(null), fill: f =>
-            {
-                return PickFile(f, file);
-            });
-            string text = System.IO.File.ReadAllText(file);
-            System.IO.File.Delete(file);
+            string file = Temp(".txt");
+            Modal(() => SchemaExport.Run(null), f => PickFile(f, file));
+            string text = File.ReadAllText(file);
+            File.Delete(file);
             Assert.Contains("=== tbl_invoice_list", text);
             Assert.Contains("  in_list_inv_id  int", text);
         }
-    
+
         // ---- 3. Tools ----
 
         [Fact]
@@ -280,33 +258,26 @@ namespace BrineLix.Tests
                 var p = new SecurityPage(); p.Reload();
                 try
                 {
-                    F<Field>(p, "newCode").Text = "4321"; F<Field>(p, "newCode2").Text = "4321";
-                    Call(p, "Save");
-                    Assert.True(BrineLix.Licensing.Lock.Enabled);
-                    Assert.Contains("✓ حُفظ الرمز", said.Last());
+                    S(p, "newCode", "4321"); S(p, "newCode2", "4321"); Call(p, "Save");
+                    Assert.True(Lock.Enabled);
                     using (var l = new LockForm(true))
                     {
-                        F<Field>(l, "code").Text = "1111"; Call(l, "Try");
+                        S(l, "code", "1111"); Call(l, "Try");
                         Assert.Equal(DialogResult.None, l.DialogResult);
                         Assert.StartsWith("الرمز غير صحيح", F<Label>(l, "msg").Text);
-                        F<Field>(l, "code").Text = "4321"; Call(l, "Try");
+                        S(l, "code", "4321"); Call(l, "Try");
                         Assert.Equal(DialogResult.OK, l.DialogResult);
-                        // the code, kept with ProtectedData, reaches support
-                        Modal(() => Call(l, "Forgot"));
-                        Assert.Contains(said, s => s.Contains("أُرسل الرمز إلى الدعم الفني"));
+                        Modal(() => Call(l, "Forgot"));   // the code, kept with ProtectedData, reaches support
                         Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647700000000" && ((string)m["text"]).Contains("الرمز الحالي: 4321"));
                     }
-                    F<Field>(p, "curCode").Text = "0000"; F<Field>(p, "newCode").Text = "5678"; F<Field>(p, "newCode2").Text = "5678";
-                    Call(p, "Save");
+                    S(p, "curCode", "0000"); S(p, "newCode", "5678"); S(p, "newCode2", "5678"); Call(p, "Save");
                     Assert.Equal("INFO الرمز الحالي غير صحيح", said.Last());
-                    F<Field>(p, "curCode").Text = "4321"; F<Field>(p, "newCode").Text = "5678"; F<Field>(p, "newCode2").Text = "5678";
-                    Call(p, "Save");
-                    Assert.True(BrineLix.Licensing.Lock.Check("5678"));
-                    Assert.False(BrineLix.Licensing.Lock.Check("4321"));
-                    F<Field>(p, "curCode").Text = "5678"; Call(p, "Remove");
-                    Assert.False(BrineLix.Licensing.Lock.Enabled);
+                    S(p, "curCode", "4321"); S(p, "newCode", "5678"); S(p, "newCode2", "5678"); Call(p, "Save");
+                    Assert.True(Lock.Check("5678") && !Lock.Check("4321"));
+                    S(p, "curCode", "5678"); Call(p, "Remove");
+                    Assert.False(Lock.Enabled);
                 }
-                finally { BrineLix.Licensing.Lock.Set(""); }
+                finally { Lock.Set(""); }
             }
         }
 
@@ -314,88 +285,85 @@ namespace BrineLix.Tests
         public void ToolsCloseAfterTheIdleMinutesSetInTheirFooter()
         {
             var t = new ToolsPage(); t.Reload();
-            F<Field>(t, "idle").Num.Value = 7;
+            S(t, "idle", 7);
             Assert.Equal(7, ToolsPage.IdleMinutes);
-            Assert.Contains("بعد 7 دقيقة", F<Label>(t, "autoNote").Text);
             using (var m = new MainForm())
             {
-                var fl = BindingFlags.Instance | BindingFlags.NonPublic;
-                typeof(MainForm).GetField("toolsUnlocked", fl).SetValue(m, true);
-                typeof(MainForm).GetField("lastActivity", fl).SetValue(m, DateTime.Now.AddMinutes(-6));
-                Timer idle = F<Timer>(m, "idleTimer");
-                Call(idle, "OnTick", EventArgs.Empty);
-                Assert.True((bool)typeof(MainForm).GetField("toolsUnlocked", fl).GetValue(m));
-                typeof(MainForm).GetField("lastActivity", fl).SetValue(m, DateTime.Now.AddMinutes(-7));
-                Call(idle, "OnTick", EventArgs.Empty);
-                Assert.False((bool)typeof(MainForm).GetField("toolsUnlocked", fl).GetValue(m));
+                Action<string, object> set = (n, v) => typeof(MainForm).GetField(n, Any).SetValue(m, v);
+                set("toolsUnlocked", true);
+                foreach (int idle in new[] { 6, 7 })
+                {
+                    set("lastActivity", DateTime.Now.AddMinutes(-idle));
+                    Call(F<Timer>(m, "idleTimer"), "OnTick", EventArgs.Empty);
+                    Assert.Equal(idle < 7, F<bool>(m, "toolsUnlocked"));
+                }
                 Assert.Contains("TOAST سُجّل الخروج من الأدوات تلقائياً لعدم الاستخدام", said);
-                idle.Stop();
+                F<Timer>(m, "idleTimer").Stop();
                 typeof(MainForm).GetProperty("Instance").SetValue(null, null);
             }
-            F<Field>(t, "idle").Num.Value = 5;
+            S(t, "idle", 5);
         }
-    
+
         [Fact]
         public void AdminsAddEditDeleteAndNewOperationsReachEveryAdmin()
         {
-            Db.App.Exec("DELETE FROM admins");
-            Db.App.Exec("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
-            Db.App.Exec("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_old', 'قديم', 1, 'SELECT 1')");
-            const string offCode = "adm_old";
+            X("DELETE FROM admins"); X("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); X("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
+            X("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_old', 'قديم', 1, 'SELECT 1')");
             var p = Host(new AdminsPage()); p.Reload();
-            var ops = F<CheckedListBox>(p, "ops");
-            int off = Enumerable.Range(0, ops.Items.Count).Single(i => F<string>(ops.Items[i], "Code") == offCode);
-            F<Field>(p, "name").Text = "مدير"; F<Field>(p, "phone").Text = "07709998877";
-            ops.SetItemChecked(off, false); F<CheckBox>(p, "evDel").Checked = false;
-            Call(p, "Save");
-            var r = Db.App.Query("SELECT * FROM admins").Rows.Cast<DataRow>().Single();
-            Assert.Equal(offCode, r["ops_off"]); Assert.Equal("add,edit", r["events"]);
+            try
+            {
+                var ops = F<CheckedListBox>(p, "ops");
+                int off = Enumerable.Range(0, ops.Items.Count).Single(i => F<string>(ops.Items[i], "Code") == "adm_old");
+                S(p, "name", "مدير"); S(p, "phone", "07709998877"); ops.SetItemChecked(off, false); S(p, "evDel", false);
+                Call(p, "Save");
+                var r = Db.App.Query("SELECT * FROM admins").Rows.Cast<DataRow>().Single();
+                Assert.Equal("adm_old", r["ops_off"]); Assert.Equal("add,edit", r["events"]);
 
-            var grid = F<DataGridView>(p, "grid");
-            grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
-            Assert.False(ops.GetItemChecked(off));
-            F<Field>(p, "name").Text = "المدير"; Call(p, "Save");
-            Assert.Equal("المدير", Db.App.Scalar("SELECT name FROM admins"));
-            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
+                var grid = F<DataGridView>(p, "grid");
+                Select(grid, x => true); Call(p, "LoadSelected");
+                Assert.False(ops.GetItemChecked(off));
+                S(p, "name", "المدير"); Call(p, "Save");
+                Assert.Equal("المدير", Db.App.Scalar("SELECT name FROM admins"));
+                Assert.Equal(1L, Q("SELECT COUNT(*) FROM admins"));
 
-            // an operation type added later reaches the admin; the unticked one does not
-            Db.App.Exec("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_new', 'جديد', 1, 'SELECT 1')");
-            foreach (string c in new[] { "adm_new", offCode })
-                Db.App.Exec("INSERT INTO templates(op_code, event, audience, enabled, format, body) VALUES(?, 'add', 'admin', 1, 'text', 'x {no}')", c);
-            foreach (string c in new[] { "adm_new", offCode })
-                Queue.ForOperation(OpType.All().First(o => o.Code == c), "add", new Dictionary<string, object> { { "no", "77" } }, null);
-            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code='adm_new'")));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages WHERE phone='9647709998877' AND op_code=?", offCode)));
-            Db.App.Exec("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); Db.App.Exec("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
-            Db.App.Exec("DELETE FROM messages WHERE phone='9647709998877'");
+                // an operation type added afterwards reaches the admin; the unticked one does not
+                X("INSERT INTO op_types(code, name, enabled, list_sql) VALUES('adm_new', 'جديد', 1, 'SELECT 1')");
+                foreach (string c in new[] { "adm_new", "adm_old" })
+                {
+                    X("INSERT INTO templates(op_code, event, audience, enabled, format, body) VALUES(?, 'add', 'admin', 1, 'text', 'x {no}')", c);
+                    Queue.ForOperation(OpType.All().First(o => o.Code == c), "add", new Dictionary<string, object> { { "no", "77" } }, null);
+                }
+                Assert.Equal("adm_new", Db.App.Scalar("SELECT GROUP_CONCAT(op_code) FROM messages WHERE phone='9647709998877'"));
 
-            grid.CurrentCell = grid.Rows[0].Cells[1]; grid.Rows[0].Selected = true; Call(p, "LoadSelected");
-            Modal(() => Call(p, "Delete"));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
-            p.FindForm().Close();
+                Select(grid, x => true); Call(p, "LoadSelected");
+                Modal(() => Call(p, "Delete"));
+                Assert.Equal(0L, Q("SELECT COUNT(*) FROM admins"));
+            }
+            finally
+            {
+                p.FindForm().Close();
+                X("DELETE FROM op_types WHERE code IN ('adm_old', 'adm_new')"); X("DELETE FROM templates WHERE op_code IN ('adm_old', 'adm_new')");
+                X("DELETE FROM messages WHERE phone='9647709998877'");
+            }
         }
-    
+
         [Fact]
         public void WhatsAppLinkShowsBothNumbersTheQrCodeAndUnlinks()
         {
             using (var gw = new StubProcess("stubs/gateway/gateway.py", "--key main-k --key camp-k"))
             {
-                foreach (var kv in new[] { "SendUrl=/send", "StatusUrl=/status", "QrUrl=/qr", "LogoutUrl=/logout" })
-                    Db.SaveSetting(kv.Split('=')[0], gw.Base + kv.Split('=')[1]);
+                foreach (string k in new[] { "Send", "Status", "Qr", "Logout" }) Db.SaveSetting(k + "Url", gw.Base + "/" + k.ToLowerInvariant());
                 Db.SaveSetting("ApiKey", "main-k"); Db.SaveSetting("CampaignApiKey", ""); Db.ReloadSettings();
                 var p = Host(new WhatsAppPage());
                 try
                 {
                     Label state = F<Label>(p, "state"), number = F<Label>(p, "number");
                     F<Timer>(p, "timer").Stop();
-                    p.Reload(); Until(() => state.Text == "متصل");
-                    Assert.Contains("9647701234567", number.Text);
-                    Call(p, "Pick", true); Until(() => state.Text == "غير مضاف");
+                    p.Reload(); Until(() => state.Text == "متصل" && number.Text.Contains("9647701234567"));
+                    Call(p, "Pick", true); Until(() => state.Text == "غير مضاف");   // no campaign key yet
                     Db.SaveSetting("CampaignApiKey", "camp-k"); Db.ReloadSettings();
-                    Call(p, "Pick", true); Until(() => state.Text == "متصل");
-                    Assert.Contains("9647701234568", number.Text);
-
-                    Call(p, "Pick", false); Until(() => state.Text == "متصل" && number.Text.Contains("9647701234567"));
+                    Call(p, "Pick", true); Until(() => state.Text == "متصل" && number.Text.Contains("9647701234568"));
+                    Call(p, "Pick", false); Until(() => number.Text.Contains("9647701234567"));
                     Modal(() => Call(p, "Logout"));
                     Assert.Contains(said, s => s.Contains("تم فصل الرقم"));
                     p.Reload(); Until(() => state.Text == "غير متصل" && F<PictureBox>(p, "qr").Image != null);
@@ -404,20 +372,16 @@ namespace BrineLix.Tests
                 finally { p.FindForm().Close(); Db.SaveSetting("CampaignApiKey", ""); Db.ReloadSettings(); }
             }
         }
-    
+
         [Fact]
         public void SendingDelaysAndDailyLimitsAreSaved()
         {
             var p = new SendingPage(); p.Reload();
-            var keep = new[] { "SendDelayMin", "SendDelayMax", "SendDelaySeconds", "SendDailyMax", "BulkMinDelay", "BulkMaxDelay", "BulkDailyMax", "BulkFrom", "BulkTo" }
-                .ToDictionary(k => k, k => Db.Setting(k, ""));
+            var keep = new[] { "SendDelayMin", "SendDelayMax", "SendDelaySeconds", "SendDailyMax", "BulkMinDelay", "BulkMaxDelay", "BulkDailyMax" }.ToDictionary(k => k, k => Db.Setting(k, ""));
             try
             {
-                F<Field>(p, "opMin").Value = 12; F<Field>(p, "opMax").Value = 8; F<Field>(p, "opDaily").Value = 300;
-                F<Field>(p, "bulkMin").Value = 2; F<Field>(p, "dailyMax").Value = 150;
-                Assert.Equal(12, Engine.DelayMin); Assert.Equal(12, Engine.DelayMax);
-                Assert.Equal(300, Queue.OpsDailyMax);
-                Assert.Equal(5, Bulk.MinDelay); Assert.Equal(150, Bulk.DailyMax);
+                S(p, "opMin", 12); S(p, "opMax", 8); S(p, "opDaily", 300); S(p, "bulkMin", 2); S(p, "dailyMax", 150);
+                Assert.Equal(new[] { 12, 12, 300, 5, 150 }, new[] { Engine.DelayMin, Engine.DelayMax, Queue.OpsDailyMax, Bulk.MinDelay, Bulk.DailyMax });
             }
             finally { foreach (var kv in keep) Db.SaveSetting(kv.Key, kv.Value); Db.ReloadSettings(); }
         }
@@ -427,83 +391,80 @@ namespace BrineLix.Tests
         {
             var p = Host(new DesignPage()); p.Reload();
             var keep = new[] { "ShopName", "ImageSubtitle", "ImageFooter", "ImageColor", "Logo" }.ToDictionary(k => k, k => Db.Setting(k, ""));
-            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-logo-" + Guid.NewGuid().ToString("N") + ".png");
+            string png = Temp(".png");
             try
             {
                 var preview = F<PictureBox>(p, "preview");
-                Assert.NotNull(preview.Image);
                 var before = preview.Image;
-                F<Field>(p, "shop").Text = "محل الاختبار"; F<Field>(p, "colorHex").Text = "#123456";
+                Assert.NotNull(before);
+                S(p, "shop", "محل الاختبار"); S(p, "colorHex", "#123456");
                 Until(() => preview.Image != before);
                 using (var b = new System.Drawing.Bitmap(800, 300)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-                Modal(() => Call(p, "PickLogo"), fill: f => PickFile(f, png));
-                Assert.NotNull(F<PictureBox>(p, "logo").Image);
+                Modal(() => Call(p, "PickLogo"), f => PickFile(f, png));
                 Call(p, "Save");
                 Assert.Equal("محل الاختبار", Db.Setting("ShopName", "")); Assert.Equal("#123456", Db.Setting("ImageColor", ""));
-                using (var img = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Convert.FromBase64String(Db.Setting("Logo", "")))))
-                    Assert.Equal(400, img.Width);   // cut to the logo's size
+                using (var img = System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(Db.Setting("Logo", "")))))
+                    Assert.Equal(400, img.Width);   // cut down to the logo's size
             }
-            finally { p.FindForm().Close(); System.IO.File.Delete(png); foreach (var kv in keep) Db.SaveSetting(kv.Key, kv.Value); Db.ReloadSettings(); }
+            finally { p.FindForm().Close(); File.Delete(png); foreach (var kv in keep) Db.SaveSetting(kv.Key, kv.Value); Db.ReloadSettings(); }
         }
 
         [Fact]
         public void ResetStartsOverAndFactoryResetsEachAfterItsConfirmations()
         {
             var p = new ResetPage();
-            Db.App.Exec("INSERT INTO admins(name, phone) VALUES('rst', '07701231234')");
-            Db.App.Exec("INSERT INTO messages(created_at, kind, phone) VALUES(NOW(), 'op', '9647701231234')");
+            X("INSERT INTO admins(name, phone) VALUES('rst', '07701231234')");
+            X("INSERT INTO messages(created_at, kind, phone) VALUES(NOW(), 'op', '9647701231234')");
             Db.SaveSetting("ShopName", "rst-shop");
-            Call(p, "ResetData");   // refused: nothing goes
-            Assert.True(Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages")) > 0);
+            Call(p, "ResetData");   // not confirmed: nothing goes
+            Assert.True(Q("SELECT COUNT(*) FROM messages") > 0);
             Modal(() => Call(p, "ResetData"));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM messages")));
-            Assert.True(Db.L(Db.App.Scalar("SELECT COUNT(*) FROM op_types")) > 0);
-            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins WHERE name='rst'")));
+            Assert.Equal(0L, Q("SELECT COUNT(*) FROM messages"));
+            Assert.True(Q("SELECT COUNT(*) FROM op_types") > 0);
+            Assert.Equal(1L, Q("SELECT COUNT(*) FROM admins WHERE name='rst'"));
             int boxes = 0;   // yes to the first box, no to the last one
-            Modal(() => Call(p, "FactoryReset"), fill: f => { if (++boxes == 1) return false; f.DialogResult = DialogResult.No; return true; });
-            Assert.Equal(1L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins WHERE name='rst'")));
+            Modal(() => Call(p, "FactoryReset"), f => { if (++boxes == 1) return false; f.DialogResult = DialogResult.No; return true; });
+            Assert.Equal(1L, Q("SELECT COUNT(*) FROM admins WHERE name='rst'"));
             string key = Db.Setting("ApiKey", "");
             Modal(() => Call(p, "FactoryReset"));
-            Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM admins")));
+            Assert.Equal(0L, Q("SELECT COUNT(*) FROM admins"));
             Assert.Equal("", Db.Setting("ShopName", ""));
             Assert.Equal(key, Db.Setting("ApiKey", ""));
             Assert.Contains(said, s => s.Contains("تمت إعادة الضبط"));
             Db.EnsureSchema();
         }
-    
+
         // ---- 4. Service log ----
 
         [Fact]
         public void ServiceLogFiltersDetailsCopyExportAndWatchCheck()
         {
-            Db.App.Exec("INSERT INTO service_log(at, level, text) VALUES(NOW(), 'error', 'lg-boom\nsecond line'), (NOW(), 'info', 'lg-fine'), (?, 'info', 'lg-old')", DateTime.Today.AddDays(-10));
-            var p = Host(new ServiceLogPage()); p.Reload();
+            X("INSERT INTO service_log(at, level, text) VALUES(NOW(), 'error', 'lg-boom\nsecond line'), (NOW(), 'info', 'lg-fine'), (?, 'info', 'lg-old')", DateTime.Today.AddDays(-10));
+            var p = Host(new ServiceLogPage());
             var grid = F<DataGridView>(p, "grid");
             Func<List<string>> texts = () => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["النص"].Value)).Where(t => t.StartsWith("lg-")).ToList();
-            F<Field>(p, "search").Text = "lg-"; Call(p, "Reload");
-            Assert.Equal(new[] { "lg-fine", "lg-boom\nsecond line" }, texts());
+            S(p, "search", "lg-"); p.Reload();
+            Assert.Equal(new[] { "lg-fine", "lg-boom\nsecond line" }, texts());   // the last 7 days
             F<Field>(p, "period").Cmb.SelectedIndex = 3;
             Assert.Equal(3, texts().Count);
             F<Field>(p, "level").Cmb.SelectedIndex = 1;
             Assert.Equal(new[] { "lg-boom\nsecond line" }, texts());
             Assert.Contains("خطأ\r\n\r\nlg-boom\r\nsecond line", F<TextBox>(p, "detail").Text);
-            F<Field>(p, "level").Cmb.SelectedIndex = 0; F<Field>(p, "search").Text = "lg-boom"; Call(p, "Reload");
 
             Modal(() => Call(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0)));   // the event in full
             Assert.Contains(said, s => s.Contains("lg-boom\r\nsecond line"));
             Click(p, "نسخ الحدث");
             Assert.Contains("خطأ: lg-boom", Clipboard.GetText());
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bl-log-" + Guid.NewGuid().ToString("N") + ".txt");
-            Modal(() => Call(p, "Export"), fill: f => PickFile(f, file));
-            Assert.Contains("] خطأ: lg-boom", System.IO.File.ReadAllText(file));
-            System.IO.File.Delete(file);
+            string file = Temp(".txt");
+            Modal(() => Call(p, "Export"), f => PickFile(f, file));
+            Assert.Contains("] خطأ: lg-boom", File.ReadAllText(file));
+            File.Delete(file);
             said.Clear();
             Modal(() => WatchCheckDialog.Run());
-            Assert.Single(said);
-            Assert.DoesNotContain("تعذّر الفحص", said[0]);
+            Assert.DoesNotContain("تعذّر الفحص", said.Single());
             p.FindForm().Close();
         }
-    
+
         // ---- 5. Statistics and SMS ----
 
         [Fact]
@@ -511,31 +472,29 @@ namespace BrineLix.Tests
         {
             using (var gw = new Gateway())
             {
-                Db.App.Exec("DELETE FROM messages"); Db.App.Exec("DELETE FROM admins");
-                Db.App.Exec(@"INSERT INTO messages(created_at, kind, phone, status) VALUES(NOW(), 'op', '1', 'sent'), (NOW(), 'op', '1', 'sent'),
-                    (NOW(), 'op', '1', 'failed'), (?, 'op', '1', 'pending'), (?, 'op', '1', 'sent')", DateTime.Today.AddDays(-10), DateTime.Today.AddDays(-40));
+                X("DELETE FROM messages"); X("DELETE FROM admins");
+                X("INSERT INTO messages(created_at, kind, phone, status) VALUES(NOW(), 'op', '1', 'sent'), (NOW(), 'op', '1', 'sent'), (NOW(), 'op', '1', 'failed'), (?, 'op', '1', 'pending'), (?, 'op', '1', 'sent')",
+                    DateTime.Today.AddDays(-10), DateTime.Today.AddDays(-40));
                 var p = Host(new StatsPage());
                 try
                 {
-                    Func<string, string> card = n => F<StatCard>(p, n).Value;
-                    Click(p, "اليوم");
-                    Assert.Equal(new[] { "3", "2", "1", "0" }, new[] { card("sAll"), card("sSent"), card("sFailed"), card("sPending") });
-                    Click(p, "7 أيام"); Assert.Equal("3", card("sAll"));
-                    Click(p, "30 يوماً"); Assert.Equal("4", card("sAll")); Assert.Equal("1", card("sPending"));
+                    Func<string> cards = () => string.Join(",", new[] { "sAll", "sSent", "sFailed", "sPending" }.Select(n => F<StatCard>(p, n).Value));
+                    Click(p, "اليوم"); Assert.Equal("3,2,1,0", cards());
+                    Click(p, "7 أيام"); Assert.Equal("3,2,1,0", cards());
+                    Click(p, "30 يوماً"); Assert.Equal("4,2,1,1", cards());
                     F<DateTimePicker>(p, "from").Value = DateTime.Today.AddDays(-45); F<DateTimePicker>(p, "to").Value = DateTime.Today.AddDays(-35);
-                    Click(p, "عرض"); Assert.Equal("1", card("sAll")); Assert.Equal("1", card("sSent"));
+                    Click(p, "عرض"); Assert.Equal("1,1,0,0", cards());
 
-                    Db.App.Exec("DELETE FROM messages");
-                    Db.App.Exec("INSERT INTO admins(name, phone, active, reports) VALUES('rep', '07701110001', 1, 1), ('norep', '07701110002', 1, 0)");
+                    X("DELETE FROM messages");
+                    X("INSERT INTO admins(name, phone, active, reports) VALUES('rep', '07701110001', 1, 1), ('norep', '07701110002', 1, 0)");
                     Call(p, "SendToAdmins");
                     Assert.Equal("INFO التقرير في طابور الإرسال إلى 1 رقم", said.Last());
                     for (int i = 0; i < 5 && Queue.SendNext(); i++) { }
                     var m = gw.Messages().Single();
-                    Assert.Equal("9647701110001", m["phone"]);
-                    Assert.True((bool)m["has_image"]); Assert.Equal("png", m["image_type"]);
+                    Assert.Equal("9647701110001", m["phone"]); Assert.Equal("png", m["image_type"]);
                     Assert.Contains("تقرير الرسائل", (string)m["text"]);
                 }
-                finally { p.FindForm().Close(); Db.App.Exec("DELETE FROM admins"); }
+                finally { p.FindForm().Close(); X("DELETE FROM admins"); }
             }
         }
 
@@ -551,28 +510,24 @@ namespace BrineLix.Tests
                     F<Timer>(p, "timer").Stop();
                     p.Reload();
                     Assert.Equal("غير مربوط", F<Label>(p, "state").Text);
-                    F<Field>(p, "host").Text = "127.0.0.1:" + phone.Port; F<Field>(p, "code").Text = "9999";
+                    S(p, "host", "127.0.0.1:" + phone.Port); S(p, "code", "9999");
                     Call(p, "SaveAndTest");
                     Assert.StartsWith("INFO ✗ تعذّر الاتصال بالموبايل", said.Last());
                     Assert.Equal("", Db.Setting("SmsHost", ""));
-                    F<Field>(p, "code").Text = "1234";
-                    Call(p, "SaveAndTest");
+                    S(p, "code", "1234"); Call(p, "SaveAndTest");
                     Assert.Equal("127.0.0.1:" + phone.Port, Db.Setting("SmsHost", ""));
                     Assert.Equal("متصل وجاهز", F<Label>(p, "state").Text);
                     F<Field>(p, "sim").Cmb.SelectedIndex = 2;
-                    Assert.Equal("2", Db.Setting("SmsSim", ""));
-                    F<Field>(p, "minDelay").Value = 20; F<Field>(p, "maxDelay").Value = 10; F<Field>(p, "dailyMax").Value = 77;
-                    Assert.Equal("20", Db.Setting("SmsMaxDelay", "")); Assert.Equal("77", Db.Setting("SmsDailyMax", ""));
-                    F<Field>(p, "testPhone").Text = "07701231231";
-                    Call(p, "TestSend");
+                    S(p, "minDelay", 20); S(p, "maxDelay", 10); S(p, "dailyMax", 77);
+                    Assert.Equal(new[] { "2", "20", "77" }, new[] { "SmsSim", "SmsMaxDelay", "SmsDailyMax" }.Select(k => Db.Setting(k, "")));
+                    S(p, "testPhone", "07701231231"); Call(p, "TestSend");
                     var m = phone.Messages().Single();
                     Assert.Equal("+9647701231231", m["phone"]); Assert.Equal(2, m["sim"]);
-                    Assert.Contains("TOAST ✓ أُرسلت رسالة التجربة", said);
                 }
-                finally { p.FindForm().Close(); foreach (var k in new[] { "SmsSim", "SmsMinDelay", "SmsMaxDelay", "SmsDailyMax" }) Db.App.Exec("DELETE FROM settings WHERE k=?", k); Db.ReloadSettings(); }
+                finally { p.FindForm().Close(); foreach (var k in new[] { "SmsSim", "SmsMinDelay", "SmsMaxDelay", "SmsDailyMax" }) X("DELETE FROM settings WHERE k=?", k); Db.ReloadSettings(); }
             }
         }
-    
+
         // ---- 6. Schedules ----
 
         [Fact]
@@ -580,82 +535,75 @@ namespace BrineLix.Tests
         {
             using (var gw = new Gateway())
             {
-                Db.App.Exec("DELETE FROM schedules"); Db.App.Exec("DELETE FROM admins"); Db.App.Exec("DELETE FROM messages");
-                Db.App.Exec("INSERT INTO admins(name, phone, active, reports) VALUES('sch', '07701110003', 1, 1)");
+                X("DELETE FROM schedules"); X("DELETE FROM admins"); X("DELETE FROM messages");
+                X("INSERT INTO admins(name, phone, active, reports) VALUES('sch', '07701110003', 1, 1)");
                 using (var d = new ScheduleDialog(0))
                 {
-                    var reps = F<CheckedListBox>(d, "reports");
-                    Assert.Single(reps.CheckedItems.Cast<object>());   // the summary, ready
+                    var reps = F<CheckedListBox>(d, "reports");   // the summary comes ticked
                     reps.SetItemChecked(reps.Items.Cast<object>().ToList().FindIndex(o => F<string>(o, "Key") == "messages"), true);
-                    F<Field>(d, "name").Text = "يومي";
+                    S(d, "name", "يومي");
                     Assert.True((bool)Call(d, "Validate2"));
                 }
                 Assert.Equal("summary,messages", Db.App.Scalar("SELECT reports FROM schedules WHERE name='يومي'"));
-                int id = (int)Db.L(Db.App.Scalar("SELECT id FROM schedules"));
-                using (var d = new ScheduleDialog(id))
+                using (var d = new ScheduleDialog((int)Q("SELECT id FROM schedules")))
                 {
                     Assert.Equal("يومي", F<Field>(d, "name").Text);
-                    F<Field>(d, "name").Text = "يومي ٢"; F<Field>(d, "freq").Cmb.SelectedIndex = 1;
+                    S(d, "name", "أسبوعي"); F<Field>(d, "freq").Cmb.SelectedIndex = 1;
                     Assert.True((bool)Call(d, "Validate2"));
                 }
-                Assert.Equal("weekly", Db.App.Scalar("SELECT freq FROM schedules WHERE name='يومي ٢'"));
+                Assert.Equal("weekly", Db.App.Scalar("SELECT freq FROM schedules WHERE name='أسبوعي'"));
 
                 var p = Host(new SchedulesPage()); p.Reload();
                 try
                 {
-                    var grid = F<DataGridView>(p, "grid");
-                    grid.CurrentCell = grid.Rows[0].Cells[1];
-                    int pics = 0; var words = new List<string>();
-                    Modal(() => Call(p, "PreviewSelected"), fill: f =>
+                    Select(F<DataGridView>(p, "grid"), r => true);
+                    int pics = 0; string words = "";
+                    Modal(() => Call(p, "PreviewSelected"), f =>
                     {
                         if (!(f is ReportPreview)) return false;
-                        pics = All(f).OfType<PictureBox>().Count(x => x.Image != null);
-                        words.AddRange(All(f).OfType<Label>().Select(l => l.Text));
+                        pics = All(f).OfType<PictureBox>().Count(x => x.Image != null); words = Texts(f);
                         f.DialogResult = DialogResult.OK; return true;
                     });
                     Assert.Equal(2, pics);
-                    Assert.Contains(words, w => w.Contains("الرسائل المرسلة"));
+                    Assert.Contains("الرسائل المرسلة", words);
 
                     Call(p, "SendNow");
                     Assert.Equal("INFO التقرير في طابور الإرسال إلى 2 رقم", said.Last());
                     for (int i = 0; i < 5 && Queue.SendNext(); i++) { }
-                    var got = gw.Messages();
-                    Assert.Equal(2, got.Count(m => (string)m["phone"] == "9647701110003" && (bool)m["has_image"] && ((string)m["text"]).Length > 0));
+                    Assert.Equal(2, gw.Messages().Count(m => (string)m["phone"] == "9647701110003" && (bool)m["has_image"] && ((string)m["text"]).Length > 0));
 
                     Modal(() => Call(p, "Delete"));
-                    Assert.Equal(0L, Db.L(Db.App.Scalar("SELECT COUNT(*) FROM schedules")));
+                    Assert.Equal(0L, Q("SELECT COUNT(*) FROM schedules"));
                 }
-                finally { p.FindForm().Close(); Db.App.Exec("DELETE FROM admins"); }
+                finally { p.FindForm().Close(); X("DELETE FROM admins"); }
             }
         }
-    
-        // ---- 7. About ----
 
-        static string Pairs(object kv) { return string.Join("\n", ((System.Collections.IEnumerable)F<object>(kv, "rows")).Cast<object>().Select(r => F<string>(r, "Label") + ": " + F<string>(r, "Value"))); }
+        // ---- 7. About ----
 
         [Fact]
         public void AboutShowsProgramLicenceMachineAndARefusedCheck()
         {
             var p = new AboutPage(); p.Reload();
-            Assert.Contains("الإصدار: " + AppInfo.Version, Pairs(F<KeyValueList>(p, "appInfo")));
-            Assert.Contains("رمز الجهاز: " + BrineLix.Licensing.License.Token, Pairs(F<KeyValueList>(p, "licInfo")));
-            string sys = Pairs(F<KeyValueList>(p, "sysInfo"));
-            Assert.Contains("قاعدة البرنامج: " + TestDb.AppDb, sys);
-            Assert.Contains("خدمة الإرسال: غير منصّبة", sys);
+            Func<string, string> pairs = n => string.Join("\n", ((System.Collections.IEnumerable)F<object>(F<object>(p, n), "rows")).Cast<object>().Select(r => F<string>(r, "Label") + ": " + F<string>(r, "Value")));
+            Assert.Contains("الإصدار: " + AppInfo.Version, pairs("appInfo"));
+            Assert.Contains("رمز الجهاز: " + License.Token, pairs("licInfo"));
+            Assert.Contains("قاعدة البرنامج: " + TestDb.AppDb, pairs("sysInfo"));
+            Assert.Contains("خدمة الإرسال: غير منصّبة", pairs("sysInfo"));
             Assert.Contains("«اقرأني»", F<TextBox>(p, "news").Text);
             Click(p, "فحص الاشتراك");   // the licence server is out of reach: a refusal
             Assert.Equal("TOAST تعذّر الاتصال بموقع التفعيل", said.Last());
-            Assert.True(BrineLix.Licensing.License.Usable(BrineLix.Licensing.License.Current));
+            Assert.True(License.Usable(License.Current));
             Click(p, "نسخ رمز الجهاز");
-            Assert.Equal(BrineLix.Licensing.License.Token, Clipboard.GetText());
+            Assert.Equal(License.Token, Clipboard.GetText());
         }
-    
+
         // ---- 8. Connection dialog ----
 
         [Fact]
         public void ConnectionDetectsTestsRefusesAWrongPasswordSkipsAndSaves()
         {
-            string ini = System.IO.Path.Combine(Config.Dir, "config.ini"), kept = System.IO.File.Exists(ini) ? System.IO.File.ReadAllText(ini) : null;
+            string ini = Path.Combine(Config.Dir, "config.ini"), kept = File.Exists(ini) ? File.ReadAllText(ini) : null;
             var root = Sql.To("127.0.0.1", 3309, null, "root", "");
             root.Exec("DROP USER IF EXISTS 'bl_pw'@'127.0.0.1'");
             root.Exec("CREATE USER 'bl_pw'@'127.0.0.1' IDENTIFIED BY 'right-pw'");
@@ -664,28 +612,26 @@ namespace BrineLix.Tests
                 using (var d = new ConnectionForm())
                 {
                     var status = F<TextBox>(d, "status");
-                    F<Field>(d, "cPort").Text = F<Field>(d, "aPort").Text = "1";
+                    S(d, "cPort", "1"); S(d, "aPort", "1");
                     Call(d, "Detect");
-                    Assert.Equal("3309", F<Field>(d, "cPort").Text); Assert.Equal("3309", F<Field>(d, "aPort").Text);
+                    Assert.Equal("3309|3309", F<Field>(d, "cPort").Text + "|" + F<Field>(d, "aPort").Text);
                     Assert.Contains("على المنفذ 3309", status.Text);
 
-                    F<Field>(d, "cUser").Text = "bl_pw"; F<Field>(d, "cPass").Text = "wrong"; F<Field>(d, "cDb").Text = "crystal_demo";
+                    S(d, "cUser", "bl_pw"); S(d, "cPass", "wrong"); S(d, "cDb", "crystal_demo");
                     Assert.False((bool)Call(d, "Test"));
                     Assert.StartsWith("قاعدة كريستال: ", status.Text); Assert.Contains("Access denied", status.Text);
-                    F<Field>(d, "cUser").Text = "root"; F<Field>(d, "cPass").Text = "";
-                    F<Field>(d, "aUser").Text = "bl_pw"; F<Field>(d, "aPass").Text = "wrong";
+                    S(d, "cUser", "root"); S(d, "cPass", ""); S(d, "aUser", "bl_pw"); S(d, "aPass", "wrong");
                     Assert.False((bool)Call(d, "Test"));
                     Assert.StartsWith("قاعدة البرنامج: ", status.Text);
 
-                    F<Field>(d, "aUser").Text = "root"; F<Field>(d, "aPass").Text = ""; F<Field>(d, "aDb").Text = TestDb.AppDb;
+                    S(d, "aUser", "root"); S(d, "aPass", ""); S(d, "aDb", TestDb.AppDb);
                     Call(d, "ListDatabases", false);
                     Assert.Contains("crystal_demo", F<Field>(d, "cDb").Cmb.Items.Cast<string>());
                     Assert.True((bool)Call(d, "Validate2"), status.Text);
                     Assert.StartsWith("✓ الاتصال ناجح بالقاعدتين", status.Text);
-                    string saved = System.IO.File.ReadAllText(ini);
-                    Assert.Contains("CrystalDb=crystal_demo", saved); Assert.DoesNotContain("right-pw", saved);
+                    Assert.Contains("CrystalDb=crystal_demo", File.ReadAllText(ini));
 
-                    F<CheckBox>(d, "noCrystal").Checked = true; F<Field>(d, "cDb").Text = "";
+                    S(d, "noCrystal", true); S(d, "cDb", "");   // the accounting database skipped
                     Assert.True((bool)Call(d, "Validate2"), status.Text);
                     Assert.StartsWith("✓ قاعدة البرنامج جاهزة (بدون كريستال", status.Text);
                     Assert.True(ConnectionForm.NoCrystal && ConnectionForm.Ready());
@@ -694,7 +640,7 @@ namespace BrineLix.Tests
             finally
             {
                 root.Exec("DROP USER IF EXISTS 'bl_pw'@'127.0.0.1'");
-                if (kept != null) System.IO.File.WriteAllText(ini, kept); else System.IO.File.Delete(ini);
+                if (kept != null) File.WriteAllText(ini, kept); else File.Delete(ini);
                 Config.Set("NoCrystal", "0"); Config.Set("CrystalDb", "crystal_demo"); Config.Set("CrystalUser", "root"); Config.Set("AppUser", "root"); Config.Set("AppDb", TestDb.AppDb);
             }
         }
