@@ -286,8 +286,8 @@ namespace BrineLix.Tests
             var t = new ToolsPage(); t.Reload();
             S(t, "idle", 7);
             Assert.Equal(7, ToolsPage.IdleMinutes);
-            using (var m = new MainForm())
             {
+                var m = new MainForm();   // never shown and kept (its status timer keeps ticking on it)
                 Action<string, object> set = (n, v) => typeof(MainForm).GetField(n, Any).SetValue(m, v);
                 set("toolsUnlocked", true);
                 foreach (int idle in new[] { 6, 7 })
@@ -297,7 +297,7 @@ namespace BrineLix.Tests
                     Assert.Equal(idle < 7, F<bool>(m, "toolsUnlocked"));
                 }
                 Assert.Contains("TOAST سُجّل الخروج من الأدوات تلقائياً لعدم الاستخدام", said);
-                F<Timer>(m, "idleTimer").Stop();
+                foreach (var f in typeof(MainForm).GetFields(Any).Where(f => f.FieldType == typeof(Timer))) ((Timer)f.GetValue(m))?.Stop();
                 typeof(MainForm).GetProperty("Instance").SetValue(null, null);
             }
             S(t, "idle", 5);
