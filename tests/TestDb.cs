@@ -12,7 +12,7 @@ namespace BrineLix.Tests
     {
         /// <summary>brinelix_test unless BRINELIX_TEST_DB names another (parallel runs).</summary>
         public static readonly string AppDb = Environment.GetEnvironmentVariable("BRINELIX_TEST_DB") ?? "brinelix_test";
-        static bool ready;
+        static bool ready, restoreLicense;
         static readonly object gate = new object();
 
         public TestDb()
@@ -32,6 +32,17 @@ namespace BrineLix.Tests
         /// licence server's answer would be.</summary>
         public static void Licensed()
         {
+            lock (gate)
+                if (!restoreLicense)
+                {
+                    // license.dat stays as it was before the run, so no program start here is let past the gate by a test
+                    restoreLicense = true;
+                    string file = System.IO.Path.Combine(Config.Dir, "license.dat");
+                    byte[] had = System.IO.File.Exists(file) ? System.IO.File.ReadAllBytes(file) : null;
+                    EventHandler put = (s, e) => { try { if (had == null) System.IO.File.Delete(file); else System.IO.File.WriteAllBytes(file, had); } catch { } };
+                    AppDomain.CurrentDomain.ProcessExit += put;
+                    AppDomain.CurrentDomain.DomainUnload += put;
+                }
             BrineLix.Licensing.License.Store(new BrineLix.Licensing.License.State
             {
                 Active = true, Status = "active", Name = "test", Features = new System.Collections.Generic.List<string> { "crystal", "bulk", "autoreply" },
