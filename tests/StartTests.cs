@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using BrineLix.Data;
@@ -86,16 +87,92 @@ namespace BrineLix.Tests
             finally { Ui.Silent = null; MainForm.StartPage = null; }
         }
 
-        static object Field(object o, string name) { return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
+        /// <summary>With a lock code set the window start asks for it: a wrong code stays on the
+        /// lock screen, the right one lets the program in.</summary>
+        [Fact]
+        public void LockScreenTakesOnlyTheCode()
+        {
+            Lock.Set("4321");
+            try
+            {
+                using (var f = new LockForm())
+                {
+                    f.Show(); Application.DoEvents();
+                    var code = (Field)Get(f, "code");
+                    code.Text = "1111"; Click(Button(f, "دخول"));
+                    Assert.Equal(DialogResult.None, f.DialogResult);
+                    Assert.StartsWith("الرمز غير صحيح", ((Label)Get(f, "msg")).Text);
+                    code.Text = "4321"; Click(Button(f, "دخول"));
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                }
+            }
+            finally { Lock.Set(""); }
+        }
+
+        /// <summary>/console runs the engine until Enter: it prints its line and the service log
+        /// records the start and the stop.</summary>
+        [Fact]
+        public void ConsoleRunsTheEngineUntilEnter()
+        {
+            long last = Db.L(Db.App.Scalar("SELECT IFNULL(MAX(id), 0) FROM service_log"));
+            var output = new StringWriter();
+            TextReader keyboard = Console.In; TextWriter screen = Console.Out;
+            Console.SetOut(output); Console.SetIn(new SlowEnter());
+            try { typeof(AppInfo).Assembly.GetType("BrineLix.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "/console" } }); }
+            finally { Console.SetOut(screen); Console.SetIn(keyboard); }
+            Assert.Contains("اضغط Enter للإيقاف", output.ToString());
+            var log = Db.App.Query("SELECT text FROM service_log WHERE id > ? ORDER BY id", last).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).ToList();
+            Assert.Equal("بدأت الخدمة", log.First());
+            Assert.Equal("توقفت الخدمة", log.Last());
+        }
+
+        class SlowEnter : TextReader { public override string ReadLine() { System.Threading.Thread.Sleep(3000); return ""; } }
+
+        /// <summary>The update check against the local stand-in index (stubs/updates): a newer
+        /// version is offered with the index's link, the program's own version is up to date.</summary>
+        [Fact]
+        public void UpdateCheckAgainstTheLocalIndex()
+        {
+            File.WriteAllText(Path.Combine(StubProcess.RepoRoot, "tests", "bin", "same-version.json"), "{\"version\":\"" + AppInfo.Version + "\"}");
+            int port;
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            var web = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + StubProcess.RepoRoot + "\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+            KeepConfigFile(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 50; i++) { try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); break; } catch { System.Threading.Thread.Sleep(100); } }
+                    Config.Set("UpdateIndexUrl", "http://127.0.0.1:" + port + "/stubs/updates/BrineLix-version.json");
+                    Updates.Result r = Updates.Check(5000);
+                    Assert.True(r.Ok && r.Newer, r.Error);
+                    Assert.Equal("3.3.0", r.Latest);
+                    Assert.StartsWith("http://127.0.0.1:", Updates.FileUrl);
+                    Config.Set("UpdateIndexUrl", "http://127.0.0.1:" + port + "/tests/bin/same-version.json");
+                    r = Updates.Check(5000);
+                    Assert.True(r.Ok && !r.Newer, r.Error);
+                    Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Config.Get("UpdateCheckedAt"));
+                }
+                finally { web.Kill(); Config.Set("UpdateIndexUrl", ""); }
+            });
+        }
+
+        static object Get(object o, string name) { return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
         static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args); }
 
-        /// <summary>Config.Save writes the machine's one config file: tests put it back.</summary>
+        /// <summary>Config.Save writes the machine's one config file: tests put it back, and keep
+        /// the test database settings in memory (the engine reloads the file when it changes).</summary>
         static void KeepConfigFile(Action body)
         {
-            string path = System.IO.Path.Combine(Config.Dir, "config.ini");
-            byte[] before = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null;
+            string path = Path.Combine(Config.Dir, "config.ini");
+            byte[] before = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            var held = new[] { "App", "Crystal" }.SelectMany(d => new[] { "Server", "Port", "User", "Db" }.Select(k => d + k)).ToDictionary(k => k, k => Config.Get(k));
             try { body(); }
-            finally { if (before != null) System.IO.File.WriteAllBytes(path, before); else System.IO.File.Delete(path); }
+            finally
+            {
+                if (before != null) File.WriteAllBytes(path, before); else File.Delete(path);
+                Config.ReloadIfChanged();
+                foreach (var kv in held) Config.Set(kv.Key, kv.Value);
+            }
         }
 
         /// <summary>The tray's menu tells the service, licence and WhatsApp state; its balloons come
@@ -108,31 +185,35 @@ namespace BrineLix.Tests
                 TestDb.Licensed();
                 var s = License.Current; s.Expires = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd"); License.Store(s);
                 Db.SaveSetting("RemStartupNotice", "1"); Db.ReloadSettings();
-                using (var tray = new TrayApp())
+                var tray = new TrayApp();
+                try
                 {
-                    var icon = (NotifyIcon)Field(tray, "icon");
+                    var icon = (NotifyIcon)Get(tray, "icon");
                     var balloons = new List<string>();
                     Action<string> shown = t => balloons.Add(t);
-                    Assert.Equal("الخدمة: غير منصّبة", ((ToolStripItem)Field(tray, "stateItem")).Text);
-                    Assert.Equal("الاشتراك: باقي 3 يوم", ((ToolStripItem)Field(tray, "licItem")).Text);
-                    Assert.Equal("الواتساب: ...", ((ToolStripItem)Field(tray, "waItem")).Text);
-                    icon.BalloonTipShown += (o, e) => shown((string)Field(tray, "balloonPage") ?? "");
+                    Assert.Equal("الخدمة: غير منصّبة", ((ToolStripItem)Get(tray, "stateItem")).Text);
+                    Assert.Equal("الاشتراك: باقي 3 يوم", ((ToolStripItem)Get(tray, "licItem")).Text);
+                    Assert.Equal("الواتساب: ...", ((ToolStripItem)Get(tray, "waItem")).Text);
+                    icon.BalloonTipShown += (o, e) => shown((string)Get(tray, "balloonPage") ?? "");
                     Config.Set("ExpiryNoticeDay", "");
                     Call(tray, "ExpiryNotice");
                     Call(tray, "ExpiryNotice");                 // once a day
                     Call(tray, "DebtNotice");
                     for (int i = 0; i < 50 && balloons.Count < 2; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
-                    var line = Field(tray, "mainLine");
+                    var line = Get(tray, "mainLine");
                     var tuple = typeof(Tuple<,>).MakeGenericType(line.GetType(), typeof(string));
                     var res = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(tuple));
                     res.Add(Activator.CreateInstance(tuple, line, "off"));
                     for (int i = 0; i < 4; i++) Call(tray, "ApplyWhatsApp", res);
                     Assert.Equal(new[] { "", "reminders" }, balloons);
                     Call(tray, "ApplyWhatsApp", res);           // the fifth failed check warns
-                    Assert.Equal("الواتساب: مفصول", ((ToolStripItem)Field(tray, "waItem")).Text);
+                    Assert.Equal("الواتساب: مفصول", ((ToolStripItem)Get(tray, "waItem")).Text);
                     Assert.Equal(new[] { "", "reminders", "whatsapp" }, balloons);
-                    foreach (Form b in Application.OpenForms.Cast<Form>().ToList()) b.Close();
-                    icon.Dispose();
+                }
+                finally
+                {
+                    foreach (Form b in Application.OpenForms.Cast<Form>().ToList()) b.Close();   // Mono's balloon windows
+                    ((NotifyIcon)Get(tray, "icon")).Dispose(); tray.Dispose();
                 }
             });
         }
