@@ -190,11 +190,10 @@ namespace BrineLix.Tests
                 {
                     var icon = (NotifyIcon)Get(tray, "icon");
                     var balloons = new List<string>();
-                    Action<string> shown = t => balloons.Add(t);
                     Assert.Equal("الخدمة: غير منصّبة", ((ToolStripItem)Get(tray, "stateItem")).Text);
                     Assert.Equal("الاشتراك: باقي 3 يوم", ((ToolStripItem)Get(tray, "licItem")).Text);
                     Assert.Equal("الواتساب: ...", ((ToolStripItem)Get(tray, "waItem")).Text);
-                    icon.BalloonTipShown += (o, e) => shown((string)Get(tray, "balloonPage") ?? "");
+                    icon.BalloonTipShown += (o, e) => balloons.Add((string)Get(tray, "balloonPage") ?? "");   // null: no page to open
                     Config.Set("ExpiryNoticeDay", "");
                     Call(tray, "ExpiryNotice");
                     Call(tray, "ExpiryNotice");                 // once a day
