@@ -27,25 +27,33 @@ namespace BrineLix.Tests
         /// <summary>Collects what Ui.Error/Info/Toast would show, instead of a modal box.</summary>
         static List<string> Hook() { var seen = new List<string>(); Ui.Silent = s => seen.Add(s); return seen; }
 
+        /// <summary>The window start's licence gate: with no usable licence and the server out of
+        /// reach the activation window shows the refusal, "check again" keeps it, "exit" ends the start.</summary>
         [Fact]
-        public void ActivationShowsTheRefusalAndItsButtonsAct()
+        public void ActivationGateHoldsAndItsButtonsAct()
         {
-            var seen = Hook();
+            Hook();
+            License.Store(new License.State { Active = false, Status = "inactive", Message = "البرنامج غير مفعّل", CheckedAt = DateTime.Now });
+            var shown = new List<string>();
+            var timer = new Timer { Interval = 500 };
+            timer.Tick += delegate
+            {
+                var f = Application.OpenForms.OfType<ActivationForm>().FirstOrDefault();
+                if (f == null) return;
+                timer.Stop();
+                var state = All(f).OfType<Label>().First(l => l.Text == License.Problem(License.Current));
+                shown.Add(state.Text);
+                Click(Button(f, "إعادة الفحص"));          // the licence server can't be reached here
+                shown.Add(state.Text + "|" + f.DialogResult);
+                Click(Button(f, "خروج"));
+            };
             try
             {
-                using (var f = new ActivationForm(null))
-                {
-                    f.Show(); Application.DoEvents();
-                    var state = All(f).OfType<Label>().First(l => l.Text == License.Problem(null));
-                    state.Text = "";
-                    Click(Button(f, "إعادة الفحص"));          // the licence server can't be reached here
-                    Assert.Equal(License.Problem(null), state.Text);
-                    Assert.Equal(DialogResult.None, f.DialogResult);
-                    Click(Button(f, "خروج"));
-                    Assert.Equal(DialogResult.Cancel, f.DialogResult);
-                }
+                timer.Start();
+                Assert.False(ActivationForm.EnsureLicensed());
+                Assert.Equal(new[] { "البرنامج غير مفعّل", License.Problem(null) + "|None" }, shown);
             }
-            finally { Ui.Silent = null; }
+            finally { timer.Dispose(); Ui.Silent = null; TestDb.Licensed(); }
         }
 
         /// <summary>Every navigation key of the main window opens its page with no error; the
