@@ -123,7 +123,7 @@ namespace BrineLix.UI
             {
                 // On the first run there is no saved configuration, so local servers are probed
                 // before anything is listed.
-                if (!Config.Exists) Detect();
+                if (Config.Get("AppDb", "") == "") Detect();   // the device seed alone may already have made the file
                 if (cUser.Text != "" && !noCrystal.Checked) { ListDatabases(false); lastKey = Key(true); }
             };
         }
