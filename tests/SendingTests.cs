@@ -48,7 +48,12 @@ namespace BrineLix.Tests
                     if (file != null && !(f is DialogBase) && box != null)   // Mono's file dialog: name typed, its first button
                     { var h = f; h.BeginInvoke((Action)(() => { box.Text = file; All(h).OfType<Button>().First(b => b.Text.Contains("Save") || b.Text.Contains("Open")).PerformClick(); })); continue; }
                     var g = f;   // answered from the form's own loop, so boxes it opens in turn are answered too
-                    g.BeginInvoke((Action)(() => { if (!(g is DialogBase && onDialog != null && onDialog(g)) && !g.IsDisposed) g.DialogResult = g is DialogBase ? DialogResult.Cancel : DialogResult.Yes; }));
+                    g.BeginInvoke((Action)(() =>
+                    {
+                        bool kept = false;
+                        try { kept = g is DialogBase && onDialog != null && onDialog(g); } catch (Exception ex) { seen.Add("!" + ex.GetBaseException().Message); }
+                        if (!kept && !g.IsDisposed) g.DialogResult = g is DialogBase ? DialogResult.Cancel : DialogResult.Yes;
+                    }));
                 }
             };
             t.Start();
@@ -254,6 +259,149 @@ namespace BrineLix.Tests
             Assert.Equal(5, Db.SettingInt("StmDay", 0));
             ((Field)F(p, "search")).Text = ""; p.Reload();
             Assert.Equal(0, ((DataGridView)F(p, "grid")).Rows.Count);
+        }
+
+        [Fact]
+        public void GreetingsSaveListPreviewSendAndManageOccasions()
+        {
+            Db.App.Exec("DELETE FROM greet_log"); Db.App.Exec("DELETE FROM occasions");
+            Db.SaveSetting("GreetBirthOn", "0"); Db.SaveSetting("GreetBirthBefore", "1");
+            var p = Show(new GreetingsPage());
+            ((CheckBox)F(p, "birthOn")).Checked = true;
+            Assert.True(Db.SettingBool("GreetBirthOn", false));
+            ((Field)F(p, "before")).Value = 2;
+            Assert.Equal(2, Db.SettingInt("GreetBirthBefore", 0));
+            ((Field)F(p, "before")).Value = 1;
+            var births = (DataTable)((DataGridView)F(p, "births")).DataSource;
+            Assert.Contains(births.AsEnumerable(), r => (string)r["الزبون"] == "مريم جاسم");
+            Assert.Contains(Drive(() => Call(p, "PreviewBirth")), s => s.StartsWith("معاينة تهنئة: ") && s.Contains("عيد ميلاد"));
+            Drive(() => Call(p, "SendBirthNow"));
+            Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='greet' AND recipient='مريم جاسم'"));
+
+            // occasions: add, edit, preview, send now, delete
+            Func<Form, string, bool> fill = (d, name) => { ((Field)F(d, "name")).Text = name; Call(d, "TryAccept"); return true; };
+            Drive(() => Call(p, "EditOcc", 0), d => fill(d, "عيد الفطر"));
+            int id = (int)N("SELECT id FROM occasions WHERE name='عيد الفطر'");
+            Assert.True(id > 0);
+            Drive(() => Call(p, "EditOcc", id), d => fill(d, "عيد الأضحى"));
+            Assert.Equal("عيد الأضحى", Db.App.Scalar("SELECT name FROM occasions WHERE id=?", id));
+            Assert.Contains(Drive(() => { using (var d = new OccasionDialog(id)) d.ShowDialog(host); }, d => { if (d is OccasionDialog) Call(d, "Preview"); return false; }),
+                s => s.StartsWith("معاينة: عيد الأضحى") && s.Contains("بمناسبة عيد الأضحى"));
+            Drive(() => { using (var d = new OccasionDialog(id)) d.ShowDialog(host); }, d => { if (d is OccasionDialog) Call(d, "SendNow"); return d is OccasionDialog; });
+            Assert.True(N("SELECT COUNT(*) FROM messages WHERE kind='greet' AND body LIKE '%عيد الأضحى%'") > 1);
+            var occ = (DataGridView)F(p, "occ");
+            occ.CurrentCell = occ.Rows[0].Cells[1];
+            Drive(() => Call(p, "DeleteOcc"));
+            Assert.Equal(0, N("SELECT COUNT(*) FROM occasions"));
+        }
+
+        [Fact]
+        public void AutoReplySavesListsTheInboxAndTriesAWord()
+        {
+            using (var gw = new Gateway())
+            {
+                Db.App.Exec("DELETE FROM inbox"); Db.App.Exec("DELETE FROM settings WHERE k LIKE 'InboxSeq%'");
+                Db.SaveSetting("AutoReplyOn", "0");
+                var p = Show(new AutoReplyPage());
+                ((CheckBox)F(p, "enabled")).Checked = true;
+                ((Field)F(p, "balWords")).Text = "رصيدي، كم علي";
+                Call(p, "Save");   // what leaving the box does
+                Assert.True(Db.SettingBool("AutoReplyOn", false));
+                Assert.Equal("رصيدي، كم علي", Db.Setting("ReplyBalanceWords", ""));
+
+                AutoReply.Poll();   // the first poll only marks where the inbox starts
+                gw.Control("/_control/incoming", "{\"phone\":\"9647701234567\",\"name\":\"Ali\",\"text\":\"كم علي\"}");
+                AutoReply.Poll();
+                Call(p, "LoadInbox");
+                var inbox = (DataTable)((DataGridView)F(p, "grid")).DataSource;
+                Assert.Contains(inbox.AsEnumerable(), r => (string)r["الرسالة"] == "كم علي" && ((string)r["الإجراء"]).StartsWith("✓"));
+                Assert.True(Queue.SendNext());
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701234567" && ((string)m["text"]).Contains("علي حسين"));
+
+                var seen = Drive(() => Call(p, "TryWord"), d =>
+                {
+                    if (d.GetType().Name != "TryDialog") return false;
+                    ((Field)F(d, "word")).Text = "رصيدي"; ((Field)F(d, "phone")).Text = "07701234567";
+                    Call(d, "TryAccept"); return true;
+                });
+                Assert.Contains(seen, s => s.StartsWith("رد الرصيد|") && s.Contains("علي حسين"));
+            }
+        }
+
+        [Fact]
+        public void AlertsSaveEachToggleListTheLogAndSendTheDayEndReport()
+        {
+            using (var gw = new Gateway())
+            {
+                Db.App.Exec("DELETE FROM admins"); Db.App.Exec("DELETE FROM alerts_log");
+                Db.App.Exec("INSERT INTO admins(name, phone, active, alerts) VALUES('المدير', '07700000001', 1, 1)");
+                var p = Show(new AlertsPage());
+                foreach (var kv in new Dictionary<string, string> { { "loss", "AlertLoss" }, { "limit", "AlertLimit" }, { "stock", "AlertStock" }, { "deleted", "AlertDeleted" },
+                    { "oldEdit", "AlertOldEdit" }, { "backdate", "AlertBackdate" }, { "price", "AlertPrice" }, { "cards", "AlertCards" }, { "license", "AlertLicense" },
+                    { "remind", "AlertRemind" }, { "dayStock", "AlertDayStock" } })
+                {
+                    var c = (CheckBox)F(p, kv.Key); bool was = Db.SettingBool(kv.Value, true);
+                    c.Checked = !c.Checked;
+                    Assert.True(Db.SettingBool(kv.Value, true) == c.Checked && c.Checked != was, kv.Value);
+                }
+                ((CheckBox)F(p, "disc")).Checked = true; ((Field)F(p, "discPct")).Value = 15;
+                Assert.Equal(15, Db.SettingInt("AlertDiscPct", 0));
+                ((CheckBox)F(p, "cashMax")).Checked = true; ((Field)F(p, "cashMaxV")).Value = 5000000;
+                Assert.Equal("5000000", Db.Setting("AlertCashMax", ""));
+                ((RadioButton)F(p, "dayXls")).Checked = true; Assert.True(Db.SettingBool("AlertDayExcel", false));
+                ((RadioButton)F(p, "dayImg")).Checked = true; Assert.False(Db.SettingBool("AlertDayExcel", true));
+                ((DateTimePicker)F(p, "dayEnd")).Value = DateTime.Today.AddHours(23.5);
+                Assert.Equal("23:30", Db.Setting("AlertDayEnd", ""));
+
+                Alerts.ToAdmins("test-alert-1", "تنبيه تجريبي", "نص التنبيه");
+                p.Reload();
+                Assert.Contains(((DataTable)((DataGridView)F(p, "grid")).DataSource).AsEnumerable(), r => (string)r["التنبيه"] == "تنبيه تجريبي");
+
+                Db.App.Exec("DELETE FROM messages");
+                var seen = Drive(() => Call(p, "DayStockNow"));
+                Assert.True(N("SELECT COUNT(*) FROM messages WHERE kind='alert' AND phone='9647700000001'") > 0, string.Join("\n", seen));
+                while (Queue.SendNext()) { }
+                Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647700000001");
+            }
+        }
+
+        [Fact]
+        public void TemplatesSwitchFormatEditAndTheNextOperationUsesTheText()
+        {
+            if (!OpType.All().Any(o => o.Ready)) { Db.App.Exec("UPDATE op_types SET enabled=1"); BrineLix.Integration.CrystalBinding.Check(); }
+            var p = Show(new TemplatesPage());
+            OpType op = OpType.Get((string)F(p, "current"));
+            Func<string, long> on = aud => N("SELECT SUM(enabled) FROM templates WHERE op_code=? AND audience=?", op.Code, aud);
+            Drive(() => Call(p, "SetAll", "customer", 0, null));
+            Assert.Equal(0, N("SELECT SUM(enabled) FROM templates WHERE audience='customer'"));
+            Drive(() => Call(p, "SetAll", null, -1, "text"));
+            Assert.Equal(0, N("SELECT COUNT(*) FROM templates WHERE format<>'text'"));
+            Call(p, "SetAudience", "customer", 1);
+            Assert.Equal(Names.Events.Length, on("customer"));
+            Call(p, "SetAudience", null, 0);
+            Assert.Equal(0, on("customer") + on("admin"));
+
+            // one card: on/off, then its format
+            Func<TemplateCard> card = () => All((Control)F(p, "cards")).OfType<TemplateCard>().First();
+            All(card()).OfType<Btn>().First(b => b.Text == "متوقف").PerformClick2();
+            Assert.Equal(1, on("customer"));
+            All(card()).OfType<Btn>().First(b => b.Text == Names.Format("both")).PerformClick2();
+            Assert.Equal(1, N("SELECT COUNT(*) FROM templates WHERE op_code=? AND audience='customer' AND enabled=1 AND format='both'", op.Code));
+
+            // the text with its live preview, saved; the next operation's message uses it
+            string ev = (string)Db.App.Scalar("SELECT event FROM templates WHERE op_code=? AND audience='customer' AND enabled=1", op.Code);
+            string preview = null; bool image = false;
+            Drive(() => { using (var d = new TemplateDialog(op, ev, "customer")) d.ShowDialog(host); }, d =>
+            {
+                ((TextBox)F(d, "body")).Text = "شكراً {الزبون} على {رقم الفاتورة|الفاتورة}";
+                preview = ((Label)F(d, "preview")).Text; image = ((PictureBox)F(d, "image")).Image != null;
+                Call(d, "TryAccept"); return true;
+            });
+            Assert.StartsWith("شكراً علي حسين", preview);
+            Assert.True(image);
+            Db.App.Exec("DELETE FROM messages");
+            Queue.ForOperation(op, ev, Templates.SampleRow(), null);
+            Assert.StartsWith("شكراً علي حسين", (string)Db.App.Scalar("SELECT body FROM messages WHERE audience='customer'"));
         }
     }
 }
