@@ -28,6 +28,9 @@ namespace BrineLix.Tests
         static void Pump() { for (int i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); } }
         static object F(object o, string name) { return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
         static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a); }
+        static Field Fd(object o, string name) { return (Field)F(o, name); }
+        static DataGridView G(object o, string name) { return (DataGridView)F(o, name); }
+        static string Card(object o, string name) { return ((StatCard)F(o, name)).Value; }
         static long N(string sql, params object[] p) { return Db.L(Db.App.Scalar(sql, p)); }
 
         /// <summary>Runs act while every modal form that opens is read (its text and labels) and
@@ -76,15 +79,12 @@ namespace BrineLix.Tests
                 Db.Log("info", "dashboard test event");
                 Db.SaveSetting("SendingPaused", "0");
                 var p = Show(new DashboardPage());
-                Assert.Equal("1", ((StatCard)F(p, "sSent")).Value);
-                Assert.Equal("1", ((StatCard)F(p, "sFailed")).Value);
-                Assert.Equal("2", ((StatCard)F(p, "sPending")).Value);
-                Assert.Equal("1", ((StatCard)F(p, "sOps")).Value);
-                Assert.Equal(3, ((DataGridView)F(p, "last")).Rows.Count);
-                Assert.Contains(((DataTable)((DataGridView)F(p, "log")).DataSource).AsEnumerable(), r => (string)r["الحدث"] == "dashboard test event");
+                Assert.Equal("1 1 2 1", string.Join(" ", new[] { "sSent", "sFailed", "sPending", "sOps" }.Select(n => Card(p, n))));
+                Assert.Equal(3, G(p, "last").Rows.Count);
+                Assert.Contains(((DataTable)G(p, "log").DataSource).AsEnumerable(), r => (string)r["الحدث"] == "dashboard test event");
                 Assert.Equal(2, ((System.Collections.IList)F(F(p, "byOp"), "items")).Count);
-                for (int i = 0; i < 100 && ((StatCard)F(p, "sWa")).Value != "متصل"; i++) Pump();
-                Assert.Equal("متصل", ((StatCard)F(p, "sWa")).Value);
+                for (int i = 0; i < 100 && Card(p, "sWa") != "متصل"; i++) Pump();
+                Assert.Equal("متصل", Card(p, "sWa"));
 
                 Call(p, "TogglePause"); Assert.True(Db.SettingBool("SendingPaused", false));
                 Call(p, "TogglePause"); Assert.False(Db.SettingBool("SendingPaused", true));
@@ -94,7 +94,7 @@ namespace BrineLix.Tests
 
                 var seen = Drive(() => { using (var d = new TestDialog()) d.ShowDialog(host); }, f =>
                 {
-                    ((Field)F(f, "phone")).Text = "07709876543";
+                    Fd(f, "phone").Text = "07709876543";
                     Call(f, "TryAccept"); return true;
                 });
                 Assert.Contains(seen, s => s.Contains("9647709876543"));
@@ -104,6 +104,7 @@ namespace BrineLix.Tests
                 long id = N("SELECT id FROM messages WHERE kind='op' AND status='sent'");
                 Drive(() => { using (var d = new MessageDialog(id)) d.ShowDialog(host); }, f => { Call(f, "TryAccept"); return true; });
                 Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='op' AND status='pending' AND phone='9647701234567'"));
+                Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE id=?", id));   // a sent one is copied, the record stays
             }
         }
 
@@ -118,12 +119,12 @@ namespace BrineLix.Tests
             Func<int> rows = () => { Call(p, "Reload"); return grid.Rows.Count; };
             Assert.Equal(3, rows());
             ((DateTimePicker)F(p, "from")).Value = DateTime.Today.AddDays(-30); Assert.Equal(4, rows());
-            var op = ((Field)F(p, "op")).Cmb;
+            var op = Fd(p, "op").Cmb;
             op.SelectedIndex = Enumerable.Range(0, op.Items.Count).First(i => ((KeyValuePair<string, string>)op.Items[i]).Key == "@bulk"); Assert.Equal(1, rows());
-            op.SelectedIndex = 0; ((Field)F(p, "status")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
-            ((Field)F(p, "status")).Cmb.SelectedIndex = 0; ((Field)F(p, "audience")).Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
-            ((Field)F(p, "audience")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "حسن"; Assert.Equal(1, rows());
-            ((Field)F(p, "search")).Text = "";  rows();
+            op.SelectedIndex = 0; Fd(p, "status").Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            Fd(p, "status").Cmb.SelectedIndex = 0; Fd(p, "audience").Cmb.SelectedIndex = 2; Assert.Equal(1, rows());
+            Fd(p, "audience").Cmb.SelectedIndex = 0; Fd(p, "search").Text = "حسن"; Assert.Equal(1, rows());
+            Fd(p, "search").Text = "";  rows();
             string csv = Path.Combine(Path.GetTempPath(), "sending-export.csv"); File.Delete(csv);
             Drive(() => Call(p, "Export"), file: csv);
             Assert.Equal(5, File.ReadAllLines(csv).Length);
@@ -146,13 +147,13 @@ namespace BrineLix.Tests
                 Db.App.Exec("DELETE FROM contacts"); Db.App.Exec("DELETE FROM optout");
                 var p = Show(new BulkPage());
                 var data = (DataTable)F(p, "data");
-                Func<DataView> view = () => (DataView)((DataGridView)F(p, "grid")).DataSource;
+                Func<DataView> view = () => (DataView)G(p, "grid").DataSource;
                 DataRow ali = data.AsEnumerable().First(r => (string)r["الاسم"] == "علي حسين");
                 Assert.True((decimal)ali["الرصيد"] != 0);
                 Assert.Contains(data.AsEnumerable(), r => (bool)r["vendor"] && (string)r["الاسم"] == "شركة النور للتجارة");
                 Assert.Contains(data.AsEnumerable(), r => (string)r["المجموعة"] != "");
-                ((Field)F(p, "kind")).Cmb.SelectedIndex = 1; Assert.Equal(1, view().Count);
-                ((Field)F(p, "kind")).Cmb.SelectedIndex = 0; ((Field)F(p, "search")).Text = "علي"; Assert.Equal(1, view().Count);
+                Fd(p, "kind").Cmb.SelectedIndex = 1; Assert.Equal(1, view().Count);
+                Fd(p, "kind").Cmb.SelectedIndex = 0; Fd(p, "search").Text = "علي"; Assert.Equal(1, view().Count);
 
                 // empty text refused with the page's own message; then a text campaign to the shown row
                 Call(p, "Mark", true);
@@ -170,36 +171,37 @@ namespace BrineLix.Tests
                 string png = Path.Combine(Path.GetTempPath(), "sending-pic.png");
                 using (var b = new System.Drawing.Bitmap(40, 30)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                 Drive(() => Call(p, "PickImage"), file: png);
-                Assert.Equal(2, ((Field)F(p, "format")).Cmb.SelectedIndex);
+                Assert.Equal(2, Fd(p, "format").Cmb.SelectedIndex);
                 Call(p, "Mark", true); Drive(() => Call(p, "Send"));
                 Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending' AND format='both' AND image IS NOT NULL"));
                 Drive(() => Call(p, "CancelCampaign"));
                 Assert.Equal(0, N("SELECT COUNT(*) FROM messages WHERE kind='bulk' AND status='pending'"));
 
                 // SMS channel
-                ((Field)F(p, "channel")).Cmb.SelectedIndex = 1;
+                Fd(p, "channel").Cmb.SelectedIndex = 1;
                 Call(p, "Mark", true); Drive(() => Call(p, "Send"));
                 Db.App.Exec("UPDATE messages SET next_try=NOW() WHERE status='pending'");
                 Assert.True(Queue.SendNext());
                 Assert.Single(sms.Messages());
                 Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages WHERE kind='sms'"));
-                ((Field)F(p, "channel")).Cmb.SelectedIndex = 0;
+                Fd(p, "channel").Cmb.SelectedIndex = 0;
 
                 // statements and the statement preview
                 Call(p, "Mark", true); Drive(() => Call(p, "SendStatements"));
                 Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='statement' AND image IS NOT NULL"));
-                ((DataGridView)F(p, "grid")).CurrentCell = ((DataGridView)F(p, "grid")).Rows[0].Cells["الاسم"];
+                G(p, "grid").CurrentCell = G(p, "grid").Rows[0].Cells["الاسم"];
                 Assert.Contains(Drive(() => Call(p, "PreviewStatement")), s => s.StartsWith("كشف حساب: علي حسين") && s.EndsWith("[image]"));
 
                 // opt-out and allow again
                 Call(p, "Mark", true); Drive(() => Call(p, "Block"));
                 Assert.True(OptOut.Contains("9647701234567"));
+                Call(p, "Mark", true); Assert.Empty((List<DataRow>)Call(p, "Selected"));   // the blocked row is never ticked
                 ((System.Windows.Forms.CheckBox)F(p, "phoneOnly")).Checked = false;
                 var grid = (DataGridView)F(p, "grid");
                 grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["الاسم"].Value == "علي حسين").Cells["الاسم"];
                 Call(p, "Unblock");
                 Assert.False(OptOut.Contains("9647701234567"));
-                ((Field)F(p, "search")).Text = "";
+                Fd(p, "search").Text = "";
 
                 // contact lists from .csv and .xlsx through the page's import, then one deleted
                 string csv = Path.Combine(Path.GetTempPath(), "زبائن-csv.csv");
@@ -212,8 +214,8 @@ namespace BrineLix.Tests
                     Drive(() => Call(p, "Import"), d => { Call(d, "TryAccept"); return true; }, f);
                 Assert.Equal("سارة", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-csv' AND phone='9647701112233'"));
                 Assert.Equal("ليلى", Db.App.Scalar("SELECT name FROM contacts WHERE list_name='زبائن-xlsx' AND phone='9647501112255'"));
-                Assert.Equal("📄 زبائن-xlsx", ((Field)F(p, "group")).Cmb.SelectedItem);
-                ((Field)F(p, "group")).Cmb.SelectedItem = "📄 زبائن-csv";
+                Assert.Equal("📄 زبائن-xlsx", Fd(p, "group").Cmb.SelectedItem);
+                Fd(p, "group").Cmb.SelectedItem = "📄 زبائن-csv";
                 Assert.Equal(2, view().Count);
                 Drive(() => Call(p, "DeleteList"));
                 Assert.Equal(new[] { "زبائن-xlsx" }, Contacts.Lists());
@@ -231,12 +233,12 @@ namespace BrineLix.Tests
             {
                 Db.SaveSetting("RemMode", mode);
                 Show(p);
-                counts[mode] = ((DataGridView)F(p, "grid")).Rows.Count;
+                counts[mode] = G(p, "grid").Rows.Count;
             }
             Assert.True(counts.Values.All(n => n > 0), string.Join(",", counts));
             Db.SaveSetting("RemMode", "payment"); Show(p);
             var due = (System.Collections.IList)F(p, "due");
-            ((Field)F(p, "search")).Text = "علي";
+            Fd(p, "search").Text = "علي";
             Assert.Equal(1, due.Count);
 
             Assert.Contains(Drive(() => Call(p, "Preview")), s => s.StartsWith("معاينة التذكير: علي حسين") && s.EndsWith("[image]"));
@@ -252,13 +254,13 @@ namespace BrineLix.Tests
             Drive(() => { using (var d = new ReminderSettingsDialog()) d.ShowDialog(host); }, d =>
             {
                 var page = F(d, "page");
-                ((Field)F(page, "minBal")).Value = 900000000; ((Field)F(page, "stmDay")).Value = 5;
+                Fd(page, "minBal").Value = 900000000; Fd(page, "stmDay").Value = 5;
                 Call(d, "TryAccept"); return true;
             });
             Assert.Equal(900000000, Db.SettingInt("RemMinBalance", 0));
             Assert.Equal(5, Db.SettingInt("StmDay", 0));
-            ((Field)F(p, "search")).Text = ""; p.Reload();
-            Assert.Equal(0, ((DataGridView)F(p, "grid")).Rows.Count);
+            Fd(p, "search").Text = ""; p.Reload();
+            Assert.Equal(0, G(p, "grid").Rows.Count);
         }
 
         [Fact]
@@ -269,17 +271,17 @@ namespace BrineLix.Tests
             var p = Show(new GreetingsPage());
             ((CheckBox)F(p, "birthOn")).Checked = true;
             Assert.True(Db.SettingBool("GreetBirthOn", false));
-            ((Field)F(p, "before")).Value = 2;
+            Fd(p, "before").Value = 2;
             Assert.Equal(2, Db.SettingInt("GreetBirthBefore", 0));
-            ((Field)F(p, "before")).Value = 1;
-            var births = (DataTable)((DataGridView)F(p, "births")).DataSource;
+            Fd(p, "before").Value = 1;
+            var births = (DataTable)G(p, "births").DataSource;
             Assert.Contains(births.AsEnumerable(), r => (string)r["الزبون"] == "مريم جاسم");
             Assert.Contains(Drive(() => Call(p, "PreviewBirth")), s => s.StartsWith("معاينة تهنئة: ") && s.Contains("عيد ميلاد"));
             Drive(() => Call(p, "SendBirthNow"));
             Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='greet' AND recipient='مريم جاسم'"));
 
             // occasions: add, edit, preview, send now, delete
-            Func<Form, string, bool> fill = (d, name) => { ((Field)F(d, "name")).Text = name; Call(d, "TryAccept"); return true; };
+            Func<Form, string, bool> fill = (d, name) => { Fd(d, "name").Text = name; Call(d, "TryAccept"); return true; };
             Drive(() => Call(p, "EditOcc", 0), d => fill(d, "عيد الفطر"));
             int id = (int)N("SELECT id FROM occasions WHERE name='عيد الفطر'");
             Assert.True(id > 0);
@@ -304,7 +306,7 @@ namespace BrineLix.Tests
                 Db.SaveSetting("AutoReplyOn", "0");
                 var p = Show(new AutoReplyPage());
                 ((CheckBox)F(p, "enabled")).Checked = true;
-                ((Field)F(p, "balWords")).Text = "رصيدي، كم علي";
+                Fd(p, "balWords").Text = "رصيدي، كم علي";
                 Call(p, "Save");   // what leaving the box does
                 Assert.True(Db.SettingBool("AutoReplyOn", false));
                 Assert.Equal("رصيدي، كم علي", Db.Setting("ReplyBalanceWords", ""));
@@ -313,7 +315,7 @@ namespace BrineLix.Tests
                 gw.Control("/_control/incoming", "{\"phone\":\"9647701234567\",\"name\":\"Ali\",\"text\":\"كم علي\"}");
                 AutoReply.Poll();
                 Call(p, "LoadInbox");
-                var inbox = (DataTable)((DataGridView)F(p, "grid")).DataSource;
+                var inbox = (DataTable)G(p, "grid").DataSource;
                 Assert.Contains(inbox.AsEnumerable(), r => (string)r["الرسالة"] == "كم علي" && ((string)r["الإجراء"]).StartsWith("✓"));
                 Assert.True(Queue.SendNext());
                 Assert.Contains(gw.Messages(), m => (string)m["phone"] == "9647701234567" && ((string)m["text"]).Contains("علي حسين"));
@@ -321,7 +323,7 @@ namespace BrineLix.Tests
                 var seen = Drive(() => Call(p, "TryWord"), d =>
                 {
                     if (d.GetType().Name != "TryDialog") return false;
-                    ((Field)F(d, "word")).Text = "رصيدي"; ((Field)F(d, "phone")).Text = "07701234567";
+                    Fd(d, "word").Text = "رصيدي"; Fd(d, "phone").Text = "07701234567";
                     Call(d, "TryAccept"); return true;
                 });
                 Assert.Contains(seen, s => s.StartsWith("رد الرصيد|") && s.Contains("علي حسين"));
@@ -336,17 +338,15 @@ namespace BrineLix.Tests
                 Db.App.Exec("DELETE FROM admins"); Db.App.Exec("DELETE FROM alerts_log");
                 Db.App.Exec("INSERT INTO admins(name, phone, active, alerts) VALUES('المدير', '07700000001', 1, 1)");
                 var p = Show(new AlertsPage());
-                foreach (var kv in new Dictionary<string, string> { { "loss", "AlertLoss" }, { "limit", "AlertLimit" }, { "stock", "AlertStock" }, { "deleted", "AlertDeleted" },
-                    { "oldEdit", "AlertOldEdit" }, { "backdate", "AlertBackdate" }, { "price", "AlertPrice" }, { "cards", "AlertCards" }, { "license", "AlertLicense" },
-                    { "remind", "AlertRemind" }, { "dayStock", "AlertDayStock" } })
+                foreach (string name in "loss limit stock deleted oldEdit backdate price cards license remind dayStock".Split(' '))
                 {
-                    var c = (CheckBox)F(p, kv.Key); bool was = Db.SettingBool(kv.Value, true);
+                    var c = (CheckBox)F(p, name); string key = "Alert" + char.ToUpper(name[0]) + name.Substring(1); bool was = Db.SettingBool(key, true);
                     c.Checked = !c.Checked;
-                    Assert.True(Db.SettingBool(kv.Value, true) == c.Checked && c.Checked != was, kv.Value);
+                    Assert.True(Db.SettingBool(key, true) == c.Checked && c.Checked != was, key);
                 }
-                ((CheckBox)F(p, "disc")).Checked = true; ((Field)F(p, "discPct")).Value = 15;
+                ((CheckBox)F(p, "disc")).Checked = true; Fd(p, "discPct").Value = 15;
                 Assert.Equal(15, Db.SettingInt("AlertDiscPct", 0));
-                ((CheckBox)F(p, "cashMax")).Checked = true; ((Field)F(p, "cashMaxV")).Value = 5000000;
+                ((CheckBox)F(p, "cashMax")).Checked = true; Fd(p, "cashMaxV").Value = 5000000;
                 Assert.Equal("5000000", Db.Setting("AlertCashMax", ""));
                 ((RadioButton)F(p, "dayXls")).Checked = true; Assert.True(Db.SettingBool("AlertDayExcel", false));
                 ((RadioButton)F(p, "dayImg")).Checked = true; Assert.False(Db.SettingBool("AlertDayExcel", true));
@@ -355,7 +355,7 @@ namespace BrineLix.Tests
 
                 Alerts.ToAdmins("test-alert-1", "تنبيه تجريبي", "نص التنبيه");
                 p.Reload();
-                Assert.Contains(((DataTable)((DataGridView)F(p, "grid")).DataSource).AsEnumerable(), r => (string)r["التنبيه"] == "تنبيه تجريبي");
+                Assert.Contains(((DataTable)G(p, "grid").DataSource).AsEnumerable(), r => (string)r["التنبيه"] == "تنبيه تجريبي");
 
                 Db.App.Exec("DELETE FROM messages");
                 var seen = Drive(() => Call(p, "DayStockNow"));
