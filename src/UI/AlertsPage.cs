@@ -210,6 +210,7 @@ namespace BrineLix.UI
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Ui.Px(34)));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            row.RowStyles.Add(new RowStyle(SizeType.Percent, 100));   // the one row is the row's own height, so centred toggles stay in view
 
             var text = new Panel { Dock = DockStyle.Fill, BackColor = Ui.Surface, Margin = Ui.Pad(0, 4, 4, 4) };
             var caption = new Label
