@@ -189,6 +189,8 @@ namespace BrineLix.Tests
                 // statements and the statement preview
                 Call(p, "Mark", true); Drive(() => Call(p, "SendStatements"));
                 Assert.Equal(1, N("SELECT COUNT(*) FROM messages WHERE kind='statement' AND image IS NOT NULL"));
+                long stm = N("SELECT id FROM messages WHERE kind='statement'");
+                Assert.Contains(Drive(() => { using (var d = new MessageDialog(stm)) d.ShowDialog(host); }), s => s.StartsWith("تفاصيل الرسالة") && s.EndsWith("[image]"));
                 G(p, "grid").CurrentCell = G(p, "grid").Rows[0].Cells["الاسم"];
                 Assert.Contains(Drive(() => Call(p, "PreviewStatement")), s => s.StartsWith("كشف حساب: علي حسين") && s.EndsWith("[image]"));
 
