@@ -277,7 +277,7 @@ namespace BrineLix.UI
             };
             f.Raw(protNote, 3);
             cancel.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) + 3, 0, 10);
-            f.Raw(cancel, 1, false).Skip(2);
+            f.Raw(cancel, 1, false);
             f.Raw(status, 3);
             // Each pacing change is saved at once. The loading flag keeps Reload's own assignments
             // from being written back.

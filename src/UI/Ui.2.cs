@@ -227,7 +227,7 @@ namespace BrineLix.UI {
             return f;
         }
         public static Field Number(int width, decimal step = 250) {
-            var n = new NumericUpDown { BorderStyle = BorderStyle.None, Font = F, Maximum = 1000000000, Minimum = 0, Increment = step, ThousandsSeparator = true, TextAlign = HorizontalAlignment.Left };
+            var n = new NumericUpDown { BorderStyle = BorderStyle.None, Font = F, Maximum = 1000000000, Minimum = 0, Increment = step, ThousandsSeparator = true, TextAlign = HorizontalAlignment.Left, UpDownAlign = OnMono ? LeftRightAlignment.Left : LeftRightAlignment.Right };   // under Mono the right-hand buttons cover the number
             return new Field(n, width);
         }
         public static Field Combo(int width) {
