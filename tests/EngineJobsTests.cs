@@ -129,7 +129,9 @@ namespace BrineLix.Tests
         {
             Reset();
             Db.App.Exec("UPDATE schedules SET enabled=0");
-            int id = (int)Db.App.Insert("INSERT INTO schedules(name, enabled, freq, at_time, reports, format, recipients) VALUES('تجربة', 1, 'daily', '00:00', 'summary,messages', 'both', '')");
+            // due a minute ago, so the run is inside the schedule's 12-hour window at any time of day
+            string at = DateTime.Now.AddMinutes(-1).Date == DateTime.Today ? DateTime.Now.AddMinutes(-1).ToString("HH:mm") : "00:00";
+            int id = (int)Db.App.Insert("INSERT INTO schedules(name, enabled, freq, at_time, reports, format, recipients) VALUES('تجربة', 1, 'daily', ?, 'summary,messages', 'both', '')", at);
             try
             {
                 Reports.RunDue();

@@ -15,7 +15,10 @@ Control routes (tests only; line = "key" in body/query, else the first line):
   GET  /_control/messages
 """
 import argparse, base64, json, os, re, sys, threading, time, uuid
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from jsonhttp import JsonHandler
 from urllib.parse import urlsplit, parse_qs
 
 ARGS = None
@@ -46,39 +49,8 @@ def now():
     return time.strftime("%Y-%m-%dT%H:%M:%S")
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"   # keep-alive and Expect: 100-continue as .NET sends them
+class Handler(JsonHandler):
     server_version = "GatewayStandIn/1.0"
-
-    def log_message(self, fmt, *a):
-        if ARGS.verbose:
-            sys.stderr.write("%s %s\n" % (self.address_string(), fmt % a))
-
-    # ---- plumbing -------------------------------------------------------
-    def body(self):
-        if "chunked" in self.headers.get("Transfer-Encoding", "").lower():
-            out = b""
-            while True:
-                n = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if n == 0:
-                    while self.rfile.readline().strip():
-                        pass
-                    return out
-                out += self.rfile.read(n)
-                self.rfile.readline()
-        n = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(n) if n > 0 else b""
-
-    def reply(self, code, obj):
-        data = json.dumps(obj, ensure_ascii=False, separators=(",", ":")).encode("utf-8")
-        self.send_response(code)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        if self.close_connection:
-            self.send_header("Connection", "close")
-        self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
 
     def err(self, code, message, c):
         self.reply(code, {"message": message, "code": c})
@@ -250,6 +222,7 @@ def main():
     p.add_argument("--unlinked", action="store_true", help="start with every line unlinked")
     p.add_argument("--verbose", action="store_true", help="also print every HTTP request")
     ARGS = p.parse_args()
+    Handler.verbose = ARGS.verbose
     reset()
     if ARGS.log:
         os.makedirs(os.path.dirname(os.path.abspath(ARGS.log)), exist_ok=True)

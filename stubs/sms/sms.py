@@ -16,7 +16,10 @@ UDP discovery (only with --discovery): answers the probe datagram on port 8766,
 bound to --bind only, replying to the asker; it never broadcasts.
 """
 import argparse, json, os, re, socket, sys, threading, time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from jsonhttp import JsonHandler
 
 PROBE = b"CRYSTAL-SMS?"      # the datagram Sms.Discover sends
 APP_TAG = "CrystalSMS"        # the "app" value Sms.Discover accepts
@@ -45,38 +48,8 @@ def today_counts():
     return len(sent), sum(m["parts"] for m in sent)
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"   # HTTP/1.0 requests and "Connection: close" still close after the reply
+class Handler(JsonHandler):
     server_version = "SmsStandIn/1.0"
-
-    def log_message(self, fmt, *a):
-        if ARGS.verbose:
-            sys.stderr.write("%s %s\n" % (self.address_string(), fmt % a))
-
-    def body(self):
-        if "chunked" in self.headers.get("Transfer-Encoding", "").lower():
-            out = b""
-            while True:
-                n = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if n == 0:
-                    while self.rfile.readline().strip():
-                        pass
-                    return out
-                out += self.rfile.read(n)
-                self.rfile.readline()
-        n = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(n) if n > 0 else b""
-
-    def reply(self, code, obj):
-        data = json.dumps(obj, ensure_ascii=False, separators=(",", ":")).encode("utf-8")
-        self.send_response(code)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
-        self.send_header("Content-Length", str(len(data)))
-        if self.close_connection:
-            self.send_header("Connection", "close")
-        self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
 
     def fail(self, code, error):
         self.reply(code, {"ok": False, "error": error})
@@ -178,6 +151,7 @@ def main():
     p.add_argument("--no-permission", action="store_true", help="report no SMS permission; sends fail")
     p.add_argument("--verbose", action="store_true", help="also print every HTTP request")
     ARGS = p.parse_args()
+    Handler.verbose = ARGS.verbose
     if ARGS.log:
         os.makedirs(os.path.dirname(os.path.abspath(ARGS.log)), exist_ok=True)
     srv = ThreadingHTTPServer((ARGS.bind, ARGS.port), Handler)
