@@ -123,7 +123,7 @@ namespace BrineLix {
             lock (sync) {
                 // A map loaded less than 24 hours ago is reused without touching the network.
                 if (index != null && (DateTime.Now - loadedAt).TotalHours < 24) return index;
-                string json = Download();
+                string json = Download(IndexUrl, 8000);
                 // A successful download rewrites the cache file as UTF-8 without a BOM. Write
                 // errors are ignored, so the new map is still used in memory.
                 if (json != null) {
@@ -156,16 +156,17 @@ namespace BrineLix {
             new System.Threading.Thread(delegate() { try { Index(); } catch { } }) { IsBackground = true }.Start();
         }
 
-        static string Download() {
+        // Also reads the update index (Updates.Check).
+        internal static string Download(string url, int timeoutMs) {
             try {
                 // The .NET Framework 4.5 default protocols do not include TLS 1.2, so it is added
                 // to the existing flags rather than replacing them.
                 try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { }
                 // The date parameter changes the URL once a day, so a response cached on an
                 // earlier day is not reused by HTTP caches.
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(IndexUrl + "?t=" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
-                // These 8-second limits also bound how long Index holds its lock.
-                req.Timeout = 8000; req.ReadWriteTimeout = 8000;
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + (url.Contains("?") ? "&" : "?") + "t=" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+                // For the help index these limits (8 seconds) also bound how long Index holds its lock.
+                req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
                 req.UserAgent = AppInfo.NameLatin + "/" + AppInfo.Version;
                 using (var resp = (System.Net.HttpWebResponse)req.GetResponse())
                 using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
@@ -179,7 +180,7 @@ namespace BrineLix {
         /// so "Bulk " and "bulk" collapse and the later one wins. Blank, invalid or non-object JSON
         /// returns null, which Index treats as a failure, unlike a valid empty object.
         /// </summary>
-        static System.Collections.Generic.Dictionary<string, string> Parse(string json) {
+        internal static System.Collections.Generic.Dictionary<string, string> Parse(string json) {
             if (string.IsNullOrWhiteSpace(json)) return null;
             try {
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using BrineLix.Data;
 
@@ -40,26 +39,19 @@ namespace BrineLix.UI
             var r = new Result();
             try
             {
-                try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { }
-                string url = Config.Get("UpdateIndexUrl", IndexUrl).Trim();
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + (url.Contains("?") ? "&" : "?") + "t=" + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
-                req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
-                req.UserAgent = AppInfo.NameLatin + "/" + AppInfo.Version;
-                string json;
-                using (var resp = (System.Net.HttpWebResponse)req.GetResponse())
-                using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
-                    json = reader.ReadToEnd();
-
-                var root = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
-                object v, u;
-                string latest = root != null && root.TryGetValue("version", out v) && v is string ? ((string)v).Trim() : string.Empty;
+                // read the same way as the help-video index: string values of one JSON object
+                string json = HelpVideos.Download(Config.Get("UpdateIndexUrl", IndexUrl).Trim(), timeoutMs);
+                if (json == null) { r.Error = "تعذّر الاتصال بموقع التحديثات"; return r; }
+                var root = HelpVideos.Parse(json);
+                string v, u;
+                string latest = root != null && root.TryGetValue("version", out v) ? v : string.Empty;
                 System.Version lv, cv;
                 if (!System.Version.TryParse(latest, out lv) || !System.Version.TryParse(Version, out cv))
                 {
                     r.Error = "رد موقع التحديثات غير مفهوم";
                     return r;
                 }
-                if (root.TryGetValue("url", out u) && u is string && IsLink(((string)u).Trim())) FileUrl = ((string)u).Trim();
+                if (root.TryGetValue("url", out u) && IsLink(u)) FileUrl = u;
                 r.Latest = latest;
                 r.Newer = lv > cv;
                 r.Ok = true;
