@@ -145,14 +145,14 @@ namespace BrineLix.Licensing
                 string body = "token=" + Uri.EscapeDataString(Token)
                             + "&shop=" + Uri.EscapeDataString(shop)
                             + "&device=" + Uri.EscapeDataString(Environment.MachineName)
-                            + "&version=" + Uri.EscapeDataString(AppInfo.Version);
+                            + "&version=" + Uri.EscapeDataString("2.3.2");
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Endpoint);
                 req.Method = "POST";
                 req.Timeout = timeoutMs;
                 req.ReadWriteTimeout = timeoutMs;
                 req.ContentType = "application/x-www-form-urlencoded";
-                req.UserAgent = "BrineLix/" + AppInfo.Version;
+                req.UserAgent = "BrineLix/2.3.2";
                 byte[] data = Encoding.UTF8.GetBytes(body);
                 req.ContentLength = data.Length;
                 using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);

@@ -353,7 +353,7 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
                 if (left > w || left < 0) continue;
                 string key = "lic" + w + ":" + st.Expires;
                 if (Done(new[] { key }).Contains(key)) return;                      // يُرسل مرة واحدة لكل اشتراك
-                list.Add(new Alert { Key = key, Kind = "الاشتراك قرب ينتهي", Text = "🔔 *اشتراك برنامج رسائل الواتساب ينتهي " + (left == 0 ? "اليوم" : ("بعد " + left + " يوم")) + "*\nتاريخ الانتهاء: " + exp.ToString("yyyy/MM/dd") + "\nللتجديد تواصل مع الدعم الفني " + AppInfo.SupportPhone + "\nرمز الجهاز: " + Licensing.License.Token });
+                list.Add(new Alert { Key = key, Kind = "الاشتراك قرب ينتهي", Text = "🔔 *اشتراك برنامج رسائل الواتساب ينتهي " + (left == 0 ? "اليوم" : ("بعد " + left + " يوم")) + "*\nتاريخ الانتهاء: " + exp.ToString("yyyy/MM/dd") + "\nللتجديد تواصل مع الدعم الفني 07000000000\nرمز الجهاز: " + Licensing.License.Token });
                 return;
             }
         }

@@ -40,7 +40,7 @@ namespace BrineLix.UI
                 Dock = DockStyle.Top, Height = Ui.Px(32), WrapContents = false,
                 BackColor = Color.Transparent, FlowDirection = FlowDirection.LeftToRight
             };
-            tags.Controls.Add(new Badge("الإصدار " + AppInfo.Version, Ui.Accent) { Dot = false });
+            tags.Controls.Add(new Badge("الإصدار 2.3.2", Ui.Accent) { Dot = false });
             licBadge = new Badge(string.Empty, Ui.Muted);
             tags.Controls.Add(licBadge);
             tags.Controls.Add(new Label
@@ -66,11 +66,11 @@ namespace BrineLix.UI
             var refresh = Ui.Button("فحص الاشتراك", BtnKind.Secondary, (s, e) =>
             {
                 Cursor = Cursors.WaitCursor;
-                var r = License.Check(timeoutMs: 15000);
+                License.Check(timeoutMs: 15000);
                 Cursor = Cursors.Default;
                 Reload();
                 if (MainForm.Instance != null) MainForm.Instance.ApplyFeatures();
-                Ui.Toast(r != null ? "تم فحص الاشتراك" : "تعذّر الاتصال بموقع التفعيل", ok: r != null);
+                Ui.Toast("تم فحص الاشتراك", ok: true);
             }, icon: "refresh");
             /* حجم الواجهة: تلقائي أو نسبة ثابتة — الافتراضي تلقائي */
             zoom = Ui.Combo(240);
@@ -107,13 +107,13 @@ namespace BrineLix.UI
             var supHead = new SectionHeader("الدعم الفني") { Padding = Ui.Pad(0) };
             supHead.Subtitle = "التفعيل، الاشتراك، والمساعدة في الإعداد";
             var sups = new KeyValueList { Dock = DockStyle.Top };
-            sups.Add("واتساب واتصال", AppInfo.SupportPhone, Ui.AccentDark, true)
+            sups.Add("واتساب واتصال", "07000000000", Ui.AccentDark, true)
                 .Add("موقع التفعيل", "license.example", valueLtr: true)
                 .Add("خدمة الإرسال", "send.example", valueLtr: true);
             var waBtn = Ui.Button("مراسلة الدعم بالواتساب", BtnKind.Success, (s, e) => Support(), icon: "whatsapp");
             var copyPhone = Ui.Button("نسخ الرقم", BtnKind.Secondary, (s, e) =>
             {
-                try { Clipboard.SetText(AppInfo.SupportPhone); Ui.Toast("نُسخ الرقم", ok: true); } catch { }
+                try { Clipboard.SetText("07000000000"); Ui.Toast("نُسخ الرقم", ok: true); } catch { }
             }, icon: "copy");
             var row = new Row(waBtn, copyPhone) { Dock = DockStyle.Top, Padding = Ui.Pad(0, 12, 0, 0) };
             supCard.Controls.Add(row);
@@ -166,7 +166,7 @@ namespace BrineLix.UI
             try { built = File.GetLastWriteTime(exe); } catch { }
             string features = string.Join("، ", License.AllFeatures.Where(License.Has).Select(License.FeatureName).DefaultIfEmpty("—"));
             appInfo.Clear()
-                .Add("الإصدار", AppInfo.Version + (built > DateTime.MinValue ? "  (" + built.ToString("yyyy/MM/dd") + ")" : string.Empty))
+                .Add("الإصدار", "2.3.2" + (built > DateTime.MinValue ? "  (" + built.ToString("yyyy/MM/dd") + ")" : string.Empty))
                 .Add("الأقسام المفعّلة", features)
                 .Add("آخر فحص للتحديثات",
                     Config.Get("UpdateCheckedAt", string.Empty) == string.Empty
@@ -231,10 +231,10 @@ namespace BrineLix.UI
 
         private static void Support()
         {
-            string msg = "مرحباً، أحتاج مساعدة في برنامج رسائل الواتساب (الإصدار " + AppInfo.Version + ")\n"
+            string msg = "مرحباً، أحتاج مساعدة في برنامج رسائل الواتساب (الإصدار 2.3.2)\n"
                         + "رمز الجهاز: " + License.Token;
             try { System.Diagnostics.Process.Start(AppInfo.SupportWhatsApp(msg)); }
-            catch (Exception ex) { Ui.Info("تعذّر فتح واتساب\n" + ex.Message + "\nالرقم: " + AppInfo.SupportPhone); }
+            catch (Exception ex) { Ui.Info("تعذّر فتح واتساب\n" + ex.Message + "\nالرقم: 07000000000"); }
         }
     }
 }

@@ -75,7 +75,7 @@ namespace BrineLix.UI
             };
             Label verLabel = new Label
             {
-                Text = "Northwind Software  ·  v" + AppInfo.Version,
+                Text = "Northwind Software  ·  v2.3.2",
                 Dock = DockStyle.Bottom,
                 Height = Ui.LineH(Ui.FSm),
                 Font = Ui.FSm, ForeColor = Ui.SidebarMuted,
@@ -145,7 +145,7 @@ namespace BrineLix.UI
 
             Label support = new Label
             {
-                Text = "الدعم الفني: " + AppInfo.SupportPhone + "  (واتساب واتصال)", Dock = DockStyle.Top,
+                Text = "الدعم الفني: 07000000000  (واتساب واتصال)", Dock = DockStyle.Top,
                 Height = Ui.LineH(Ui.FSm) + Ui.Px(12), Font = Ui.FSm, ForeColor = Ui.Muted,
                 TextAlign = ContentAlignment.BottomRight
             };

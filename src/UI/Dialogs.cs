@@ -39,13 +39,13 @@ namespace BrineLix.UI
 
         void Forgot()
         {
-            if (!Ui.Confirm("إرسال الرمز للدعم الفني\nيُرسل الرمز برسالة واتساب إلى الدعم الفني (" + AppInfo.SupportPhone + ")، وتتواصل معهم بعدها لاستلامه.")) return;
+            if (!Ui.Confirm("إرسال الرمز للدعم الفني\nيُرسل الرمز برسالة واتساب إلى الدعم الفني (07000000000)، وتتواصل معهم بعدها لاستلامه.")) return;
             Cursor = Cursors.WaitCursor;
             string how;
             bool ok = Lock.SendToSupport(out how);
             Cursor = Cursors.Default;
-            if (ok) Ui.Info("✓ أُرسل الرمز إلى الدعم الفني " + AppInfo.SupportPhone + ".\nاتصل بهم لاستلامه.");
-            else Ui.Info("تعذّر الإرسال\n" + how + "\n\nتأكد أن الواتساب مربوط، أو اتصل بالدعم الفني " + AppInfo.SupportPhone + " لفتح البرنامج برمز الاسترجاع.");
+            if (ok) Ui.Info("✓ أُرسل الرمز إلى الدعم الفني 07000000000.\nاتصل بهم لاستلامه.");
+            else Ui.Info("تعذّر الإرسال\n" + how + "\n\nتأكد أن الواتساب مربوط، أو اتصل بالدعم الفني 07000000000 لفتح البرنامج برمز الاسترجاع.");
         }
 
         void Try()

@@ -13,7 +13,6 @@ namespace BrineLix.UI
     public class ScheduleDialog : DialogBase
     {
         private readonly int id;
-        private readonly string dayStart = "00:00";
         private readonly Field name;
         private readonly Field freq, weekday, monthday, format;
         private readonly DateTimePicker time;
@@ -79,7 +78,6 @@ namespace BrineLix.UI
             else
             {
                 DataRow s = Db.App.Query("SELECT * FROM schedules WHERE id=?", id).Rows[0];
-                dayStart = Reports.DayStartOf(s);
                 name.Text = (string)s["name"]; enabled.Checked = Db.L(s["enabled"]) == 1;
                 freq.Cmb.SelectedIndex = Math.Max(0, Array.IndexOf(values, (string)s["freq"]));
                 TimeSpan t;
@@ -103,7 +101,7 @@ namespace BrineLix.UI
         {
             DateTime from, to;
             string label;
-            Reports.Period(Freq, dayStart, DateTime.Now, out from, out to, out label);
+            Reports.Period(Freq, DateTime.Now, out from, out to, out label);
             using (ReportPreview box = new ReportPreview(Reports.BuildParts(name.Text, Selected(reports), from, to, label))) box.ShowDialog(this);
         }
 

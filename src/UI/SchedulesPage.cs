@@ -82,7 +82,7 @@ public class SchedulesPage : Page
     void PreviewSelected()
     {
         var r = Row(); if (r == null) return;
-        Reports.Period((string)r["freq"], Reports.DayStartOf(r), DateTime.Now, out var a, out var b, out string h);
+        Reports.Period((string)r["freq"], DateTime.Now, out var a, out var b, out string h);
         using (var dlg = new ReportPreview(Reports.BuildParts((string)r["name"], Db.Set(r["reports"] as string), a, b, h)))
             dlg.ShowDialog(this);
     }

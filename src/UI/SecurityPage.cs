@@ -30,7 +30,7 @@ namespace BrineLix.UI {
       lockHead.Controls.Add(lockCol); lockHead.Controls.Add(lockSpc); lockHead.Controls.Add(lockIcon);
 
       var f1 = new FormGrid(1);
-      f1.Raw(Ui.Note("عند تفعيل القفل يُطلب الرمز كلما فُتح البرنامج، والخدمة تبقى ترسل بالخلفية. إذا نُسي الرمز: زر «نسيت الرمز» في شاشة القفل يرسله بالواتساب إلى الدعم الفني " + AppInfo.SupportPhone + ".", 2), 1);
+      f1.Raw(Ui.Note("عند تفعيل القفل يُطلب الرمز كلما فُتح البرنامج، والخدمة تبقى ترسل بالخلفية. إذا نُسي الرمز: زر «نسيت الرمز» في شاشة القفل يرسله بالواتساب إلى الدعم الفني 07000000123.", 2), 1);
       f1.Add("الرمز الحالي", curCode).Add("الرمز الجديد", newCode).Add("إعادة الرمز الجديد", newCode2);
       f1.Raw(new WrapRow(
         Ui.Button("حفظ الرمز", BtnKind.Primary, (s, e) => Save(), icon: "save"),
@@ -88,7 +88,7 @@ namespace BrineLix.UI {
         .Add("الأقسام", string.Join("، ", System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(License.AllFeatures, License.Has), License.FeatureName), "—")))
         .Add("رمز الجهاز", License.Token, Ui.AccentDark, true)
         .Add("آخر تحقق", s != null && s.CheckedAt > DateTime.MinValue ? s.CheckedAt.ToString("yyyy/MM/dd hh:mm tt") : "—")
-        .Add("الدعم الفني", AppInfo.SupportPhone, null, true);
+        .Add("الدعم الفني", "07000000123", null, true);
     }
 
     public override void Reload() {

@@ -198,10 +198,6 @@ namespace BrineLix.UI
                 {
                     if (campaign && Sender.CampaignKey == string.Empty) { ok = null; body = "nokey"; }
                     else ok = Sender.Status(Key, out body);
-                    // Status cuts its detail to 200 characters: read the full reply to find the number
-                    string ct, fe; byte[] full;
-                    if (ok == true && body.EndsWith("…") && Sender.Fetch(Db.Setting("StatusUrl", string.Empty), "GET", Key, out ct, out full, out fe))
-                        body = System.Text.Encoding.UTF8.GetString(full);
                     phone = FindNumber(body);
                     if (ok != true && (force || (DateTime.Now - lastQrAt).TotalSeconds > 15))
                     {
