@@ -108,7 +108,7 @@ namespace BrineLix.Tests
             {
                 Db.SaveSetting("GreetBirthOn", "1"); Db.SaveSetting("GreetTime", "00:00"); Db.SaveSetting("GreetBirthBefore", "1");
                 Db.SaveSetting("BulkMinDelay", "5"); Db.SaveSetting("BulkMaxDelay", "5");
-                Db.App.Exec("INSERT INTO occasions(name, day, body, format, target, enabled) VALUES('العيد', CURDATE(), 'تهنئة {الزبون} بمناسبة {المناسبة}', 'text', 'customers', 1)");
+                Db.App.Exec("INSERT INTO occasions(name, day, body, format, target, enabled) VALUES('العيد', CURDATE(), 'تهنئة {الزبون} بمناسبة {المناسبة} {الرصيد}', 'text', 'customers', 1)");
                 Greetings.RunDue();
                 Greetings.RunDue();                                     // greet_log and sent_at: once
                 var birth = Rows("SELECT phone, body FROM messages WHERE kind='greet' AND ref_no LIKE 'عيد ميلاد%'");
@@ -119,7 +119,7 @@ namespace BrineLix.Tests
                 for (int i = 1; i < times.Count; i++) Assert.True((times[i] - times[i - 1]).TotalSeconds >= 5);
                 Db.App.Exec("UPDATE messages SET next_try = NOW() - INTERVAL 1 SECOND");
                 Assert.Equal(6, SendAll());
-                Assert.Contains(gw.Messages(), m => (string)m["text"] == "تهنئة حسن كاظم بمناسبة العيد");
+                Assert.Contains(gw.Messages(), m => (string)m["text"] == "تهنئة علي حسين بمناسبة العيد 250,000");
                 Db.SaveSetting("GreetBirthOn", "0");
             }
         }
@@ -142,6 +142,12 @@ namespace BrineLix.Tests
                 Assert.False(Db.App.Scalar("SELECT last_run FROM schedules WHERE id=?", id) is DBNull);
                 Reports.RunDue();
                 Assert.Equal(2L, Count("kind='report'"));
+                DateTime from, to; string label;   // monthly: the month before in full in its first half, after it this month so far
+                Reports.Period("monthly", "00:00", new DateTime(2027, 1, 1, 23, 30, 0), out from, out to, out label);
+                Assert.Equal(new[] { new DateTime(2026, 12, 1), new DateTime(2027, 1, 1) }, new[] { from, to });
+                Assert.Equal("من 2026/12/01 إلى 2026/12/31", label);
+                Reports.Period("monthly", "00:00", new DateTime(2026, 12, 18, 13, 0, 0), out from, out to, out label);
+                Assert.Equal("من 2026/12/01 إلى 2026/12/18", label);
             }
             finally { Db.App.Exec("DELETE FROM schedules WHERE id=?", id); }
         }

@@ -329,6 +329,13 @@ namespace BrineLix.Tests
                     Call(d, "TryAccept"); return true;
                 });
                 Assert.Contains(seen, s => s.StartsWith("رد الرصيد|") && s.Contains("علي حسين"));
+                seen = Drive(() => Call(p, "TryWord"), d =>   // a number not in the accounting database: the reply it gets
+                {
+                    if (d.GetType().Name != "TryDialog") return false;
+                    Fd(d, "word").Text = "رصيدي"; Fd(d, "phone").Text = "07709999999";
+                    Call(d, "TryAccept"); return true;
+                });
+                Assert.Contains(seen, s => s.Contains("يصله: عذراً") && !s.Contains("{المحل}"));
             }
         }
 

@@ -51,8 +51,8 @@ namespace BrineLix.Messaging
             // Deleted rows are excluded, rows are ordered by name, and the phone expression comes
             // from CrystalPreset.PhoneOf.
             var t = Db.Crystal.Query(
-                "SELECT cu_name, cu_acc_id, IFNULL(cu_vendor,0) AS v, " + CrystalPreset.PhoneOf(string.Empty) + " AS phone " +
-                "FROM tbl_cust_list WHERE IFNULL(cu_xe_delete,0) = 0 ORDER BY cu_name");
+                "SELECT cu_name, cu_acc_id, IFNULL(cu_vendor,0) AS v, " + CrystalPreset.PhoneOf(string.Empty) + " AS phone, " + CrystalPreset.BalanceExpr("ab") + " AS bal " +
+                "FROM tbl_cust_list " + CrystalPreset.BalanceJoin("ab", "cu_acc_id") + " WHERE IFNULL(cu_xe_delete,0) = 0 ORDER BY cu_name");
             foreach (DataRow r in t.Rows)
             {
                 if (target != "all" && Db.L(r["v"]) == 1) continue;         // غير «الكل»: الزبائن دون الموردين
@@ -65,6 +65,7 @@ namespace BrineLix.Messaging
                     Name = Convert.ToString(r["cu_name"]).Trim(),
                     Phone = num,
                     AccId = Convert.ToString(r["cu_acc_id"], CultureInfo.InvariantCulture),
+                    Balance = Math.Round(Convert.ToDecimal(r["bal"] is DBNull ? 0m : r["bal"])),
                 });
             }
             return list;

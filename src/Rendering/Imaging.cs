@@ -53,6 +53,12 @@ namespace BrineLix.Rendering
         private const int MaxLines = 60;
 
         /// <summary>
+        /// A left-to-right mark put before a phone, so that its digit groups keep their own order
+        /// in the right-to-left text ("+964 771 234 5002", not "5002 234 771 964+").
+        /// </summary>
+        private const string Ltr = "\u200E";
+
+        /// <summary>
         /// Hex text such as "#075E54", "075E54" or "#0A5", or an HTML colour name; anything else
         /// gives the default colour. The result is always opaque.
         /// </summary>
@@ -93,7 +99,7 @@ namespace BrineLix.Rendering
                     string text = v[0] == "طريقة الدفع" ? Templates.PayMethod(r)
                         : v[0] == "القسط القادم" ? Templates.NextInstallment(r)
                         : v[1] == string.Empty || !seen.Add(v[1]) ? string.Empty : Money(r, v[1]);
-                    if (text != string.Empty) fields.Add(new[] { v[0], text });
+                    if (text != string.Empty) fields.Add(new[] { v[0], v[1] == "phone" ? Ltr + text : text });
                 }
                 var amounts = new List<string[]>();
                 foreach (string[] a in new[] { new[] { "المبلغ", "total" }, new[] { "المدفوع", "paid" }, new[] { "الباقي", "remain" }, new[] { "الرصيد", "balance" } })
@@ -147,7 +153,7 @@ namespace BrineLix.Rendering
                     if (s.Table == null || s.Table.Rows.Count == 0) { c.Note("لا يوجد", Muted); continue; }
                     List<DataColumn> cols = s.Table.Columns.Cast<DataColumn>().ToList();
                     c.Table(cols.Select(x => x.ColumnName).ToArray(),
-                        s.Table.Rows.Cast<DataRow>().Select(x => cols.Select(k => Templates.Format(k.ColumnName, x[k])).ToArray()).ToList(), 0, null);
+                        s.Table.Rows.Cast<DataRow>().Select(x => cols.Select(k => (k.ColumnName == "الهاتف" ? Ltr : string.Empty) + Templates.Format(k.ColumnName, x[k])).ToArray()).ToList(), 0, null);
                 }
             });
         }
@@ -168,7 +174,7 @@ namespace BrineLix.Rendering
                     Amount(l.Debit), Amount(l.Credit), Stm.Bal(l.Balance) });
             var who = new List<string[]>();
             if (!string.IsNullOrEmpty(d.Name)) who.Add(new[] { "الزبون", d.Name });
-            if (!string.IsNullOrEmpty(d.Phone)) who.Add(new[] { "الهاتف", d.Phone });
+            if (!string.IsNullOrEmpty(d.Phone)) who.Add(new[] { "الهاتف", Ltr + d.Phone });
 
             return Render(c =>
             {
