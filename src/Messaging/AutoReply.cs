@@ -22,6 +22,8 @@ namespace BrineLix.Messaging
         public static string StopWords { get { return Db.Setting("ReplyStopWords", "توقف، ايقاف، الغاء الاشتراك، لا ترسل، stop"); } }
         public static bool ForwardOthers { get { return Db.SettingBool("ReplyForward", false); } }
         public static string UnknownText { get { return Db.Setting("ReplyUnknown", "عذراً، رقمكم غير مسجل لدينا. يرجى التواصل مع {المحل}."); } }
+        // رد الرقم غير المسجل كما يُرسل ({المحل} معبّأ)
+        public static string UnknownReply { get { return Templates.Render(UnknownText, new Dictionary<string, object>(), null, string.Empty, null); } }
         public static string BalanceText { get { return Db.Setting("ReplyBalanceText", DefaultBalance); } }
 
         // built-in — used automatically whenever the setting above is untouched, so a fresh
@@ -186,7 +188,7 @@ namespace BrineLix.Messaging
                 else if (c == null)
                 {
                     result += "-unknown";
-                    Reply(p, name, Templates.Render(UnknownText, new Dictionary<string, object>(), null, string.Empty, null), null, key);
+                    Reply(p, name, UnknownReply, null, key);
                 }
                 else if (action == "balance")
                 {

@@ -65,7 +65,7 @@ namespace BrineLix.Messaging
                     Name = Convert.ToString(r["cu_name"]).Trim(),
                     Phone = num,
                     AccId = Convert.ToString(r["cu_acc_id"], CultureInfo.InvariantCulture),
-                    Balance = Math.Round(Convert.ToDecimal(r["bal"] is DBNull ? 0m : r["bal"])),
+                    Balance = Math.Round(Db.L2(r["bal"])),
                 });
             }
             return list;

@@ -134,7 +134,7 @@ namespace BrineLix.UI
                     string info = cust != null ? "الزبون: " + cust.Name : "رقم غير مسجل في كريستال";
                     if (kind == null) { Ui.Info("«" + dlg.Word + "» ليست طلباً (رسالة عادية).\n" + info); return; }
                     if (kind == "stop") { Ui.Info("طلب إيقاف: يُضاف الرقم لقائمة «لا ترسل له» ويصله تأكيد.\n" + info); return; }
-                    if (cust == null) { Ui.Info("الطلب: " + (kind == "balance" ? "الرصيد" : "كشف الحساب") + "\n" + info + "\nيصله: " + Templates.Render(AutoReply.UnknownText, new Dictionary<string, object>(), null, string.Empty, null)); return; }
+                    if (cust == null) { Ui.Info("الطلب: " + (kind == "balance" ? "الرصيد" : "كشف الحساب") + "\n" + info + "\nيصله: " + AutoReply.UnknownReply); return; }
 
                     if (kind == "balance")
                     {
