@@ -324,15 +324,19 @@ namespace BrineLix.Data
 
         public static void ReloadSettings()
         {
-            // Built apart and then swapped in; if the query fails, the cache holds whatever was
-            // read before the error and still counts as fresh for 15 seconds.
+            // Built apart and then swapped in; if the query fails, an earlier cache is kept (or an
+            // empty one is used when none exists) and counts as fresh for 15 seconds.
             var d = new Dictionary<string, string>();
             try
             {
                 foreach (DataRow r in App.Query("SELECT k, v FROM settings").Rows)
                     d[(string)r["k"]] = r["v"] as string;
             }
-            catch { }
+            catch
+            {
+                if (settings != null) { settingsAt = DateTime.Now; return; }
+                d.Clear();
+            }
             settings = d;
             settingsAt = DateTime.Now;
         }
