@@ -129,6 +129,7 @@ namespace BrineLix.Integration
             return Token.Replace(sql, m =>
             {
                 string mod = m.Groups[1].Value, word = m.Groups[2].Value, to;
+                if (mod.Length > 0 && Tables.TryGetValue(mod.Substring(0, mod.Length - 1), out to)) mod = to + ".";
                 if (Tables.TryGetValue(word, out to)) return mod + to;
                 if (Columns.TryGetValue(word, out to)) return mod + to;
                 if (Exprs.TryGetValue(word, out to)) return to.Replace("{a}", mod);
