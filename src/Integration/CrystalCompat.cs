@@ -188,11 +188,11 @@ namespace BrineLix.Integration
             @"\*\s*IFNULL\(NULLIF\(((?:[A-Za-z_][A-Za-z0-9_]*\.)?(?:ba_det|in_list|in_det)_cur_val),0\),1\)", RegexOptions.Compiled);
         /// <summary>
         /// Only the ba_det rate selected AS rate is inverted. The lookbehind excludes text just
-        /// after a word character, "/" or "*", optionally followed by one space, so the output of
+        /// after a word character, or after "/" or "*" optionally followed by one space, so the output of
         /// RateMul is not inverted a second time.
         /// </summary>
         static readonly Regex RateCol = new Regex(
-            @"(?<![\w/*] ?)IFNULL\(NULLIF\(((?:[A-Za-z_][A-Za-z0-9_]*\.)?ba_det_cur_val),0\),1\)(\s+AS\s+rate\b)",
+            @"(?<!\w|[/*] ?)IFNULL\(NULLIF\(((?:[A-Za-z_][A-Za-z0-9_]*\.)?ba_det_cur_val),0\),1\)(\s+AS\s+rate\b)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
@@ -257,6 +257,7 @@ namespace BrineLix.Integration
             if (string.IsNullOrEmpty(sql)) return sql;
             return Token.Replace(sql, m => {
                 string p = m.Groups[1].Value; string w = m.Groups[2].Value; string r;
+                if (p.Length > 0 && Tables.TryGetValue(p.Substring(0, p.Length - 1), out r)) p = r + ".";
                 if (Tables.TryGetValue(w, out r)) return p + r;
                 if (Columns.TryGetValue(w, out r)) return p + r;
                 // The qualifier replaces every {a}: "d.in_det_qty_unit" becomes "(d.in_det_qty /
