@@ -286,14 +286,14 @@ namespace BrineLix.Integration {
       var rows = new List<Tuple<long, long>>();
       foreach (DataRow u in used.Rows) rows.Add(Tuple.Create(Convert.ToInt64(u["lt"]), Convert.ToInt64(u["id"])));
       foreach (DataRow b in bt.Rows) {
-        if (Db.L(b["c"]) == 7348600172L && (Db.L(b["k"]) == 1L || Db.L(b["k"]) == 2L))
+        if (Db.L(b["c"]) == 3L && (Db.L(b["k"]) == 1L || Db.L(b["k"]) == 2L))
           if (!rows.Any(p => p.Item2 == Convert.ToInt64(b["id"]))) rows.Add(Tuple.Create(3L, Convert.ToInt64(b["id"])));
       }
 
       foreach (var p in rows) {
         DataRow bt_row = bt.Rows.Cast<DataRow>().FirstOrDefault(x => Convert.ToInt64(x["id"]) == p.Item2);
         string name = bt_row == null ? "سند نوع " + p.Item2 : Convert.ToString(bt_row["name"]);
-        bool isReceipt = bt_row != null && Db.L(bt_row["c"]) == 7348600172L && p.Item1 == 3;
+        bool isReceipt = bt_row != null && Db.L(bt_row["c"]) == 3L && p.Item1 == 3;
         string baseRole = isReceipt && Db.L(bt_row["k"]) == 1L ? "receipt" :
                           isReceipt && Db.L(bt_row["k"]) == 2L ? "payment" : "voucher";
         string typeCond = "b.ba_list_type_const = " + p.Item1 + " AND b.ba_list_type_id = " + p.Item2;
