@@ -160,6 +160,9 @@ namespace BrineLix.Integration
             string sign = "(" + line + ".ba_det_debit - " + line + ".ba_det_credit)";
             // Conversion to base by the line's own declared rate; zero or null counts as 1.
             string self = " * IFNULL(NULLIF(" + line + ".ba_det_cur_val,0),1)";
+            // On a server that divides rates, as in JournalBalance: by the rate of the line's currency.
+            if (AccCurCol == null && CrystalCompat.DivideRates(Db.Crystal, Config.Get("CrystalDb", "")))
+                return sign + " / IFNULL(NULLIF((SELECT pcu.cur_lst_equal FROM tbl_currency_list pcu WHERE pcu.cur_lst_id = IFNULL(NULLIF(" + line + ".ba_det_cur_id,0),1)),0),1)";
             if (AccCurCol == null) return sign + self;
             // Line and account currencies are compared with 0 or null read as currency 1. Example:
             // an account in currency 2 with cur_lst_equal 1500 and a base line debiting 300000 at
@@ -391,7 +394,7 @@ namespace BrineLix.Integration
             string term = vendor ? "SUM((d.ba_det_debit - d.ba_det_credit)" + selfv + ")" : "SUM((d.ba_det_credit - d.ba_det_debit)" + selfv + ")";
             // id joins batch and customer, so batch 57 with customer 9 gives '57-9' and a batch
             // touching two customers yields two documents. prev_balance adds back this batch's
-            // LineAmt values: a receipt crediting 100 to a balance now at 400 gives 400 - (0 -
+            // line amounts in the balance's units: a receipt crediting 100 to a balance now at 400 gives 400 - (0 -
             // 100) = 500. The column order must match NoCustomerVoucher's for the UNION ALL.
             return "SELECT CONCAT(b.ba_list_bat_id, '-', c.cu_id) AS id,\n"
                 + "       MAX(b.ba_list_number) AS no,\n"
