@@ -47,6 +47,7 @@ namespace BrineLix.Integration
             public string Parent;
             public string Del;
             public string CustCol;       // a column on the customer table holding the group
+            public string CustTable;     // the customer table that CustCol was found on
             public string Det;             // a detail table linking customers to groups
             public string DetCust;
             public string DetGroup;
@@ -107,6 +108,7 @@ namespace BrineLix.Integration
                     List<string> cust;
                     // tbl_cust_list is preferred over tbl_cust. cu_group_id is taken by exact name
                     // first; otherwise the first id column mentioning group or _gr_ is used.
+                    s.CustTable = tables.ContainsKey("tbl_cust_list") ? "tbl_cust_list" : "tbl_cust";
                     if (tables.TryGetValue("tbl_cust_list", out cust) || tables.TryGetValue("tbl_cust", out cust))
                         s.CustCol = cust.FirstOrDefault(x => x == "cu_group_id")
                             ?? cust.FirstOrDefault(x => (x.Contains("group") || x.Contains("_gr_")) && x.EndsWith("_id") && !x.Contains("_xe_"));
@@ -213,7 +215,7 @@ namespace BrineLix.Integration
                 {
                     // Customers with a zero or null group are skipped, and group ids absent from
                     // All, such as deleted groups, get no entry.
-                    DataTable t = Db.Crystal.Query("SELECT cu_id AS id, " + s.CustCol + " AS g FROM tbl_cust_list WHERE IFNULL(" + s.CustCol + ",0) <> 0");
+                    DataTable t = Db.Crystal.Query("SELECT cu_id AS id, " + s.CustCol + " AS g FROM " + s.CustTable + " WHERE IFNULL(" + s.CustCol + ",0) <> 0");
                     foreach (DataRow r in t.Rows)
                     {
                         string name;
