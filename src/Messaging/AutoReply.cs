@@ -16,6 +16,7 @@ namespace BrineLix.Messaging
     public static class AutoReply
     {
         static DateTime offUntil = DateTime.MinValue;  // the line does not support /inbox yet — stop asking each poll
+        static DateTime campOffUntil = DateTime.MinValue;  // the same, for the campaign line
         public static bool Enabled { get { return Db.SettingBool("AutoReplyOn", false); } }
         public static string BalanceWords { get { return Db.Setting("ReplyBalanceWords", "رصيدي، رصيد، حسابي، ديني، كم علي، كم الباقي"); } }
         public static string StatementWords { get { return Db.Setting("ReplyStatementWords", "كشف، كشف حساب، كشفي، كشف الحساب"); } }
@@ -35,9 +36,9 @@ namespace BrineLix.Messaging
 
         public static void Poll()
         {
-            if (!Enabled || !Sender.Configured || DateTime.Now < offUntil) return;
-            Fetch("main", null);
-            if (Sender.CampaignKey != string.Empty) Fetch("camp", Sender.CampaignKey);
+            if (!Enabled || !Sender.Configured) return;
+            if (DateTime.Now >= offUntil) Fetch("main", null);
+            if (Sender.CampaignKey != string.Empty && DateTime.Now >= campOffUntil) Fetch("camp", Sender.CampaignKey);
         }
 
         static void Fetch(string via, string key)
@@ -47,7 +48,11 @@ namespace BrineLix.Messaging
             string body; string err;
             if (!Sender.Api("GET", "/inbox?after=" + Math.Max(0L, after), null, key, out body, out err))
             {
-                if (err != null && err.Contains("404")) offUntil = DateTime.Now.AddHours(1);
+                if (err != null && err.Contains("404"))
+                {
+                    if (via == "camp") campOffUntil = DateTime.Now.AddHours(1);
+                    else offUntil = DateTime.Now.AddHours(1);
+                }
                 return;
             }
             var json = Sender.ParseJson(body);
