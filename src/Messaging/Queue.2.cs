@@ -119,8 +119,8 @@ namespace BrineLix.Messaging
                 int c = Db.App.Exec("UPDATE messages SET status='pending', attempts=0, next_try=NULL, last_error=NULL WHERE id=? AND status<>'sent'", id);
                 if (c == 0)
                     c = Db.App.Exec(
-                        @"INSERT INTO messages(created_at, kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, status, schedule_id)
-                          SELECT NOW(), kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, 'pending', schedule_id
+                        @"INSERT INTO messages(created_at, kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, file_name, status, schedule_id)
+                          SELECT NOW(), kind, op_code, event, ref_no, audience, recipient, phone, format, body, image, file_name, 'pending', schedule_id
                           FROM messages WHERE id=? AND status='sent'", id);
                 n += c;
             }
