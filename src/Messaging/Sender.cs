@@ -248,11 +248,11 @@ namespace BrineLix.Messaging
         {
             Func<string, string> esc = s => json ? Json(s) : Uri.EscapeDataString(s ?? string.Empty);
             return (template ?? string.Empty)
-                .Replace("{phone}", esc(phone))
-                .Replace("{text}", esc(text))
                 .Replace("{key}", esc(Key))
                 .Replace("{session}", esc(Db.Setting("SessionId", string.Empty)))
-                .Replace("{image_base64}", image == null ? string.Empty : Convert.ToBase64String(image));
+                .Replace("{image_base64}", image == null ? string.Empty : Convert.ToBase64String(image))
+                .Replace("{phone}", esc(phone))
+                .Replace("{text}", esc(text));
         }
 
         private static bool Post(string url, string bodyTpl, string phone, string text, byte[] image, out string waId, out string error)
@@ -295,7 +295,19 @@ namespace BrineLix.Messaging
                 {
                     req.ContentType = value;
                 }
-                else
+                else if (string.Equals(name, "Accept", StringComparison.OrdinalIgnoreCase))
+                {
+                    req.Accept = value;
+                }
+                else if (string.Equals(name, "User-Agent", StringComparison.OrdinalIgnoreCase))
+                {
+                    req.UserAgent = value;
+                }
+                else if (string.Equals(name, "Referer", StringComparison.OrdinalIgnoreCase))
+                {
+                    req.Referer = value;
+                }
+                else if (!WebHeaderCollection.IsRestricted(name))
                 {
                     req.Headers[name] = value;
                 }
