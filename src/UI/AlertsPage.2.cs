@@ -52,6 +52,8 @@ namespace BrineLix.UI
             Item(safety, deleted, "حذف فاتورة أو سند", "مع اسم من حذف ووقت الحذف");
             Item(safety, oldEdit, "تعديل فاتورة قديمة", "عمرها أكثر من عدد الأيام", oldDays, "يوم");
             Item(safety, backdate, "فاتورة بتاريخ قديم", "أُدخلت اليوم بتاريخ قبل نفس عدد الأيام");
+            oldEdit.CheckedChanged += delegate { oldDays.Enabled = oldEdit.Checked || backdate.Checked; };
+            backdate.CheckedChanged += delegate { oldDays.Enabled = oldEdit.Checked || backdate.Checked; };
             Item(safety, price, "تغيير سعر بيع مادة", "السعر القديم والجديد ومن غيّره");
 
             FormGrid warehouse = new FormGrid(w);
@@ -199,6 +201,7 @@ namespace BrineLix.UI
             }
             finally { loading = false; }
             foreach (Tuple<CheckBox, Control> p in pairs) p.Item2.Enabled = p.Item1.Checked;
+            oldDays.Enabled = oldEdit.Checked || backdate.Checked;
             try
             {
                 grid.DataSource = Db.App.Query(
