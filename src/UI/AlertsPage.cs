@@ -46,7 +46,8 @@ namespace BrineLix.UI
         #endregion
 
         /// <summary>
-        /// Each toggle with the value control it enables, added by `Item` only when both exist.
+        /// Each toggle with the value control it enables, added by `Item` when both exist, plus the
+        /// day-end format row added in the constructor.
         /// `Reload` walks this list because setting `Checked` to the value it already has fires no
         /// `CheckedChanged`, which would leave a value box enabled beside an unchecked toggle.
         /// </summary>
@@ -102,6 +103,8 @@ namespace BrineLix.UI
             Item(safety, deleted, "حذف فاتورة أو سند", "مع اسم من حذف ووقت الحذف");
             Item(safety, oldEdit, "تعديل فاتورة قديمة", "عمرها أكثر من عدد الأيام", oldDays, "يوم");
             Item(safety, backdate, "فاتورة بتاريخ قديم", "أُدخلت اليوم بتاريخ قبل نفس عدد الأيام");
+            oldEdit.CheckedChanged += delegate { oldDays.Enabled = oldEdit.Checked || backdate.Checked; };
+            backdate.CheckedChanged += delegate { oldDays.Enabled = oldEdit.Checked || backdate.Checked; };
             Item(safety, price, "تغيير سعر بيع مادة", "السعر القديم والجديد ومن غيّره");
             Item(safety, cards, "تعديل بطاقة زبون أو مورد أو حساب", "الحقول التي تغيّرت (القديم والجديد) ومن عدّلها، وحذف البطاقة");
 
@@ -112,10 +115,11 @@ namespace BrineLix.UI
             dayImg = new RadioButton { Text = "صورة", AutoSize = true, Font = Ui.F, Margin = Ui.Pad(0, 6, 14, 0), RightToLeft = RightToLeft.Yes };
             dayXls = new RadioButton { Text = "ملف Excel", AutoSize = true, Font = Ui.F, Margin = Ui.Pad(0, 6, 0, 0), RightToLeft = RightToLeft.Yes };
             var dayFmt = new Row(dayImg, dayXls);
-            // A row with no toggle and `sub` set is indented and never added to `pairs`. Its
-            // enabled state follows `dayStock` through the handler below instead.
+            // A row with no toggle and `sub` set is indented and `Item` never adds it to `pairs`. Its
+            // enabled state follows `dayStock` through the handler below, and through `pairs` on load.
             Item(products, null, "يُرسل كـ", "ما نفد اليوم + ما نزل تحت الحد الأدنى اليوم", dayFmt, null, true);
             dayStock.CheckedChanged += (s, e) => dayFmt.Enabled = dayStock.Checked;
+            pairs.Add(new Tuple<CheckBox, Control>(dayStock, dayFmt));
             Item(products, expiry, "مواد قريبة الانتهاء", "كل صباح: تنتهي خلال عدد الأيام", expiryDays, "يوم");
 
             Item(program, idle, "لا مبيعات من فترة", "خلال ساعات الدوام فقط", idleHours, "ساعة");
@@ -321,6 +325,7 @@ namespace BrineLix.UI
             // Runs after `loading` is cleared, but it changes only `Enabled`, which triggers no
             // save.
             foreach (var p in pairs) p.Item2.Enabled = p.Item1.Checked;
+            oldDays.Enabled = oldEdit.Checked || backdate.Checked;
 
             try
             {
