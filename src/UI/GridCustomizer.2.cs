@@ -50,6 +50,7 @@ namespace BrineLix.UI
         public static void Attach(DataGridView g)
         {
             var st = new State();
+            bool dragging = false;
             states[g] = st;
             // Lets the user drag headers; the resulting index changes are saved by the handler
             // below.
@@ -64,9 +65,9 @@ namespace BrineLix.UI
             };
             g.ColumnDisplayIndexChanged += (s, e) =>
             {
-                // Requiring the left button held means only real header drags are saved; reorders
-                // made by code during binding or reset are ignored.
-                if (!st.Applying && st.Key != null && Control.MouseButtons == MouseButtons.Left)
+                // Requiring a left-button press that began on a header means only real header drags
+                // are saved; reorders made by code during binding or reset are ignored.
+                if (!st.Applying && st.Key != null && dragging)
                 {
                     CaptureOrder(g);
                     Save(st);
@@ -77,8 +78,14 @@ namespace BrineLix.UI
                 if (e.Button == MouseButtons.Right)
                     ShowMenu(g, g.PointToClient(Cursor.Position));
             };
+            g.MouseDown += (s, e) =>
+            {
+                dragging = e.Button == MouseButtons.Left &&
+                    g.HitTest(e.X, e.Y).Type == DataGridViewHitTestType.ColumnHeader;
+            };
             g.MouseUp += (s, e) =>
             {
+                if (dragging && g.IsHandleCreated) g.BeginInvoke(new Action(() => dragging = false));
                 // Also opens the menu for right-clicks in the header band outside any header cell,
                 // such as the empty area past the last column.
                 if (e.Button == MouseButtons.Right && e.Y <= g.ColumnHeadersHeight &&
