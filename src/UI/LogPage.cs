@@ -29,10 +29,13 @@ namespace BrineLix.UI
         readonly TextBox detail;
         readonly Label count;
         readonly Timer searchTimer;
+        readonly Action restoreSubtitle;
 
         public ServiceLogPage() : base("سجل الخدمة")
         {
             Subtitle = "كل نشاط خدمة الإرسال وأخطاؤها. اختر حدثاً لقراءته كاملاً ونسخه";
+            var subtitleText = Subtitle;
+            restoreSubtitle = delegate { Subtitle = subtitleText; SubtitleColor = Ui.Muted; };
             Actions.Controls.Add(Ui.Button("فحص المراقبة", BtnKind.Secondary, delegate { WatchCheckDialog.Run(); }, 0, "search"));
             Actions.Controls.Add(Ui.Button("تصدير ملف نصي", BtnKind.Secondary, delegate { Export(); }, 0, "download"));
             Actions.Controls.Add(Ui.Button("نسخ كل الظاهر", BtnKind.Secondary, delegate { CopyAll(grid); }, 0, "copy"));
@@ -257,6 +260,7 @@ namespace BrineLix.UI
                 // Called directly so the detail box matches the new data even if no selection
                 // event fires.
                 ShowDetail();
+                restoreSubtitle();
             }
             catch (Exception ex) { Subtitle = "تعذّر قراءة السجل: " + ex.Message; SubtitleColor = Ui.Danger; }
         }
