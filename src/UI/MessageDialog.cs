@@ -47,7 +47,8 @@ namespace BrineLix.UI
                 Panel pic = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Ui.Bg, Margin = Ui.Pad(10, 0, 0, 0) };
                 using (MemoryStream m = new MemoryStream(img))
                 {
-                    Bitmap b = new Bitmap(Image.FromStream(m));
+                    Bitmap b;
+                    using (Image src = Image.FromStream(m)) { b = new Bitmap(src); }
                     int w = Ui.Px(370);
                     int h = (int) ((double) b.Height * w / b.Width);
                     pic.Controls.Add(new PictureBox { Image = b, SizeMode = PictureBoxSizeMode.Zoom, Width = w, Height = h });
@@ -82,7 +83,7 @@ namespace BrineLix.UI
             if (image != null)
             {
                 Bitmap bmp;
-                using (MemoryStream ms = new MemoryStream(image)) { bmp = new Bitmap(Image.FromStream(ms)); }
+                using (MemoryStream ms = new MemoryStream(image)) using (Image src = Image.FromStream(ms)) { bmp = new Bitmap(src); }
                 bubble.Controls.Add(new PictureBox
                 {
                     Image = bmp, SizeMode = PictureBoxSizeMode.Zoom, Width = width,
