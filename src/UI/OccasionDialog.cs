@@ -88,7 +88,7 @@ namespace BrineLix.UI
                 sent = !(r["sent_at"] is DBNull);
                 if (image != null && image.Length > 0)
                 {
-                    try { using (MemoryStream m = new MemoryStream(image)) { pic.Image = new Bitmap(Image.FromStream(m)); } }
+                    try { using (MemoryStream m = new MemoryStream(image)) using (Image src = Image.FromStream(m)) { pic.Image = new Bitmap(src); } }
                     catch { }
                 }
             }
@@ -115,7 +115,13 @@ namespace BrineLix.UI
                             image = m.ToArray();
                         }
                     }
-                    using (MemoryStream m = new MemoryStream(image)) { pic.Image = new Bitmap(Image.FromStream(m)); }
+                    using (MemoryStream m = new MemoryStream(image))
+                    using (Image src = Image.FromStream(m))
+                    {
+                        Image old = pic.Image;
+                        pic.Image = new Bitmap(src);
+                        if (old != null) { old.Dispose(); }
+                    }
                     if (format.Cmb.SelectedIndex == 0) { format.Cmb.SelectedIndex = 2; }
                 }
                 catch (Exception ex) { Ui.Error(ex); }
