@@ -178,8 +178,8 @@ namespace BrineLix.UI
                     name.Text.Trim(), enabled.Checked ? 1 : 0, (int)days.Value, watchLines.Checked ? 1 : 0,
                     listSql.Text.Trim() == string.Empty ? (object)null : listSql.Text.Replace("\r\n", "\n").Trim(),
                     linesSql.Text.Trim() == string.Empty ? (object)null : linesSql.Text.Replace("\r\n", "\n").Trim(), op.Id);
-                info.ForeColor = Ui.Success; info.Text = "✓ حُفظت";
                 Reload();
+                info.ForeColor = Ui.Success; info.Text = "✓ حُفظت";
             }
             catch (Exception ex) { Ui.Error(ex); }
         }
@@ -197,7 +197,7 @@ namespace BrineLix.UI
                 info.Text = missing.Count > 0 ? "ينقص أعمدة أساسية: " + string.Join("، ", missing)
                     : "✓ الاستعلام صحيح: " + t.Rows.Count + " عملية في آخر " + days.Value + " أيام" + (extra.Count > 0 ? "   ·   أعمدة غير موجودة: " + string.Join("، ", extra) : string.Empty);
 
-                if (linesSql.Text.Trim() != string.Empty && t.Rows.Count > 0)
+                if (missing.Count == 0 && linesSql.Text.Trim() != string.Empty && t.Rows.Count > 0)
                 {
                     DataTable l = Db.Crystal.Query(linesSql.Text.Replace("{id}", "'" + Convert.ToString(t.Rows[0]["id"]).Replace("'", "''") + "'"));
                     info.Text += "\n✓ استعلام المواد: " + l.Rows.Count + " مادة لأول عملية";
