@@ -224,9 +224,9 @@ namespace BrineLix.UI
             var th = new System.Threading.Thread(() => {
                 string target = null;
                 try { target = HelpVideos.AllVideos(); } catch { }
-                // Any failure here is swallowed silently, so a failed open shows nothing.
+                // A failure to open the index is reported to the user with its message.
                 try { if (target != null) System.Diagnostics.Process.Start(target); else Ui.Toast("قائمة الشروحات غير متوفرة بعد", false); }
-                catch { }
+                catch (Exception ex) { try { Ui.Info("تعذّر فتح الفيديو\n" + ex.Message + "\n\n" + target); } catch { } }
             });
             th.IsBackground = true;
             th.Start();
