@@ -268,7 +268,8 @@ public class RemindersPage : Page
     {
         if (due.Count == 0) { Ui.Info("لا يوجد زبون مستحق للمعاينة"); return; }
         Save();
-        int i = grid.CurrentRow != null ? Math.Max(0, grid.CurrentRow.Index) : 0;
+        var v = grid.CurrentRow != null ? grid.CurrentRow.DataBoundItem as System.Data.DataRowView : null;
+        int i = v != null ? Math.Max(0, v.Row.Table.Rows.IndexOf(v.Row)) : 0;
         Reminders.Due d = due[Math.Min(i, due.Count - 1)];
         byte[] image = null;
         try
