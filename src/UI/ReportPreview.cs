@@ -25,7 +25,7 @@ namespace BrineLix.UI
             {
                 var row = new Panel { Width = w, BackColor = System.Drawing.Color.FromArgb(220, 248, 198), Padding = Ui.Pad(8), Margin = Ui.Pad(0, 0, 0, 16) };
                 Bitmap bmp;
-                using (var ms = new MemoryStream(Imaging.Report(p))) bmp = new Bitmap(Image.FromStream(ms));
+                using (var ms = new MemoryStream(Imaging.Report(p))) using (var img = Image.FromStream(ms)) bmp = new Bitmap(img);
                 int iw = w - Ui.Px(16);
                 var pic = new PictureBox { Image = bmp, SizeMode = PictureBoxSizeMode.Zoom, Width = iw, Height = (int)(bmp.Height * (double)iw / bmp.Width), Location = new Point(Ui.Px(8), Ui.Px(8)) };
                 var txt = new Label
