@@ -15,9 +15,10 @@ namespace BrineLix.UI {
     private readonly TextBox detail;
     private readonly Label count;
     private readonly Timer searchTimer;
+    private const string NormalSubtitle = "كل نشاط خدمة الإرسال وأخطاؤها. اختر حدثاً لقراءته كاملاً ونسخه";
 
     public ServiceLogPage() : base("سجل الخدمة") {
-      Subtitle = "كل نشاط خدمة الإرسال وأخطاؤها. اختر حدثاً لقراءته كاملاً ونسخه";
+      Subtitle = NormalSubtitle;
 
       Actions.Controls.Add(Ui.Button("تصدير ملف نصي", BtnKind.Secondary, (s, e) => Export(), icon: "download"));
       Actions.Controls.Add(Ui.Button("نسخ كل الظاهر", BtnKind.Secondary, (s, e) => CopyAll(grid), icon: "copy"));
@@ -167,6 +168,7 @@ namespace BrineLix.UI {
         count.ForeColor = errors > 0 ? Ui.Danger : Ui.Muted;
         if (grid.Rows.Count > 0) { grid.Rows[0].Selected = true; grid.CurrentCell = grid.Rows[0].Cells["التاريخ"]; }
         ShowDetail();
+        Subtitle = NormalSubtitle; SubtitleColor = Ui.Muted;
       } catch (Exception e) { Subtitle = "تعذّر قراءة السجل: " + e.Message; SubtitleColor = Ui.Danger; }
     }
 
