@@ -325,6 +325,8 @@ namespace BrineLix.UI
                 Sms.Device one = d;
                 menu.Items.Add(d.Name + "  —  " + d.Address, null, delegate { Use(one); });
             }
+            // Once closed, the menu is disposed after any pending item click has run.
+            menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
             // The menu opens at the mouse position.
             menu.Show(Cursor.Position);
         }
