@@ -32,7 +32,9 @@ namespace BrineLix.UI
                 { Save(op, ev, aud, on ? 0 : 1, fmt, body); changed(); });
             toggle.Dock = DockStyle.Left; toggle.Height = Ui.Px(34); toggle.Font = Ui.FSmB;
             toggle.Icon = on ? "check-circle" : "x-circle";
-            new ToolTip().SetToolTip(toggle, on ? "اضغط لإيقاف هذه الرسالة" : "اضغط لتفعيل هذه الرسالة");
+            ToolTip tip = new ToolTip();
+            tip.SetToolTip(toggle, on ? "اضغط لإيقاف هذه الرسالة" : "اضغط لتفعيل هذه الرسالة");
+            Disposed += (s, e) => tip.Dispose();
             title.Controls.Add(toggle);
             title.Controls.Add(Page.Gap(DockStyle.Left, 8));
 
