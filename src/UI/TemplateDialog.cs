@@ -37,7 +37,7 @@ namespace BrineLix.UI
                 string tag = "{" + v[0] + "}";
                 Btn chip = Ui.Button(v[0], BtnKind.Chip, (s, e) => Insert(tag));
                 chip.Height = Ui.Px(32); chip.Font = Ui.FSm; chip.Margin = Ui.Pad(0, 0, 6, 6);
-                new ToolTip().SetToolTip(chip, v[2]);
+                ToolTip tip = new ToolTip(); tip.SetToolTip(chip, v[2]); chip.Disposed += delegate { tip.Dispose(); };
                 chips.Controls.Add(chip);
             }
             body = new TextBox { Multiline = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical, Font = Ui.Make(11F), AcceptsReturn = true, RightToLeft = RightToLeft.Yes };
@@ -62,6 +62,12 @@ namespace BrineLix.UI
 
         private string Fmt { get { return fmtValue; } }
 
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing && lastImage != null) { lastImage.Dispose(); lastImage = null; }
+        }
+
         private void Insert(string tag)
         {
             int at = body.SelectionStart;
@@ -81,7 +87,8 @@ namespace BrineLix.UI
                 try
                 {
                     using (System.IO.MemoryStream ms = new System.IO.MemoryStream(Imaging.Operation(op, ev, Templates.SampleRow(), lines)))
-                        lastImage = new Bitmap(Image.FromStream(ms));
+                    using (Image src = Image.FromStream(ms))
+                        lastImage = new Bitmap(src);
                     image.Image = lastImage;
                     image.Height = (int)(Math.Max(1, image.Width) * (double)lastImage.Height / lastImage.Width);
                 }
