@@ -12,6 +12,7 @@ namespace BrineLix.UI
         readonly FormGrid cards;
         readonly System.Windows.Forms.Panel cardsHost;
         readonly System.Windows.Forms.Panel opHead;
+        readonly System.Windows.Forms.ToolTip headTips = new System.Windows.Forms.ToolTip();
         string current;
         Field opCombo;
 
@@ -130,8 +131,8 @@ namespace BrineLix.UI
             Btn on = Ui.Button("تفعيل", BtnKind.Success, delegate { SetAudience(aud, 1); }, 0, "check");
             Btn off = Ui.Button("إيقاف", BtnKind.Secondary, delegate { SetAudience(aud, 0); }, 0, "pause");
             foreach (Btn x in new[] { on, off }) { x.Dock = System.Windows.Forms.DockStyle.Left; x.Height = Ui.Px(32); x.Font = Ui.FSmB; }
-            new System.Windows.Forms.ToolTip().SetToolTip(on, "تفعيل رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
-            new System.Windows.Forms.ToolTip().SetToolTip(off, "إيقاف رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
+            headTips.SetToolTip(on, "تفعيل رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
+            headTips.SetToolTip(off, "إيقاف رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
             bar.Controls.Add(new System.Windows.Forms.Label
             {
                 Text = note, Dock = System.Windows.Forms.DockStyle.Fill, Font = Ui.FSm, ForeColor = Ui.Muted,
@@ -224,6 +225,7 @@ namespace BrineLix.UI
         void ShowTemplates()
         {
             cards.SuspendLayout();
+            headTips.RemoveAll();
             foreach (System.Windows.Forms.Control c in cards.Controls.Cast<System.Windows.Forms.Control>().ToList())
             { cards.Controls.Remove(c); c.Dispose(); }
 
