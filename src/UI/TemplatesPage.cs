@@ -157,8 +157,10 @@ namespace BrineLix.UI
             var onAll = Ui.Button("تفعيل", BtnKind.Success, (s, e) => SetAudience(aud, 1), icon: "check");
             var offAll = Ui.Button("إيقاف", BtnKind.Secondary, (s, e) => SetAudience(aud, 0), icon: "pause");
             foreach (var b in new[] { onAll, offAll }) { b.Dock = System.Windows.Forms.DockStyle.Left; b.Height = Ui.Px(32); b.Font = Ui.FSmB; }
-            new System.Windows.Forms.ToolTip().SetToolTip(onAll, "تفعيل رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
-            new System.Windows.Forms.ToolTip().SetToolTip(offAll, "إيقاف رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
+            var tip = new System.Windows.Forms.ToolTip();
+            tip.SetToolTip(onAll, "تفعيل رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
+            tip.SetToolTip(offAll, "إيقاف رسائل الإضافة والتعديل والحذف " + title + " لهذه العملية");
+            head.Disposed += (s, e) => tip.Dispose();
             head.Controls.Add(new System.Windows.Forms.Label
             {
                 Text = note, Dock = System.Windows.Forms.DockStyle.Fill, Font = Ui.FSm, ForeColor = Ui.Muted,
@@ -360,7 +362,9 @@ namespace BrineLix.UI
             onOff.Height = Ui.Px(34);
             onOff.Font = Ui.FSmB;
             onOff.Icon = on ? "check-circle" : "x-circle";
-            new System.Windows.Forms.ToolTip().SetToolTip(onOff, on ? "اضغط لإيقاف هذه الرسالة" : "اضغط لتفعيل هذه الرسالة");
+            var tip = new System.Windows.Forms.ToolTip();
+            tip.SetToolTip(onOff, on ? "اضغط لإيقاف هذه الرسالة" : "اضغط لتفعيل هذه الرسالة");
+            Disposed += (s, e) => tip.Dispose();
 
             header.Controls.Add(title);
             header.Controls.Add(Page.Gap(System.Windows.Forms.DockStyle.Left, 8));
