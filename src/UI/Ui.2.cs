@@ -207,7 +207,7 @@ namespace BrineLix.UI {
         public static Btn IconButton(string icon, string tip, EventHandler click, BtnKind kind = BtnKind.Ghost) {
             var b = new Btn { Kind = kind, Icon = icon, AutoSize = false };
             b.Width = b.Height; if (click != null) b.Click += click;
-            if (!string.IsNullOrEmpty(tip)) new ToolTip().SetToolTip(b, tip);
+            if (!string.IsNullOrEmpty(tip)) { var tt = new ToolTip(); tt.SetToolTip(b, tip); b.Disposed += delegate { tt.Dispose(); }; }
             return b;
         }
         public static Label Label(string text, Font font = null, Color? color = null) {
