@@ -189,6 +189,7 @@ namespace BrineLix.UI
         {
             if (busy) return;
             busy = true;
+            bool camp = campaign;
             new Thread(delegate()
             {
                 bool? ok = null; string phone = null;
@@ -205,8 +206,13 @@ namespace BrineLix.UI
                             FetchQr(Key, out img, out qrText, out qrErr);
                     }
                 }
-                catch (Exception ex) { body = ex.Message; }
-                try { this.BeginInvoke(new Action(delegate { busy = false; Show(ok, phone, img, qrText, qrErr); })); }
+                catch (Exception ex) { body = ex.Message; qrErr = ex.Message; }
+                try { this.BeginInvoke(new Action(delegate
+                {
+                    busy = false;
+                    if (camp != campaign) { if (img != null) img.Dispose(); Refresh2(true); return; }
+                    Show(ok, phone, img, qrText, qrErr);
+                })); }
                 catch { busy = false; }
             }) { IsBackground = true }.Start();
         }
@@ -261,6 +267,7 @@ namespace BrineLix.UI
                         qr.Visible = true;
                         lastQrText = qrText;
                     }
+                    else img.Dispose();
                     hint.Text = "امسح الرمز من الهاتف: واتساب ← الأجهزة المرتبطة ← ربط جهاز"
                         + "\nآخر تحديث " + DateTime.Now.ToString("hh:mm:ss tt");
                 }
@@ -315,7 +322,8 @@ namespace BrineLix.UI
         private static Image LoadImage(byte[] b)
         {
             using (MemoryStream ms = new MemoryStream(b))
-                return new Bitmap(Image.FromStream(ms));
+            using (Image src = Image.FromStream(ms))
+                return new Bitmap(src);
         }
 
         private static void Collect(object o, string path, List<KeyValuePair<string, string>> list)
