@@ -158,7 +158,7 @@ namespace BrineLix.UI {
         /// The tone is stored before Text is assigned, so any repaint triggered by the text change
         /// already uses the new color.
         /// </summary>
-        public void Set(string text, Color color) { tone = color; Text = text; }
+        public void Set(string text, Color color) { tone = color; Text = text; Invalidate(); }
         protected override void OnPaint(PaintEventArgs e) {
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
             using (SolidBrush b = new SolidBrush(Ui.BackOf(this))) g.FillRectangle(b, ClientRectangle);
