@@ -85,7 +85,8 @@ namespace BrineLix.UI
                 if (logoB64 != string.Empty)
                 {
                     using (var ms = new MemoryStream(Convert.FromBase64String(logoB64)))
-                        logo.Image = new Bitmap(Image.FromStream(ms));
+                    using (var src = Image.FromStream(ms))
+                        logo.Image = new Bitmap(src);
                 }
             }
             catch
@@ -142,8 +143,9 @@ namespace BrineLix.UI
                 var ot = new OpType { Code = "sale_2", Name = "فاتورة مبيع" };
                 var bytes = Imaging.Operation(ot, "add", Templates.SampleRow(), Templates.SampleLines());
                 using (var ms = new MemoryStream(bytes))
+                using (var src = Image.FromStream(ms))
                 {
-                    var img = new Bitmap(Image.FromStream(ms));
+                    var img = new Bitmap(src);
                     var old = preview.Image;
                     preview.Image = img;
                     old?.Dispose();
