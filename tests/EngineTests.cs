@@ -118,6 +118,25 @@ namespace BrineLix.Tests
         }
 
         [Fact]
+        public void SendsWithAnAcceptHeaderSetAndKeepsSettingsThroughAFailedReload()
+        {
+            Reset();
+            string headers = Db.Setting("Headers", "");
+            using (var gw = new Gateway())
+                try
+                {
+                    Db.SaveSetting("Headers", headers + "\nAccept: application/json");
+                    Config.Set("AppDb", "brinelix_gone"); Db.ReloadSettings();   // the database briefly out of reach
+                    Config.Set("AppDb", TestDb.AppDb);
+                    Assert.Equal(Gateway.Key, Db.Setting("ApiKey", ""));
+                    Queue.Add("test", null, null, "1", "admin", "مدير", "9647701110000", "text", "نص", null);
+                    Assert.True(Queue.SendNext());
+                    Assert.Equal("sent", Db.App.Scalar("SELECT status FROM messages"));
+                }
+                finally { Config.Set("AppDb", TestDb.AppDb); Db.SaveSetting("Headers", headers); }
+        }
+
+        [Fact]
         public void AutoReplyAnswersBalanceStatementStopAndUnknownAndLogsEveryMessage()
         {
             Reset();
