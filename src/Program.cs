@@ -528,12 +528,12 @@ namespace BrineLix {
         }
 
         static string Probe(string key) {
-            bool busy;
-            // True maps to "ok". False or null becomes "off" when busy is set and "down"
+            bool reached;
+            // True maps to "ok". False or null becomes "off" when reached is set and "down"
             // otherwise.
-            bool? linked = Sender.Linked(key, out busy);
+            bool? linked = Sender.Linked(key, out reached);
             if (linked == true) return "ok";
-            return busy ? "off" : "down";
+            return reached ? "off" : "down";
         }
 
         void ApplyWhatsApp(System.Collections.Generic.List<Tuple<Line, string>> res) {

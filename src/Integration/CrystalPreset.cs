@@ -89,12 +89,12 @@ namespace BrineLix.Integration
             // Tried in this order, so a phone1 value shaped like a mobile number beats a mobile1
             // value.
             string[] cols = { a + "cu_phone1", a + "cu_mobile1", a + "cu_phone2", a + "cu_mobile2" };
-            // CountryCode picks the pattern: the default '964' uses the `iraqi` mobile shape, and
+            // CountryCode picks the pattern: the default '964' uses the Iraqi mobile shape, and
             // any other code accepts any 10 to 15 digits.
             string country = Db.Setting("CountryCode", "964");
             // The first pattern accepts a 7 followed by nine digits with an optional prefix; it is
             // matched against the cleaned text, not the stored one.
-            string iraqi = country == "964" ? "^(00964|964|0)?7[0-9]{9}$" : "^[0-9]{10,15}$";
+            string mobile = country == "964" ? "^(00964|964|0)?7[0-9]{9}$" : "^[0-9]{10,15}$";
             // Spaces, dashes, plus signs, brackets and dots are stripped only for the pattern
             // test; the THEN branch returns the column merely trimmed, so a matching value keeps
             // its separators.
@@ -104,7 +104,7 @@ namespace BrineLix.Integration
             // One WHEN per column, checked in order; the first column whose cleaned value matches
             // is returned.
             foreach (string col in cols)
-                sb.Append(" WHEN ").Append(clean(col)).Append(" REGEXP '").Append(iraqi)
+                sb.Append(" WHEN ").Append(clean(col)).Append(" REGEXP '").Append(mobile)
                   .Append("' THEN TRIM(").Append(col).Append(")");
             // When none matches, the first column that is not blank after trimming wins. All blank
             // or null gives NULL, which NewCustomer relies on to skip customers without a phone.
@@ -1000,10 +1000,10 @@ namespace BrineLix.Integration
                 DataRow trow = types.Rows.Cast<DataRow>().FirstOrDefault(x => Convert.ToInt64(x["id"]) == p.Item2);
                 string tname = trow == null ? "سند نوع " + p.Item2 : Convert.ToString(trow["name"]);
                 // receipt/payment roles only from Crystal's own kind; everything else "voucher"
-                bool isPerm = trow != null && Db.L(trow["c"]) == 3 && p.Item1 == 3;
+                bool isReceiptOrPayment = trow != null && Db.L(trow["c"]) == 3 && p.Item1 == 3;
                 // Kind 1 becomes receipt and kind 2 payment, only for pairs with const 3;
                 // everything else is a general voucher.
-                string kRole = isPerm && Db.L(trow["k"]) == 1 ? "receipt" : isPerm && Db.L(trow["k"]) == 2 ? "payment" : "voucher";
+                string kRole = isReceiptOrPayment && Db.L(trow["k"]) == 1 ? "receipt" : isReceiptOrPayment && Db.L(trow["k"]) == 2 ? "payment" : "voucher";
                 // Selects batches by both const and type id, on the b alias that Voucher and
                 // AllVouchers share.
                 string cond = "b.ba_list_type_const = " + p.Item1 + " AND b.ba_list_type_id = " + p.Item2;

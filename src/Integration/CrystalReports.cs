@@ -523,11 +523,11 @@ namespace BrineLix.Integration
             // says we owe reads as positive.
             var bal = CrystalPreset.BalanceExpr("ab");
             var join = CrystalPreset.BalanceJoin("ab", "c.cu_acc_id");
-            var ofTable = vendors ? "-(" + bal + ")" : "(" + bal + ")";
+            var amountExpr = vendors ? "-(" + bal + ")" : "(" + bal + ")";
             // Keeps only non-deleted contacts whose amount is at least 1, largest first; this
             // drops zero balances, balances of the opposite sign and anything under one unit.
             var all = Db.Crystal.Query(
-                "SELECT x.* FROM (SELECT c.cu_name AS name, " + CrystalPreset.PhoneOf("c.") + " AS phone, " + ofTable + " AS amt FROM tbl_cust_list c " + join + " WHERE IFNULL(c.cu_xe_delete,0) = 0) x WHERE x.amt >= 1 ORDER BY x.amt DESC");
+                "SELECT x.* FROM (SELECT c.cu_name AS name, " + CrystalPreset.PhoneOf("c.") + " AS phone, " + amountExpr + " AS amt FROM tbl_cust_list c " + join + " WHERE IFNULL(c.cu_xe_delete,0) = 0) x WHERE x.amt >= 1 ORDER BY x.amt DESC");
             var tot = Table("البند", "العدد:n", "المبلغ:n");
             // The count and total cover every matching row, while the table below shows only the
             // first 30.

@@ -569,18 +569,18 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
             foreach (DataRow r in items.Rows)
             {
                 long id = Db.L(r["it_id"]);
-                decimal now2 = Db.L2(r["p"]); decimal old;
+                decimal newPrice = Db.L2(r["p"]); decimal old;
                 bool isKnown = known.TryGetValue(id, out old);
-                if (!first && isKnown && old != now2 && Sync.EditLocal(r["uup"], r["xb"]))
+                if (!first && isKnown && old != newPrice && Sync.EditLocal(r["uup"], r["xb"]))
                 {
                     string u = UserName(r["uup"]);
                     string pk = "price:" + id + ":" + Stamp(r["up"]);
                     if (!Done(new[] { pk }).Contains(pk))
                     list.Add(new Alert { Key = pk, Kind = "تغيير سعر مادة", Text = "💲 *تغيير سعر مادة*\n" + S(r["it_name"]) + (S(r["it_unit_name"]) != string.Empty ? " (" + S(r["it_unit_name"]) + ")" : string.Empty)
-                        + "\nالسعر القديم: " + Db.N(old) + "\nالسعر الجديد: " + Db.N(now2) + "\n" + (now2 > old ? "ارتفع " : "انخفض ") + Db.N(Math.Abs(now2 - old)) + (u != string.Empty ? "\nغيّره: " + u : string.Empty) });
+                        + "\nالسعر القديم: " + Db.N(old) + "\nالسعر الجديد: " + Db.N(newPrice) + "\n" + (newPrice > old ? "ارتفع " : "انخفض ") + Db.N(Math.Abs(newPrice - old)) + (u != string.Empty ? "\nغيّره: " + u : string.Empty) });
                 }
-                if (first || !isKnown || old != now2)
-                    Db.App.Exec("INSERT INTO price_watch(it_id, price, updated_at) VALUES(?, ?, NOW()) ON DUPLICATE KEY UPDATE price=VALUES(price), updated_at=NOW()", id, now2);
+                if (first || !isKnown || old != newPrice)
+                    Db.App.Exec("INSERT INTO price_watch(it_id, price, updated_at) VALUES(?, ?, NOW()) ON DUPLICATE KEY UPDATE price=VALUES(price), updated_at=NOW()", id, newPrice);
             }
             Db.SaveSetting("PriceScanAt", now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
@@ -640,12 +640,12 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
                 // والتحويل إلى مخزن آخر يُعدّ خروجاً من المخزن
                 + " AND (d.in_det_type_const IN (102,107,110) OR (IFNULL(d.in_det_tstore_id,0) > 0 AND d.in_det_tstore_id <> IFNULL(d.in_det_store_id,0))) GROUP BY d.in_det_item_id, IFNULL(d.in_det_store_id,0)";
             // حصر الرصيد في مواد اليوم وحدها
-            string day2 = " AND d.in_det_item_id IN (SELECT d2.in_det_item_id FROM tbl_invoice_det d2 JOIN tbl_invoice_list i2 ON i2.in_list_inv_id = d2.in_det_list_id"
+            string itemsOfDay = " AND d.in_det_item_id IN (SELECT d2.in_det_item_id FROM tbl_invoice_det d2 JOIN tbl_invoice_list i2 ON i2.in_list_inv_id = d2.in_det_list_id"
                 + " WHERE i2.in_list_datetime >= '" + day.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "' AND i2.in_list_datetime < '"
                 + day.Date.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "')";
             DataTable dt = Db.Crystal.LongQuery(HeavyTimeout, @"SELECT s.it, s.st, s.q, s.qin, o.qo, " + ItemName + @" AS name, " + ItemUnit + @" AS unit,
         (SELECT n.it_code FROM tbl_item_list n WHERE n.it_item_id = s.it OR n.it_id = s.it ORDER BY n.it_id = s.it DESC LIMIT 1) AS code
- FROM (" + StoreStock(day2) + @") s JOIN (" + soldSql + @") o ON o.it = s.it AND o.st = s.st
+ FROM (" + StoreStock(itemsOfDay) + @") s JOIN (" + soldSql + @") o ON o.it = s.it AND o.st = s.st
  WHERE s.qin > 0 ORDER BY s.st, name", day.Date, day.Date.AddDays(1));
             Dictionary<string, decimal> lim = Limits();
             soldOut = new Dictionary<string, List<DayItem>>();

@@ -117,7 +117,7 @@ namespace BrineLix.Messaging
 
         public static string RenderBirth(string text, Birthday b)
         {
-            var cfg = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+            var vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 { "customer", b.Name }, { "phone", b.Phone },
             };
@@ -125,7 +125,7 @@ namespace BrineLix.Messaging
             string t = (text ?? string.Empty).Replace("{العمر}", b.Age.ToString(CultureInfo.InvariantCulture));
             // The age placeholder is replaced before Templates.Render, and the alternatives are
             // resolved afterwards by Bulk.Spintax.
-            return Bulk.Spintax(Templates.Render(t, cfg, null, string.Empty, null));
+            return Bulk.Spintax(Templates.Render(t, vars, null, string.Empty, null));
         }
 
         public static string RenderOccasion(string text, string occasion, Bulk.Target t)

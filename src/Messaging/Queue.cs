@@ -186,14 +186,14 @@ namespace BrineLix.Messaging
             // The key chosen here decides both which account Sender uses and what goes into via.
             // Any non-null key is recorded as 'camp', and Receipts later polls those rows with the
             // campaign key.
-            string kind = Sender.KeyFor(Convert.ToString(row["kind"]), Convert.ToString(row["audience"]));
+            string key = Sender.KeyFor(Convert.ToString(row["kind"]), Convert.ToString(row["audience"]));
             string waId, err;
             bool ok = Sender.Send((string)row["phone"], (string)row["format"], row["body"] as string, row["image"] as byte[],
-                                  kind, row["file_name"] as string, out waId, out err);
+                                  key, row["file_name"] as string, out waId, out err);
             int attempts = (int)Db.L(row["attempts"]) + 1;
             if (ok)
                 Db.App.Exec("UPDATE messages SET status='sent', attempts=?, sent_at=NOW(), last_error=NULL, wa_id=?, wa_status=0, via=? WHERE id=?",
-                    attempts, waId, kind != null ? "camp" : "", id);
+                    attempts, waId, key != null ? "camp" : "", id);
             else
             {
                 // رقم ليس على واتساب ليس عطلاً — لا إعادة.

@@ -146,10 +146,10 @@ namespace BrineLix.Messaging
                 // receipt and payment, ops_off becomes "receipt,payment". Clearing ops stops the
                 // row from matching this query again.
                 var keep = Db.Set(row["ops"] as string);
-                var active = new List<string>(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
+                var opsOff = new List<string>(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
                     System.Linq.Enumerable.Select(OpType.All(), (OpType o) => o.Code),
                     (string c) => !keep.Contains(c))));
-                Db.App.Exec("UPDATE admins SET ops_off=?, ops='' WHERE id=?", Db.Csv(active), Convert.ToInt32(row["id"]));
+                Db.App.Exec("UPDATE admins SET ops_off=?, ops='' WHERE id=?", Db.Csv(opsOff), Convert.ToInt32(row["id"]));
             }
 
             // تحديث طريقة اكتشاف التعديل: تُمسح صور العمليات القديمة (مرة واحدة لكل تنصيب)
@@ -209,14 +209,14 @@ namespace BrineLix.Messaging
         {
             // Produces the base body and a copy with the payment line removed, in both its admin
             // form (with trailing newline) and its customer form (with leading newline). The
-            // current default is dropped and duplicates collapse. For a sale customer add, v3
+            // current default is dropped and duplicates collapse. For a sale customer add, baseBody
             // equals the default, so only the stripped copy remains. For a receipt add, both
             // copies are identical and differ from the default, so one string is returned.
-            string v3 = BaseBody(code, ev, aud);
-            string oldDefault = DefaultBody(code, ev, aud);
-            return new[] { v3, v3.Replace(PayLine, string.Empty).
+            string baseBody = BaseBody(code, ev, aud);
+            string currentDefault = DefaultBody(code, ev, aud);
+            return new[] { baseBody, baseBody.Replace(PayLine, string.Empty).
                 Replace("\n" + PayLine.TrimEnd('\n'), string.Empty) }.
-                Where(x => x != oldDefault).Distinct().ToList();
+                Where(x => x != currentDefault).Distinct().ToList();
         }
 
         private static bool IsVoucher(string op)

@@ -462,9 +462,9 @@ namespace BrineLix.Messaging
                 {
                     req.ContentType = "application/json";
                     // الجلسة تُرسل في الجسم.
-                    byte[] sb = Encoding.UTF8.GetBytes("{\"session\":\"" + Json(Db.Setting("SessionId", string.Empty)) + "\"}");
-                    req.ContentLength = sb.Length;
-                    using (Stream s = req.GetRequestStream()) { s.Write(sb, 0, sb.Length); }
+                    byte[] body = Encoding.UTF8.GetBytes("{\"session\":\"" + Json(Db.Setting("SessionId", string.Empty)) + "\"}");
+                    req.ContentLength = body.Length;
+                    using (Stream s = req.GetRequestStream()) { s.Write(body, 0, body.Length); }
                 }
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (MemoryStream ms = new MemoryStream())
