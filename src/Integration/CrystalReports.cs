@@ -465,14 +465,14 @@ namespace BrineLix.Integration
                 " WHERE (x.it_item_id = s.it OR x.it_id = s.it) AND (x.it_un_price_cost > 0 OR x.it_un_price_buy > 0) ORDER BY x.it_id = s.it DESC, x.it_unit_equal LIMIT 1), s.avg_buy, 0) AS cost " +
                 "FROM (" +
                 "  SELECT d.in_det_item_id AS it, " +
-                "   SUM(CASE WHEN d.in_det_type_const IN (101,104,105,109) THEN d.in_det_qty_item " +
-                "            WHEN d.in_det_type_const IN (102,107,110) THEN -d.in_det_qty_item ELSE 0 END) AS q, " +
+                "   SUM(CASE WHEN d.in_det_type_const IN (" + StockIn + ") THEN d.in_det_qty_item " +
+                "            WHEN d.in_det_type_const IN (" + StockOut + ") THEN -d.in_det_qty_item ELSE 0 END) AS q, " +
                 "   MAX(CASE WHEN d.in_det_type_const = 102 THEN i.in_list_datetime END) AS last_sale, " +
                 "   SUM(CASE WHEN d.in_det_type_const IN (101,105) THEN d.in_det_total_net * IFNULL(NULLIF(d.in_det_cur_val,0),1) END) / " +
                 "     NULLIF(SUM(CASE WHEN d.in_det_type_const IN (101,105) THEN d.in_det_qty_item END),0) AS avg_buy " +
                 "  FROM tbl_invoice_det d JOIN tbl_invoice_list i ON i.in_list_inv_id = d.in_det_list_id " +
-                "  WHERE i.in_list_xe_delete = 0 AND IFNULL(i.in_list_pending,0) = 0 " +
-                "   AND d.in_det_type_const IN (101,104,105,109,102,107,110) " +
+                "  WHERE " + InvOk + " " +
+                "   AND d.in_det_type_const IN (" + StockIn + "," + StockOut + ") " +
                 "  GROUP BY d.in_det_item_id) s");
             var rows = st.Rows.Cast<DataRow>();
             // Items whose name lookup found nothing are left out of every count and table below.

@@ -41,7 +41,7 @@ namespace BrineLix.Integration
         /// <summary>
         /// Cap on the lines shown; earlier movements are folded into Opening.
         /// </summary>
-        private const int MaxLines = 35;
+        internal const int MaxLines = 35;
 
         /// <summary>
         /// Look-back period in days from the StmDays setting, 60 by default and never below 7.

@@ -232,8 +232,8 @@ namespace BrineLix.Messaging
 
         private static string StoreStock(string itemsFilter = "")
         {
-            return StoreStockSql.Replace("{in}", "101,104,105,109").Replace("{out}", "102,107,110")
-                .Replace("{ok}", "i.in_list_xe_delete = 0 AND IFNULL(i.in_list_pending,0) = 0").Replace("{items}", itemsFilter);
+            return StoreStockSql.Replace("{in}", Integration.CrystalReports.StockIn).Replace("{out}", Integration.CrystalReports.StockOut)
+                .Replace("{ok}", Integration.CrystalReports.InvOk).Replace("{items}", itemsFilter);
         }
 
         // المواد التي نزلت بهذه الفاتورة إلى الحد الأدنى أو تحته
@@ -778,8 +778,8 @@ WHERE b.ba_list_xe_delete = 1 AND b.ba_list_type_const <> 4 AND b.ba_list_xe_dat
 
         private static string StockQuery()
         {
-            return StockSql.Replace("{in}", "101,104,105,109").Replace("{out}", "102,107,110")
-                .Replace("{ok}", "i.in_list_xe_delete = 0 AND IFNULL(i.in_list_pending,0) = 0");
+            return StockSql.Replace("{in}", Integration.CrystalReports.StockIn).Replace("{out}", Integration.CrystalReports.StockOut)
+                .Replace("{ok}", Integration.CrystalReports.InvOk);
         }
 
         private static void Mark(string key, string kind, string text)

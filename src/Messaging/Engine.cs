@@ -107,7 +107,7 @@ namespace BrineLix.Messaging
                         Db.EnsureSchema();
                         ready = true;
                         CrystalBinding.Check();
-                        try { Db.SaveSetting("ServiceVersion", "3.2.3 · " + System.Reflection.Assembly.GetExecutingAssembly().Location); }
+                        try { Db.SaveSetting("ServiceVersion", AppInfo.Version + " · " + System.Reflection.Assembly.GetExecutingAssembly().Location); }
                         catch { }
                     }
 

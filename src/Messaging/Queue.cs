@@ -158,11 +158,10 @@ namespace BrineLix.Messaging
 
             // A row is due when it is pending or failed, has attempts left, and its retry time has
             // passed or is unset. In the ORDER BY, the bulk-kind test is 0 for ordinary rows and 1
-            // for bulk rows, so ordinary rows go first, then by id. That list repeats BulkKinds
-            // and has to match it.
+            // for bulk rows, so ordinary rows go first, then by id.
             var t = Db.App.Query(@"SELECT id, kind, audience, phone, format, body, image, file_name, attempts FROM messages
                                    WHERE status IN ('pending','failed') AND attempts < ? AND (next_try IS NULL OR next_try <= NOW())" + extra + @"
-                                   ORDER BY kind IN ('bulk','remind','statement','greet','sms'), id LIMIT 1", maxTry);
+                                   ORDER BY kind IN " + BulkKinds + @", id LIMIT 1", maxTry);
             // Nothing due, which includes the case where the daily cap has filtered out every
             // remaining row.
             if (t.Rows.Count == 0) return false;

@@ -154,12 +154,12 @@ namespace BrineLix.Messaging
 
             // تحديث طريقة اكتشاف التعديل: تُمسح صور العمليات القديمة (مرة واحدة لكل تنصيب)
             // الجاهزية تبنى من جديد = العمليات الحالية تُحسب، المعدّلة زمنياً تُرسل، بدون تكرار
-            if (Db.Setting("HashVersion", "") != "3") {
+            if (Db.Setting("HashVersion", "") != Watcher.HashVersion) {
                 // With baseline_at cleared, every operation type rebuilds its baseline.
                 // HashVersion is saved only after this update, so if the update throws it is tried
                 // again on the next run.
                 Db.App.Exec("UPDATE op_types SET baseline_at=NULL WHERE baseline_at IS NOT NULL");
-                Db.SaveSetting("HashVersion", "3");
+                Db.SaveSetting("HashVersion", Watcher.HashVersion);
                 Db.Log("info", "تحديث طريقة اكتشاف التعديل: تُحفظ العمليات الحالية بدون رسائل");
             }
 

@@ -20,7 +20,7 @@ namespace BrineLix.Messaging
 			var sb = new StringBuilder();
 			Action<string> add = x => sb.AppendLine(x);
 			var now = DateTime.Now;
-			add("فحص مراقبة العمليات · " + now.ToString("yyyy/MM/dd HH:mm:ss") + " · البرنامج 3.2.3");
+			add("فحص مراقبة العمليات · " + now.ToString("yyyy/MM/dd HH:mm:ss") + " · البرنامج " + AppInfo.Version);
 			add(string.Empty);
 
 			// الخدمة

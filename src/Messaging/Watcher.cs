@@ -131,7 +131,7 @@ namespace BrineLix.Messaging
 				Db.Log("warn", op.Name + ": الاستعلام لم يُعد أي عملية، لم تُعتبر محذوفة");
 				return;
 			}
-			if (vanished.Count > 8)
+			if (vanished.Count > StormEdits)
 			{
 				Db.Log("warn", op.Name + ": اختفت " + vanished.Count + " عملية دفعة واحدة، اعتُبر تغييراً في النظام ولم تُرسل رسائل حذف لها");
 				foreach (var k in vanished) Db.App.Exec("DELETE FROM snapshots WHERE op_code=? AND ref_id=?", op.Code, k);

@@ -169,7 +169,7 @@ namespace BrineLix.Rendering
             // it, and their count is shown under it.
             rows.Add(new[] { d.From.ToString("yyyy/MM/dd"), "الرصيد السابق" + (d.Older > 0 ? "\nيشمل " + d.Older + " حركة أقدم" : string.Empty),
                 string.Empty, string.Empty, Stm.Bal(d.Opening) });
-            foreach (Stm.Line l in d.Lines.Take(35))
+            foreach (Stm.Line l in d.Lines.Take(Stm.MaxLines))
                 rows.Add(new[] { l.Date.ToString("yyyy/MM/dd"), l.Desc + (string.IsNullOrEmpty(l.Note) ? string.Empty : "\n" + l.Note),
                     Amount(l.Debit), Amount(l.Credit), Stm.Bal(l.Balance) });
             var who = new List<string[]>();

@@ -289,7 +289,7 @@ namespace BrineLix.UI
                 try
                 {
                     var sb = new StringBuilder();
-                    sb.AppendLine("رسائل الواتساب 3.2.3 — سجل الخدمة");
+                    sb.AppendLine("رسائل الواتساب " + AppInfo.Version + " — سجل الخدمة");
                     sb.AppendLine("الجهاز: " + Environment.MachineName + "   ·   التصدير: " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     sb.AppendLine(new string('-', 60));
                     foreach (DataGridViewRow r in grid.Rows) sb.AppendLine(Line(r, true));
