@@ -14,7 +14,7 @@ using TextBox = System.Windows.Forms.TextBox;
 
 namespace BrineLix.Tests
 {
-    /// <summary>The setup pages (issue #6): each job through its page's own handlers, pages built
+    /// <summary>The setup pages: each job through its page's own handlers, pages built
     /// directly (the settings pages sit behind the vendor code in the program).</summary>
     [Collection("db")]
     public class SetupTests

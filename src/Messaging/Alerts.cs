@@ -448,8 +448,7 @@ WHERE i.in_list_type_const = 102 AND i.in_list_xe_delete = 0 AND IFNULL(i.in_lis
         private static string UserName(object id)
         {
             if (id == null || id is DBNull || Db.L(id) == 0) return string.Empty;
-            object v = Db.Crystal.Scalar("SELECT COALESCE(NULLIF(us_full_name,''), us_login_name) FROM tbl_users_list WHERE us_id = ?", Db.L(id));
-            return S(v);
+            return S(Db.Crystal.Scalar("SELECT COALESCE(NULLIF(us_full_name,''), us_login_name) FROM tbl_users_list WHERE us_id = ?", Db.L(id)));
         }
 
         private static void Audit(DateTime since, List<Alert> list)

@@ -185,7 +185,7 @@ namespace BrineLix.Messaging
             // customers with the same phone and name the first is kept.
             var map = fresh.GroupBy(b => b.Phone + "|" + b.Name).ToDictionary(g => g.Key, g => g.First());
             DateTime when;
-            int n = Bulk.Queue(fresh.Select(b => new Bulk.Target { Name = b.Name, Phone = b.Phone }).ToList(),
+            return Bulk.Queue(fresh.Select(b => new Bulk.Target { Name = b.Name, Phone = b.Phone }).ToList(),
                 t =>
                 {
                     Birthday found;
@@ -197,7 +197,6 @@ namespace BrineLix.Messaging
                         image);
                 },
                 format, "greet", "عيد ميلاد " + DateTime.Today.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), out when);
-            return n;
         }
 
         /// <summary>يُدرج رسائل مناسبة واحدة على كل من يطابقه هدفها.</summary>
