@@ -1,5 +1,5 @@
 /*
- * Self-painted widgets built on the same rules as ui.cs: each first fills its client rectangle
+ * Self-painted widgets built on the same rules as Controls.cs: each first fills its client rectangle
  * with Ui.BackOf(this), so it sits on its parent's color, then draws rounded shapes through
  * Ui.Rounded with the colors, fonts and scaling of Ui.
  */
