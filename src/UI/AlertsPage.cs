@@ -408,11 +408,11 @@ namespace BrineLix.UI
             Cursor = Cursors.WaitCursor;
             try
             {
-                // `came` is the number of stores whose report was queued; 0 means nothing ran out
+                // `queuedStores` is the number of stores whose report was queued; 0 means nothing ran out
                 // or fell below its minimum today.
-                var came = Alerts.SendDayStockNow();
-                if (came == 0) Ui.Info("لا يوجد نقص الآن\nلا توجد مواد نفدت اليوم أو نزلت تحت حدها الأدنى اليوم.");
-                else Ui.Toast("أُضيف تقرير " + came + " مخزن إلى طابور الإرسال", true);
+                var queuedStores = Alerts.SendDayStockNow();
+                if (queuedStores == 0) Ui.Info("لا يوجد نقص الآن\nلا توجد مواد نفدت اليوم أو نزلت تحت حدها الأدنى اليوم.");
+                else Ui.Toast("أُضيف تقرير " + queuedStores + " مخزن إلى طابور الإرسال", true);
             }
             catch (Exception ex) { Ui.Info("تعذّر إعداد التقرير\n" + Alerts.Explain(ex)); }
             finally { Cursor = Cursors.Default; }

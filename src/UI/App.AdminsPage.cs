@@ -233,7 +233,7 @@ namespace BrineLix.UI
             if (evDel.Checked) evs.Add("delete");
 
             // الحفظ يختزن ما أُلغي تحديده، فتصل إليه العمليات الجديدة دون المساس بالقديمة.
-            HashSet<string> ticked = new HashSet<string>(ops.Items.Cast<Opt>().Select(o => o.Code));
+            HashSet<string> listed = new HashSet<string>(ops.Items.Cast<Opt>().Select(o => o.Code));
             HashSet<string> off = new HashSet<string>(ops.Items.Cast<Opt>()
                 .Where(o => !ops.CheckedItems.Contains(o)).Select(o => o.Code));
             if (editId != 0)
@@ -241,7 +241,7 @@ namespace BrineLix.UI
                 // العمليات المستثناة التي لا تظهر في القائمة تبقى مستثناة كما وردت.
                 HashSet<string> prev = Db.Set(Db.App.Scalar("SELECT ops_off FROM admins WHERE id=?", editId) as string);
                 foreach (string c in prev)
-                    if (!ticked.Contains(c)) off.Add(c);
+                    if (!listed.Contains(c)) off.Add(c);
             }
             string offCsv = Db.Csv(off);
             try

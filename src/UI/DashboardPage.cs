@@ -169,8 +169,8 @@ namespace BrineLix.UI
             checking = true;
             var th = new System.Threading.Thread(() =>
             {
-                bool? ok; string to;
-                try { ok = Sender.Status(out to); } catch (Exception ex) { ok = false; to = ex.Message; }
+                bool? ok; string detail;
+                try { ok = Sender.Status(out detail); } catch (Exception ex) { ok = false; detail = ex.Message; }
                 try
                 {
                     BeginInvoke((Action)(() =>

@@ -72,21 +72,21 @@ namespace BrineLix.UI
             // ===== المناسبات =====
             occ = Ui.Grid();
             occ.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) EditOcc(OccId); };
-            var lC = Ui.GridCard("المناسبات (اضغط مرتين للتعديل)", occ);
+            var occCard = Ui.GridCard("المناسبات (اضغط مرتين للتعديل)", occ);
             births = Ui.Grid();
             birthInfo = new Label { Dock = DockStyle.Bottom, Height = Ui.LineH(Ui.F) + Ui.Px(8), Font = Ui.F, ForeColor = Ui.Muted, TextAlign = ContentAlignment.MiddleRight, AutoEllipsis = true };
-            var rC = Ui.GridCard("أعياد الميلاد خلال 30 يوماً", births);
-            rC.Controls.Add(birthInfo);
+            var birthCard = Ui.GridCard("أعياد الميلاد خلال 30 يوماً", births);
+            birthCard.Controls.Add(birthInfo);
 
             var stack = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Color.Transparent, Margin = Ui.Pad(0), Padding = Ui.Pad(0) };
             stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             stack.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
             stack.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
-            lC.Dock = rC.Dock = DockStyle.Fill;
-            lC.Margin = Ui.Pad(0, 0, 0, 7);
-            rC.Margin = Ui.Pad(0, 7, 0, 0);
-            stack.Controls.Add(lC, 0, 0);
-            stack.Controls.Add(rC, 0, 1);
+            occCard.Dock = birthCard.Dock = DockStyle.Fill;
+            occCard.Margin = Ui.Pad(0, 0, 0, 7);
+            birthCard.Margin = Ui.Pad(0, 7, 0, 0);
+            stack.Controls.Add(occCard, 0, 0);
+            stack.Controls.Add(birthCard, 0, 1);
             Body.Controls.Add(Ui.Split(stack, c1, 56, 20));
         }
 

@@ -48,7 +48,7 @@ namespace BrineLix.UI
             status = Ui.Combo(150);
             audience = Ui.Combo(140);
             search = Ui.Text(220, "الاسم أو الهاتف أو الرقم");
-            // The item order matters: Reload maps the selected index by position into its sc
+            // The item order matters: Reload maps the selected index by position into its statusCodes
             // array, and index 0 adds no condition.
             status.Cmb.Items.AddRange(new object[] { "الكل", "مرسلة", "فشلت", "منتظرة", "متروكة" });
             status.Cmb.SelectedIndex = 0;
@@ -138,24 +138,24 @@ namespace BrineLix.UI
                 // created at any time on the To day are still included.
                 var args = new List<object> { from.Value.Date, to.Value.Date.AddDays(1) };
                 // يحمل المفتاح قيمة الاختيار نفسها — والملصق ظاهر فقط
-                var tv = ((KeyValuePair<string, string>)op.Cmb.SelectedItem).Key;
+                var opKey = ((KeyValuePair<string, string>)op.Cmb.SelectedItem).Key;
                 // A key starting with "@" filters on kind with the prefix removed, so "@sms"
                 // becomes kind "sms". An empty key adds no condition, and any other key is an
                 // operation type code.
-                if (tv.StartsWith("@"))
+                if (opKey.StartsWith("@"))
                 {
                     where.Append(" AND m.kind=?");
-                    args.Add(tv.Substring(1));
+                    args.Add(opKey.Substring(1));
                 }
-                else if (tv != string.Empty)
+                else if (opKey != string.Empty)
                 {
                     where.Append(" AND m.op_code=?");
-                    args.Add(tv);
+                    args.Add(opKey);
                 }
                 // Positions match the status combo items. Index 0 holds null but is never read,
                 // because index 0 adds no condition.
-                var sc = new[] { null, "sent", "failed", "pending", "skipped" };
-                if (status.Cmb.SelectedIndex > 0) { where.Append(" AND m.status=?"); args.Add(sc[status.Cmb.SelectedIndex]); }
+                var statusCodes = new[] { null, "sent", "failed", "pending", "skipped" };
+                if (status.Cmb.SelectedIndex > 0) { where.Append(" AND m.status=?"); args.Add(statusCodes[status.Cmb.SelectedIndex]); }
                 if (audience.Cmb.SelectedIndex > 0) { where.Append(" AND m.audience=?"); args.Add(audience.Cmb.SelectedIndex == 1 ? "customer" : "admin"); }
                 if (search.Text.Trim() != string.Empty)
                 {

@@ -17,7 +17,7 @@ namespace BrineLix.UI
         readonly TextBox listSql, linesSql;
         readonly Label info;
         OpType op;
-        Btn build1, build2, newType;
+        Btn buildListSql, buildLinesSql, newType;
         Label auto;
         Control[] sqlParts;
 
@@ -63,11 +63,11 @@ namespace BrineLix.UI
             sqlRow.Controls.Add(linesSql, 1, 1);
             listSql.Margin = Ui.Pad(0, 0, 10, 0);
 
-            build1 = Ui.Button("منشئ الاستعلام", BtnKind.Success, (s, e) => Build(false), icon: "database");
-            build2 = Ui.Button("منشئ استعلام المواد", BtnKind.Secondary, (s, e) => Build(true), icon: "list");
+            buildListSql = Ui.Button("منشئ الاستعلام", BtnKind.Success, (s, e) => Build(false), icon: "database");
+            buildLinesSql = Ui.Button("منشئ استعلام المواد", BtnKind.Secondary, (s, e) => Build(true), icon: "list");
             var actions = new WrapRow(
                 Ui.Button("حفظ", BtnKind.Primary, (s, e) => Save(), icon: "save"),
-                build1, build2,
+                buildListSql, buildLinesSql,
                 Ui.Button("اختبار", BtnKind.Secondary, (s, e) => Test(), icon: "play"),
                 Ui.Button("البدء من الآن", BtnKind.Ghost, (s, e) => ResetBaseline(), icon: "refresh")) { Dock = DockStyle.Bottom, Padding = Ui.Pad(0, 10, 0, 0) };
             foreach (Control c in actions.Controls) { c.Margin = Ui.Pad(0, 0, 6, 6); c.Height = Ui.Px(34); c.Font = Ui.FSmB; }
@@ -102,7 +102,7 @@ namespace BrineLix.UI
             };
             detail.Controls.Add(auto);
             auto.BringToFront();
-            sqlParts = new Control[] { sqlRow, help, build1, build2, newType };
+            sqlParts = new Control[] { sqlRow, help, buildListSql, buildLinesSql, newType };
             ShowSql(false);
 
             result = Ui.Grid();

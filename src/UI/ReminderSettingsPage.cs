@@ -83,7 +83,7 @@ namespace BrineLix.UI
             f.Raw(hideNoPhone, 2, false);
             f.Add("يتكرر التذكير كل (يوم)", every, 1).Add("ساعة الإرسال اليومي", at, 1);
             f.Raw(attach, 2, false); f.Raw(notice, 2, false);
-            var h = Card("طريقة التذكير", f);
+            var modeCard = Card("طريقة التذكير", f);
 
             // نص التذكير
             text = new TextBox { Multiline = true, Height = Ui.Px(128), Font = Ui.F, ScrollBars = ScrollBars.Vertical, RightToLeft = RightToLeft.Yes, AcceptsReturn = true, Dock = DockStyle.Top };
@@ -107,7 +107,7 @@ namespace BrineLix.UI
             var g = new FormGrid(1);
             g.Raw(Ui.Caption("{مرحباً|أهلاً} صيغة مختلفة لكل زبون. {الحالة} جملة جاهزة حسب الطريقة (آخر تسديد أو الاستحقاق)."), 1, true);
             g.Raw(text, 1, true); g.Raw(tokens, 1, true);
-            var t = Card("نص التذكير", g);
+            var textCard = Card("نص التذكير", g);
 
             // كشف الحساب الشهري
             stmEnabled = new CheckBox { Text = "إرسال كشف حساب شهري لكل زبون عليه رصيد", AutoSize = true, Font = Ui.FB, Margin = Ui.Pad(0, 0, 0, 10) };
@@ -135,13 +135,13 @@ namespace BrineLix.UI
             var left = new Panel { Dock = DockStyle.Fill, BackColor = Ui.Bg };
             stmCard.Dock = DockStyle.Bottom;
             // Docking is applied from the last control added, so stmCard takes the bottom first,
-            // then the gap sits above it, and t fills what is left.
-            left.Controls.Add(t); left.Controls.Add(Gap(DockStyle.Bottom, 14)); left.Controls.Add(stmCard);
+            // then the gap sits above it, and textCard fills what is left.
+            left.Controls.Add(textCard); left.Controls.Add(Gap(DockStyle.Bottom, 14)); left.Controls.Add(stmCard);
             // The statement card is docked rather than filled, so its height follows its grid plus
             // room for header and padding.
             sg.SizeChanged += (s, e) => stmCard.Height = sg.Height + Ui.Px(64);
 
-            Body.Controls.Add(Ui.Split(left, h, 48f, 20));
+            Body.Controls.Add(Ui.Split(left, modeCard, 48f, 20));
         }
 
         /// <summary>

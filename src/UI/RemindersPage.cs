@@ -132,7 +132,7 @@ namespace BrineLix.UI
                 var list = Reminders.Candidates();
                 // Customers with no mobile number are set aside before hiding so the info bar can
                 // still report their count and total balance.
-                var hiddenHours = list.Where(d => d.Skip == "بدون رقم موبايل").ToList();
+                var noPhone = list.Where(d => d.Skip == "بدون رقم موبايل").ToList();
                 bool hide = Reminders.HideNoPhone;
                 if (hide) list = list.Where(d => d.Skip != "بدون رقم موبايل").ToList();
                 var t = new DataTable();
@@ -199,16 +199,16 @@ namespace BrineLix.UI
                 if (grid.Columns.Contains("الهاتف")) grid.Columns["الهاتف"].FillWeight = 90;
                 if (grid.Columns.Contains("المجموعة")) grid.Columns["المجموعة"].FillWeight = 100;
                 // Recently reminded customers are counted only when not skipped; skipped ones are
-                // counted apart in blank.
-                int skippedRecent = list.Count(d => d.Skip == null && d.Recent);
-                int blank = list.Count(d => d.Skip != null);
+                // counted apart in skipped.
+                int recentNotSkipped = list.Count(d => d.Skip == null && d.Recent);
+                int skipped = list.Count(d => d.Skip != null);
                 // The first line gives counts and totals; the second, after the newline, gives the
                 // reminder method and whether daily automatic sending is on and at what time.
                 baseInfo = $"{list.Count} زبون، مجموع أرصدتهم {Db.N(list.Sum(d => d.Balance))}" +
                     $"  ·  يُرسل لـ {list.Count(d => d.CanSend)}" +
-                    (blank > 0 ? $"  ·  {blank} بدون رقم أو «لا ترسل له» (مضللون)" : string.Empty) +
-                    (hide && hiddenHours.Count > 0 ? $"  ·  مخفي {hiddenHours.Count} بدون رقم (مجموعهم {Db.N(hiddenHours.Sum(d => d.Balance))})" : string.Empty) +
-                    (skippedRecent > 0 ? $"  ·  {skippedRecent} ذُكّروا خلال آخر {Reminders.EveryDays} يوم" : string.Empty) +
+                    (skipped > 0 ? $"  ·  {skipped} بدون رقم أو «لا ترسل له» (مضللون)" : string.Empty) +
+                    (hide && noPhone.Count > 0 ? $"  ·  مخفي {noPhone.Count} بدون رقم (مجموعهم {Db.N(noPhone.Sum(d => d.Balance))})" : string.Empty) +
+                    (recentNotSkipped > 0 ? $"  ·  {recentNotSkipped} ذُكّروا خلال آخر {Reminders.EveryDays} يوم" : string.Empty) +
                     "\nالطريقة: " + Reminders.ModeText +
                     "  ·  " + (Reminders.Enabled
                         ? $"يُرسل التذكير تلقائياً كل يوم الساعة {Reminders.At:hh\\:mm} (حسب مهلة الرسائل الجماعية وحدّها اليومي)"

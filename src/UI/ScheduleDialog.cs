@@ -52,11 +52,11 @@ namespace BrineLix.UI
             split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40F));
             split.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             split.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            Label a1 = Ui.Caption("التقارير"), a2 = Ui.Caption("إلى (بدون تحديد = كل أرقام التقارير)");
-            a1.Margin = a2.Margin = Ui.Pad(0, 0, 0, 4);
+            Label reportsCaption = Ui.Caption("التقارير"), recipientsCaption = Ui.Caption("إلى (بدون تحديد = كل أرقام التقارير)");
+            reportsCaption.Margin = recipientsCaption.Margin = Ui.Pad(0, 0, 0, 4);
             reports.Margin = Ui.Pad(0, 0, 0, 0); recipients.Margin = Ui.Pad(16, 0, 0, 0);
-            a2.Margin = Ui.Pad(16, 0, 0, 4);
-            split.Controls.Add(a1, 0, 0); split.Controls.Add(a2, 1, 0);
+            recipientsCaption.Margin = Ui.Pad(16, 0, 0, 4);
+            split.Controls.Add(reportsCaption, 0, 0); split.Controls.Add(recipientsCaption, 1, 0);
             split.Controls.Add(reports, 0, 1); split.Controls.Add(recipients, 1, 1);
 
             Label how = new Label
@@ -85,9 +85,9 @@ namespace BrineLix.UI
                 time.Value = DateTime.Today + t;
                 weekday.Cmb.SelectedIndex = Math.Min(6, (int)Db.L(s["weekday"])); monthday.Value = Math.Max(1, Db.L(s["monthday"]));
                 format.Cmb.SelectedIndex = Math.Max(0, Array.IndexOf(Names.Formats, (string)s["format"]));
-                HashSet<string> chosen = Db.Set(s["reports"] as string), willing = Db.Set(s["recipients"] as string);
+                HashSet<string> chosen = Db.Set(s["reports"] as string), chosenRecipients = Db.Set(s["recipients"] as string);
                 for (int i = 0; i < reports.Items.Count; i++) reports.SetItemChecked(i, chosen.Contains(((Opt)reports.Items[i]).Key));
-                for (int i = 0; i < recipients.Items.Count; i++) recipients.SetItemChecked(i, willing.Contains(((Opt)recipients.Items[i]).Key));
+                for (int i = 0; i < recipients.Items.Count; i++) recipients.SetItemChecked(i, chosenRecipients.Contains(((Opt)recipients.Items[i]).Key));
             }
 
             Buttons.Controls.Add(Ui.Button("معاينة", BtnKind.Ghost, (s, e) => Preview(), 0, "image"));

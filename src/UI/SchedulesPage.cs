@@ -82,8 +82,8 @@ public class SchedulesPage : Page
     void PreviewSelected()
     {
         var r = Row(); if (r == null) return;
-        Reports.Period((string)r["freq"], DateTime.Now, out var a, out var b, out string h);
-        using (var dlg = new ReportPreview(Reports.BuildParts((string)r["name"], Db.Set(r["reports"] as string), a, b, h)))
+        Reports.Period((string)r["freq"], DateTime.Now, out var from, out var to, out string label);
+        using (var dlg = new ReportPreview(Reports.BuildParts((string)r["name"], Db.Set(r["reports"] as string), from, to, label)))
             dlg.ShowDialog(this);
     }
 

@@ -103,18 +103,18 @@ namespace BrineLix.UI
             op.Raw(accCur, 3, false);
             op.Raw(Note("زبون حسابه بالدولار يظهر رصيده بالدولار مع رمزه ($) في رسائل العمليات والتذكير والرسائل الجماعية."), 3, true);
             op.Raw(Note("المهلة بين الرسائل وحدود الإرسال انتقلت إلى: الأدوات ← الإرسال."), 3, true);
-            var svcCard = new FormGrid(3);
-            svcCard.Raw(svc, 3, true);
+            var svcGrid = new FormGrid(3);
+            svcGrid.Raw(svc, 3, true);
             // The start and stop buttons call Reload afterwards, so the svc label shows the new
             // service state and heartbeat.
-            svcCard.Raw(new WrapRow(
+            svcGrid.Raw(new WrapRow(
                 Ui.Button("تشغيل الخدمة", BtnKind.Success, (s, e) => { MainForm.ControlService(true); Reload(); }, icon: "play"),
                 Ui.Button("إيقاف الخدمة", BtnKind.Secondary, (s, e) => { MainForm.ControlService(false); Reload(); }, icon: "pause"),
                 Ui.Button("الاتصال بقاعدة البيانات", BtnKind.Secondary, (s, e) => { using (var d = new ConnectionForm()) d.ShowDialog(this); }, icon: "database")) { Margin = Ui.Pad(0, 0, 0, 14) }, 3, true);
             var del = Ui.Button("تنظيف السجل", BtnKind.Ghost, (s, e) => Cleanup(), icon: "trash");
             del.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) + 3, 0, 10);
-            svcCard.Add("حذف الرسائل الأقدم من (يوم)", keepDays).Raw(del, 1, false).Skip();
-            svcCard.Raw(Note("الخدمة تعمل مع ويندوز وترسل الرسائل حتى لو البرنامج مغلق."), 3, true);
+            svcGrid.Add("حذف الرسائل الأقدم من (يوم)", keepDays).Raw(del, 1, false).Skip();
+            svcGrid.Raw(Note("الخدمة تعمل مع ويندوز وترسل الرسائل حتى لو البرنامج مغلق."), 3, true);
 
             // --- الفروع المتزامنة ---
             var sync = new FormGrid(2);
@@ -131,7 +131,7 @@ namespace BrineLix.UI
 
             var gen = new Tabs().OnSurface();
             gen.Add("الإرسال", "send", Ui.Scroller(op));
-            gen.Add("الخدمة والسجل", "play", Ui.Scroller(svcCard));
+            gen.Add("الخدمة والسجل", "play", Ui.Scroller(svcGrid));
             gen.Add("الفروع المتزامنة", "link", Ui.Scroller(sync));
             var genCard = new Card { Dock = DockStyle.Fill, Padding = Ui.Pad(22, 14, 16, 12) };
             genCard.Controls.Add(gen);
@@ -269,7 +269,7 @@ namespace BrineLix.UI
                 // This must be computed before BalanceCurrency is written, because it compares the
                 // old stored value with the checkbox. Example: stored "base" with the box checked
                 // gives false != true, so the value has changed.
-                bool curChanged = (Db.Setting("BalanceCurrency", "base") == "account") != accCur.Checked;
+                bool currencyChanged = (Db.Setting("BalanceCurrency", "base") == "account") != accCur.Checked;
                 set("BalanceCurrency", accCur.Checked ? "account" : "base");
                 set("MaxAttempts", attempts.Value.ToString()); set("RetryMinutes", retry.Value.ToString());
                 set("KeepDays", keepDays.Value.ToString());
@@ -285,7 +285,7 @@ namespace BrineLix.UI
                 // The preset is reapplied only when the currency mode changed and a database is
                 // configured. Its own try block reports a failure there without skipping the
                 // "saved" subtitle.
-                if (curChanged && Config.Get("CrystalDb") != string.Empty)
+                if (currencyChanged && Config.Get("CrystalDb") != string.Empty)
                     try { bool open; if (CrystalPreset.Detect(out open)) CrystalPreset.Apply(false, false); }
                     catch (Exception exi) { Ui.Error(exi); }
                 Subtitle = "✓ حُفظت الإعدادات " + DateTime.Now.ToString("hh:mm:ss tt");

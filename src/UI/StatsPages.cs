@@ -521,14 +521,14 @@ namespace BrineLix.UI
             byDay = Ui.Grid();
             byAud = Ui.Grid();
             Panel right = new Panel { Dock = DockStyle.Right, Width = Ui.Px(440), BackColor = Ui.Bg };
-            // The card in byOpCard holds the recipient grid byAud. It is fixed at 190 pixels at
+            // The card in byAudCard holds the recipient grid byAud. It is fixed at 190 pixels at
             // the top of the right panel, and the by-day card below fills the rest.
-            Card byOpCard = Ui.GridCard("حسب المستلم", byAud, null);
-            byOpCard.Dock = DockStyle.Top;
-            byOpCard.Height = Ui.Px(190);
+            Card byAudCard = Ui.GridCard("حسب المستلم", byAud, null);
+            byAudCard.Dock = DockStyle.Top;
+            byAudCard.Height = Ui.Px(190);
             right.Controls.Add(Ui.GridCard("حسب اليوم", byDay));
             right.Controls.Add(Gap(DockStyle.Top, 16));
-            right.Controls.Add(byOpCard);
+            right.Controls.Add(byAudCard);
 
             // Because of the reverse docking order, rangeCard ends at the very top, then the stat
             // cards, then the right panel, and the by-operation grid fills what is left.
@@ -572,13 +572,13 @@ namespace BrineLix.UI
         {
             try
             {
-                object df = from.Value.Date;
+                object fromDate = from.Value.Date;
                 // The end date is exclusive, so the last day is included in full. For example, 1
                 // Jun to 3 Jun queries created_at >= 1 Jun 00:00 and < 4 Jun 00:00.
-                object dt = to.Value.Date.AddDays(1);
+                object toDate = to.Value.Date.AddDays(1);
                 // An aggregate without GROUP BY always returns exactly one row, so Rows[0] exists
                 // even for an empty range.
-                DataRow t = Db.App.Query("SELECT " + Counts + " FROM messages m WHERE m.created_at >= ? AND m.created_at < ?", df, dt).Rows[0];
+                DataRow t = Db.App.Query("SELECT " + Counts + " FROM messages m WHERE m.created_at >= ? AND m.created_at < ?", fromDate, toDate).Rows[0];
                 sAll.Value = Db.N(t["المجموع"]);
                 sSent.Value = Db.N(Db.L(t["مرسلة"]));
                 sFailed.Value = Db.N(Db.L(t["غير مرسلة"]));
@@ -601,18 +601,18 @@ namespace BrineLix.UI
                     "CASE m.event WHEN 'add' THEN N'إضافة' WHEN 'edit' THEN N'تعديل' WHEN 'delete' THEN N'حذف' ELSE N'—' END AS `الحدث`, " +
                     Counts +
                     " FROM messages m LEFT JOIN op_types o ON o.code=m.op_code WHERE m.created_at >= ? AND m.created_at < ? " +
-                    "GROUP BY 1, 2 ORDER BY MIN(IFNULL(o.sort, 99)), 1, FIELD(m.event, 'add', 'edit', 'delete')", df, dt);
+                    "GROUP BY 1, 2 ORDER BY MIN(IFNULL(o.sort, 99)), 1, FIELD(m.event, 'add', 'edit', 'delete')", fromDate, toDate);
 
                 // Zero-padded year/month/day strings sort by date, so DESC lists the newest day
                 // first.
                 byDay.DataSource = Db.App.Query(
                     "SELECT DATE_FORMAT(m.created_at, '%Y/%m/%d') AS `اليوم`, " + Counts +
-                    " FROM messages m WHERE m.created_at >= ? AND m.created_at < ? GROUP BY 1 ORDER BY 1 DESC", df, dt);
+                    " FROM messages m WHERE m.created_at >= ? AND m.created_at < ? GROUP BY 1 ORDER BY 1 DESC", fromDate, toDate);
 
                 // Every audience other than customer, including NULL, falls into the admin group.
                 byAud.DataSource = Db.App.Query(
                     "SELECT CASE m.audience WHEN 'customer' THEN N'الزبائن' ELSE N'الإدارة' END AS `المستلم`, " + Counts +
-                    " FROM messages m WHERE m.created_at >= ? AND m.created_at < ? GROUP BY 1", df, dt);
+                    " FROM messages m WHERE m.created_at >= ? AND m.created_at < ? GROUP BY 1", fromDate, toDate);
 
                 // The pending column is hidden in the day and recipient grids only. Contains is
                 // checked because the columns come from the query result.

@@ -53,10 +53,10 @@ namespace BrineLix.UI
             foreach (var aud in new string[] { "admin", "customer", null })
             {
                 var who = aud;
-                string who2 = aud == "admin" ? "للإدارة" : aud == "customer" ? "للزبون" : "الكل";
+                string audLabel = aud == "admin" ? "للإدارة" : aud == "customer" ? "للزبون" : "الكل";
                 var label = new System.Windows.Forms.Label
                 {
-                    Text = who2, AutoSize = false, Width = Ui.Px(90), Height = Ui.Px(40), Font = Ui.FB,
+                    Text = audLabel, AutoSize = false, Width = Ui.Px(90), Height = Ui.Px(40), Font = Ui.FB,
                     ForeColor = aud == null ? Ui.Ink : Ui.AccentDark, TextAlign = System.Drawing.ContentAlignment.MiddleRight,
                     Margin = Ui.Pad(0, 2, 0, 2),
                 };
@@ -374,8 +374,8 @@ namespace BrineLix.UI
 
             // Format row of segment buttons; disabled while the message is off, so formats are
             // chosen only for active messages.
-            var model = new Row { Dock = System.Windows.Forms.DockStyle.Top, AutoSize = false, Height = Ui.Px(38), Padding = Ui.Pad(0, 4, 0, 0) };
-            model.Controls.Add(new System.Windows.Forms.Label { Text = "الشكل:", AutoSize = true, Font = Ui.FSmB, ForeColor = Ui.Muted, Margin = Ui.Pad(0, 7, 8, 0) });
+            var formatRow = new Row { Dock = System.Windows.Forms.DockStyle.Top, AutoSize = false, Height = Ui.Px(38), Padding = Ui.Pad(0, 4, 0, 0) };
+            formatRow.Controls.Add(new System.Windows.Forms.Label { Text = "الشكل:", AutoSize = true, Font = Ui.FSmB, ForeColor = Ui.Muted, Margin = Ui.Pad(0, 7, 8, 0) });
             foreach (var f in Names.Formats)
             {
                 var fmt2 = f;
@@ -388,11 +388,11 @@ namespace BrineLix.UI
                 });
                 b.Height = Ui.Px(30); b.Font = Ui.FSm; b.Margin = Ui.Pad(0, 0, 6, 0);
                 b.Selected = fmt2 == fmt; b.Enabled = on;
-                model.Controls.Add(b);
+                formatRow.Controls.Add(b);
             }
 
             // The header is added last so Top docking puts it above the format row.
-            Controls.Add(model); Controls.Add(header);
+            Controls.Add(formatRow); Controls.Add(header);
         }
 
         /// <summary>

@@ -364,11 +364,11 @@ namespace BrineLix.UI
             if (campaign && Sender.CampaignKey == string.Empty) return;
             if (!Ui.Confirm((campaign ? "فصل رقم الحملات؟ تتوقف الرسائل الجماعية والتذكير" : "فصل رقم الواتساب الحالي؟ ستتوقف الرسائل")
                 + " حتى تربط رقماً جديداً.")) return;
-            string type, body; byte[] raw;
-            if (Sender.Fetch(Db.Setting("LogoutUrl", string.Empty), "POST", Key, out type, out raw, out body))
+            string type, error; byte[] raw;
+            if (Sender.Fetch(Db.Setting("LogoutUrl", string.Empty), "POST", Key, out type, out raw, out error))
                 Ui.Info("تم فصل الرقم. اعرض رمز الربط لربط رقم جديد.");
             else
-                Ui.Info("تعذّر فصل الرقم:\n" + body);
+                Ui.Info("تعذّر فصل الرقم:\n" + error);
             lastQrAt = DateTime.MinValue;
             Refresh2(true);
         }
