@@ -244,9 +244,8 @@ namespace BrineLix.UI
             {
                 AutoSize = true, Font = Ui.FSm, ForeColor = Ui.Muted, Margin = Ui.Pad(0, 30, 0, 0), Text = string.Empty
             };
-            Btn pick;
-            pickBtn = pick = Ui.Button("اختيار صورة", BtnKind.Secondary, delegate { PickImage(); }, 0, "image");
-            pick.Margin = Ui.Pad(0, 20, 8, 0); pick.Height = Ui.Px(36);
+            pickBtn = Ui.Button("اختيار صورة", BtnKind.Secondary, delegate { PickImage(); }, 0, "image");
+            pickBtn.Margin = Ui.Pad(0, 20, 8, 0); pickBtn.Height = Ui.Px(36);
             minDelay = Ui.Number(90, 5); maxDelay = Ui.Number(90, 5); dailyMax = Ui.Number(90, 10);
             // Delays and counts are shown without thousands grouping.
             foreach (var n in new[] { minDelay, maxDelay, dailyMax }) n.Num.ThousandsSeparator = false;
@@ -264,8 +263,8 @@ namespace BrineLix.UI
             f.Raw(tags, 3);
             f.Add("القناة", channel, 1);
             f.Add("الشكل", format, 1);
-            pick.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) / Math.Max(1, 1) + 3, 0, 10);
-            f.Raw(pick, 1, false);
+            pickBtn.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) + 3, 0, 10);
+            f.Raw(pickBtn, 1, false);
             imageName.Margin = Ui.Pad(0, Ui.LineH(Ui.FSmB) + 12, 0, 0);
             imageName.AutoEllipsis = true;
             f.Raw(imageName, 3);

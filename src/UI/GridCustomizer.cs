@@ -381,7 +381,7 @@ namespace BrineLix.UI
 
             // Disposal is posted through the grid's message queue, so it runs after the Closed
             // handler has returned.
-            menu.Closed += delegate { var m = menu; g.BeginInvoke((Action)(() => m.Dispose())); };
+            menu.Closed += delegate { g.BeginInvoke((Action)(() => menu.Dispose())); };
             menu.Show(g, at);
         }
 

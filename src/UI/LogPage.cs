@@ -137,7 +137,7 @@ namespace BrineLix.UI
                 // Opens the right-clicked row, even when several rows are selected.
                 menu.Items.Add("عرض الحدث كاملاً", null, delegate { ShowEvent(g, e.RowIndex); });
                 // The menu is created here and cleaned up when it closes, so no extra handle is left behind
-                menu.Closed += delegate(object o, ToolStripDropDownClosedEventArgs a) { var m = menu; g.BeginInvoke((Action)(() => m.Dispose())); };
+                menu.Closed += delegate(object o, ToolStripDropDownClosedEventArgs a) { g.BeginInvoke((Action)(() => menu.Dispose())); };
                 menu.Show(Cursor.Position);
             };
             // Header double-clicks have RowIndex -1 and are ignored.

@@ -273,7 +273,7 @@ namespace BrineLix.UI
                     NavDef def = d;
                     // The click closure only calls Open with this entry's key, so gating,
                     // unlocking and lazy page creation all happen in Open, not in the button.
-                    Btn nb = Ui.Button(def.Title, BtnKind.Nav, delegate { Open(def.Key); }, 0, def.Icon) as Btn;
+                    Btn nb = Ui.Button(def.Title, BtnKind.Nav, delegate { Open(def.Key); }, 0, def.Icon);
                     nb.AutoSize = false;
                     nb.Font = Ui.F;
                     // Tag mirrors the key, but lookups here go through the navButtons dictionary.
@@ -285,7 +285,7 @@ namespace BrineLix.UI
             }
             // Logout sits inside the scrolling nav flow, right after the last nav item, and scrolls with the nav
             // like any other item. The bottom footer shows the service status + the info (حول) icon.
-            var logoutBtn = Ui.Button("تسجيل خروج", BtnKind.Nav, delegate { Logout(); }, 0, "logout") as Btn;
+            var logoutBtn = Ui.Button("تسجيل خروج", BtnKind.Nav, delegate { Logout(); }, 0, "logout");
             logoutBtn.AutoSize = false;
             logoutBtn.Font = Ui.F;
             logoutBtn.Tag = "logout";
@@ -315,7 +315,7 @@ namespace BrineLix.UI
             svcText = new Label { Dock = DockStyle.Fill, Font = Ui.FSm, ForeColor = Ui.SidebarText, TextAlign = ContentAlignment.MiddleRight, Padding = Ui.Pad(0, 0, 8, 0) };
             // Footer info (حول) button. In the RIGHT-docked side panel a Left-docked control sits at the LEFT edge
             // (the visible footer corner).
-            var infoBtn = Ui.Button("", BtnKind.Nav, delegate { Open("about"); }, 0, "info") as Btn;
+            var infoBtn = Ui.Button("", BtnKind.Nav, delegate { Open("about"); }, 0, "info");
             infoBtn.AutoSize = false;
             infoBtn.Width = Ui.Px(40);
             infoBtn.Height = Ui.Px(40);
@@ -384,7 +384,7 @@ namespace BrineLix.UI
             { bdg.Margin = new Padding(Ui.Px(8), (Ui.Px(56) - bdg.Height) / 2, 0, 0); badgeHost.Controls.Add(bdg); }
 
             // Contextual "how this screen works" guide, in the Ghost style.
-            var helpBtn = Ui.Button("شرح الواجهة", BtnKind.Ghost, delegate { HelpMenu.Show(currentKey); }, 0, "play") as Btn;
+            var helpBtn = Ui.Button("شرح الواجهة", BtnKind.Ghost, delegate { HelpMenu.Show(currentKey); }, 0, "play");
             // The click handler reads currentKey when pressed, so the guide always matches the
             // page on screen (null before the first Open).
             helpBtn.Height = Ui.Px(34);
