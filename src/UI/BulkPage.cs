@@ -226,7 +226,7 @@ namespace BrineLix.UI
                 // Replaces the whole message with the debt reminder template. The {a|b} groups are
                 // alternatives, as the caption explains. \n is widened to \r\n because the
                 // multiline TextBox needs that to break lines.
-                text.Text = ("{مرحباً|أهلاً|السلام عليكم} {الزبون} 🌹\nنود تذكيركم بأن رصيد حسابكم لدى {المحل} هو {الرصيد}.\n{نرجو التكرم بالتسديد في أقرب وقت|نأمل تسديد المبلغ بأقرب فرصة ممكنة}.\n{شكراً لتعاملكم معنا|نشكر ثقتكم بنا} 🤝").Replace("\n", "\r\n");
+                text.Text = Bulk.DebtText.Replace("\n", "\r\n");
             }, 0);
             reminder.Height = Ui.Px(28); reminder.Font = Ui.FSm; reminder.Margin = Ui.Pad(0, 0, 5, 5); tags.Controls.Add(reminder);
 
@@ -306,7 +306,7 @@ namespace BrineLix.UI
             {
                 // Stored text may use \n or \r\n; it is normalised to \n and then widened to \r\n
                 // so the multiline box shows the line breaks.
-                text.Text = Db.Setting("BulkText", "{مرحباً|أهلاً|السلام عليكم} {الزبون} 🌹\nنود تذكيركم بأن رصيد حسابكم لدى {المحل} هو {الرصيد}.\n{نرجو التكرم بالتسديد في أقرب وقت|نأمل تسديد المبلغ بأقرب فرصة ممكنة}.\n{شكراً لتعاملكم معنا|نشكر ثقتكم بنا} 🤝").Replace("\r\n", "\n").Replace("\n", "\r\n");
+                text.Text = Db.Setting("BulkText", Bulk.DebtText).Replace("\r\n", "\n").Replace("\n", "\r\n");
                 minDelay.Value = Bulk.MinDelay; maxDelay.Value = Bulk.MaxDelay; dailyMax.Value = Bulk.DailyMax;
                 // Bulk.From and Bulk.To are added to today's midnight so the pickers show them as
                 // times of day.

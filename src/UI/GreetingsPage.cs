@@ -40,8 +40,7 @@ namespace BrineLix.UI
                 var b = Ui.Button(t, BtnKind.Chip, (s, e) => { int i = birthText.SelectionStart; birthText.Text = birthText.Text.Insert(i, tt); birthText.SelectionStart = i + tt.Length; birthText.Focus(); });
                 b.Height = Ui.Px(28); b.Font = Ui.FSm; b.Margin = Ui.Pad(0, 0, 5, 5); chips.Controls.Add(b);
             }
-            const string bDef = "{الزبون} 🎉\n{كل عام وأنتم بخير|عيد ميلاد سعيد|كل عام وأنتم بألف خير} بمناسبة عيد ميلادكم 🎂\nنتمنى لكم سنة مليئة بالخير والنجاح.\nمع تحيات {المحل} 🌹";
-            var bdef = Ui.Button("النص الافتراضي", BtnKind.Chip, (s, e) => birthText.Text = bDef.Replace("\n", "\r\n"));
+            var bdef = Ui.Button("النص الافتراضي", BtnKind.Chip, (s, e) => birthText.Text = Greetings.DefaultBirth.Replace("\n", "\r\n"));
             bdef.Height = Ui.Px(28); bdef.Font = Ui.FSm; bdef.Margin = Ui.Pad(0, 0, 5, 5); chips.Controls.Add(bdef);
             var f1 = new FormGrid(2);
             f1.Raw(birthOn, 2);

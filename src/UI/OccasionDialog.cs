@@ -43,7 +43,7 @@ namespace BrineLix.UI
             {
                 Multiline = true, Dock = DockStyle.Fill, Font = Ui.F, ScrollBars = ScrollBars.Vertical,
                 RightToLeft = RightToLeft.Yes, AcceptsReturn = true,
-                Text = "{مرحباً|أهلاً} {الزبون} 🌙\n{المحل} يهنئكم بمناسبة {المناسبة}، {كل عام وأنتم بخير|أعاده الله عليكم بالخير}.\n".Replace("\n", "\r\n")
+                Text = Greetings.DefaultOccasion.Replace("\n", "\r\n")
             };
             pic = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Ui.SurfaceAlt, BorderStyle = BorderStyle.FixedSingle };
 

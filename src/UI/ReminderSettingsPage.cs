@@ -101,7 +101,7 @@ namespace BrineLix.UI
             }
             // Parts written as {a|b} are alternatives, one form per customer as the caption below
             // says. Newlines become CRLF because a multiline TextBox needs CRLF to break lines.
-            var reset = Ui.Button("النص الافتراضي", BtnKind.Chip, (s, e) => text.Text = "{مرحباً|أهلاً|السلام عليكم} {الزبون} 🌹\n{الحالة}\nرصيد حسابكم الحالي: {الرصيد}\n{نرجو التكرم بالتسديد|نأمل تسديد المبلغ} {في موعده|بأقرب وقت ممكن}.\n{شكراً لتعاملكم مع|مع تحيات} {المحل}".Replace("\n", "\r\n"));
+            var reset = Ui.Button("النص الافتراضي", BtnKind.Chip, (s, e) => text.Text = Reminders.DefaultText.Replace("\n", "\r\n"));
             reset.Height = Ui.Px(28); reset.Font = Ui.FSm; reset.Margin = Ui.Pad(0, 0, 4, 4);
             tokens.Controls.Add(reset);
             var g = new FormGrid(1);
