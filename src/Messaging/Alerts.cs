@@ -174,13 +174,13 @@ namespace BrineLix.Messaging
             if (stores != null && (DateTime.Now - storesAt).TotalMinutes < 10) return stores;
             StoreMap map = new StoreMap();
             Dictionary<string, string> branches = new Dictionary<string, string>();
-            Exception failed = null;
+            bool failed = false;
             try
             {
                 foreach (DataRow r in Db.Crystal.Query("SELECT br_list_id, br_list_name FROM tbl_branch_list WHERE IFNULL(br_list_xe_delete,0) = 0").Rows)
                     branches[S(r["br_list_id"])] = S(r["br_list_name"]);
             }
-            catch (Exception ex) { failed = ex; }
+            catch { failed = true; }
             // فرع المخزن غير المحدد في بطاقته = الفرع الأكثر بيعاً منه خلال 180 يوماً
             Dictionary<string, string> usual = new Dictionary<string, string>();
             try
@@ -188,7 +188,7 @@ namespace BrineLix.Messaging
                 foreach (DataRow r in Db.Crystal.Query("SELECT in_list_store_id AS st, in_list_branch_id AS br, COUNT(*) AS n FROM tbl_invoice_list WHERE in_list_xe_delete = 0 AND in_list_type_const = 102 AND IFNULL(in_list_branch_id,0) > 0 AND in_list_datetime >= DATE_SUB(NOW(), INTERVAL 180 DAY) GROUP BY in_list_store_id, in_list_branch_id ORDER BY n DESC").Rows)
                     if (!usual.ContainsKey(S(r["st"]))) usual[S(r["st"])] = S(r["br"]);
             }
-            catch (Exception ex) { failed = ex; }
+            catch { failed = true; }
             try
             {
                 foreach (DataRow r in Db.Crystal.Query("SELECT it_st_id, it_st_name, it_st_branch_id FROM tbl_item_store WHERE IFNULL(it_st_xe_delete,0) = 0").Rows)
@@ -200,9 +200,9 @@ namespace BrineLix.Messaging
                     map.All[id] = new StoreInfo { Id = id, Name = S(r["it_st_name"]), Branch = br, BranchName = brName ?? string.Empty };
                 }
             }
-            catch (Exception ex) { failed = ex; }
+            catch { failed = true; }
             // A failed read is not cached: the earlier map stands, or this partial one serves once.
-            if (failed != null) return stores ?? map;
+            if (failed) return stores ?? map;
             stores = map;
             storesAt = DateTime.Now;
             return map;

@@ -29,13 +29,11 @@ namespace BrineLix.UI
         readonly TextBox detail;
         readonly Label count;
         readonly Timer searchTimer;
-        readonly Action restoreSubtitle;
+        const string NormalSubtitle = "كل نشاط خدمة الإرسال وأخطاؤها. اختر حدثاً لقراءته كاملاً ونسخه";
 
         public ServiceLogPage() : base("سجل الخدمة")
         {
-            Subtitle = "كل نشاط خدمة الإرسال وأخطاؤها. اختر حدثاً لقراءته كاملاً ونسخه";
-            var subtitleText = Subtitle;
-            restoreSubtitle = delegate { Subtitle = subtitleText; SubtitleColor = Ui.Muted; };
+            Subtitle = NormalSubtitle;
             Actions.Controls.Add(Ui.Button("فحص المراقبة", BtnKind.Secondary, delegate { WatchCheckDialog.Run(); }, 0, "search"));
             Actions.Controls.Add(Ui.Button("تصدير ملف نصي", BtnKind.Secondary, delegate { Export(); }, 0, "download"));
             Actions.Controls.Add(Ui.Button("نسخ كل الظاهر", BtnKind.Secondary, delegate { CopyAll(grid); }, 0, "copy"));
@@ -260,7 +258,7 @@ namespace BrineLix.UI
                 // Called directly so the detail box matches the new data even if no selection
                 // event fires.
                 ShowDetail();
-                restoreSubtitle();
+                Subtitle = NormalSubtitle; SubtitleColor = Ui.Muted;
             }
             catch (Exception ex) { Subtitle = "تعذّر قراءة السجل: " + ex.Message; SubtitleColor = Ui.Danger; }
         }
