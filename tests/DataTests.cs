@@ -40,6 +40,20 @@ namespace BrineLix.Tests
         }
 
         [Fact]
+        public void OldLayoutDatabaseTakesTheNewNamesInInsertsAndGivesThemBackInResults()
+        {
+            Sql.To("127.0.0.1", 3309, null, "root", "").Exec("DROP DATABASE IF EXISTS brinelix_oldcrystal; CREATE DATABASE brinelix_oldcrystal");
+            Sql old = Sql.To("127.0.0.1", 3309, "brinelix_oldcrystal", "root", "");
+            old.Exec("CREATE TABLE tbl_item(it_id INT); CREATE TABLE tbl_invoice_list(in_list_id INT AUTO_INCREMENT PRIMARY KEY, in_list_net DECIMAL(18,2), in_list_old_year INT)");
+            old.Compat = true;
+            long id = old.Insert("INSERT INTO tbl_invoice_list(in_list_inv_net, in_list_year_id) VALUES(?, ?)", 150m, 2026);
+            DataRow r = old.Query("SELECT i.in_list_inv_id, i.in_list_inv_net, i.in_list_year_id FROM tbl_invoice_list i").Rows[0];
+            Assert.Equal(id, Db.L(r["in_list_inv_id"]));
+            Assert.Equal(150m, Db.L2(r["in_list_inv_net"]));
+            Assert.Equal(2026, Db.L(r["in_list_year_id"]));
+        }
+
+        [Fact]
         public void BindLeavesMarksInQuotesAndCommentsAlone()
         {
             string sql = MariaConnection.Bind("/* a ? */ SELECT '?' AS q, `x?` FROM t -- ?\nWHERE a = ? AND b REGEXP '^(0)?7' AND c = ?", new object[] { "it's", 5 });

@@ -102,6 +102,7 @@ namespace BrineLix.Data
 
         public long Insert(string sql, params object[] p)
         {
+            sql = Prepare(sql, Old);
             return Run(() =>
             {
                 using (MariaConnection c = Open())

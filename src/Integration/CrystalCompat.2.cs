@@ -94,6 +94,8 @@ namespace BrineLix.Integration
         {
             foreach (KeyValuePair<string, string> c in Columns)
                 if (!Back.ContainsKey(c.Value)) Back[c.Value] = c.Key;
+            foreach (KeyValuePair<string, string> e in Exprs)
+                if (e.Value.StartsWith("{a}") && !Back.ContainsKey(e.Value.Substring(3))) Back[e.Value.Substring(3)] = e.Key;
         }
 
         /// <summary>

@@ -109,14 +109,17 @@ namespace BrineLix.Integration
             // "in_list_inv_id".
             Token = new Regex(@"(?<![\w`])((?:[A-Za-z_][A-Za-z0-9_]*\.)?)(" + string.Join("|", names) + @")(?![\w])",
                               RegexOptions.Compiled);
-            // Only Columns is inverted: old table names and the derived expressions are never
-            // mapped back, so a derived column keeps whatever alias the query gives it.
+            // Columns is inverted, and so is each derived name that stands for one old column (the
+            // year, the item quantity); old table names, constants and expressions are never
+            // mapped back, so those keep whatever alias the query gives them.
             Back = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var kv in Columns)
             {
                 // If two modern names shared one old name, the first entry would win.
                 if (!Back.ContainsKey(kv.Value)) Back[kv.Value] = kv.Key;
             }
+            foreach (var kv in Exprs)
+                if (kv.Value.StartsWith("{a}") && !Back.ContainsKey(kv.Value.Substring(3))) Back[kv.Value.Substring(3)] = kv.Key;
         }
 
         // نتيجة الكشف لكل قاعدة: القاعدة قديمة إذا خلت من tbl_item_list وفيها
